@@ -1,0 +1,75 @@
+using Microsoft.UI;
+using Microsoft.UI.Input;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Windows.Storage.Pickers;
+using CaldeTo.Core.Infrastructure;
+using CaldeTo.Dialogs;
+using Picker = Microsoft.Windows.Storage.Pickers.FileOpenPicker;
+
+namespace CaldeTo.Views.Files;
+
+public sealed partial class FilesPage
+{
+    // ------------------------------------------------------------------ uploads
+
+    private async void PickUploadAsync()
+    {
+        if (App.Current.MainWindow is not { } window)
+        {
+            return;
+        }
+        var picker = new Picker(window.AppWindow.Id)
+        {
+            ViewMode = PickerViewMode.List,
+        };
+        picker.FileTypeFilter.Add("*");
+        // The folder is read before the picker opens, so files go where the user was when they
+        // asked, even if the page moves on while the picker is up.
+        var rel = CurrentRel;
+        List<string> picked;
+        try
+        {
+            // Entries without a local path are dropped; an empty list is a cancelled picker and
+            // ends here quietly.
+            picked = (await picker.PickMultipleFilesAsync())
+                .Select(r => r.Path).Where(p => !string.IsNullOrEmpty(p)).ToList();
+        }
+        catch (Exception error)
+        {
+            Log.Write("Archivos", "selector de ficheros: " + error);
+            return;
+        }
+        if (picked.Count == 0)
+        {
+            return;
+        }
+        // Only a single file gets the preview and rename step; a null answer means the dialog was
+        // dismissed and nothing is uploaded.
+        if (picked.Count == 1)
+        {
+            var renamed = await UploadPreviewDialog.ShowAsync(XamlRoot, picked[0], rel);
+            if (renamed is not null)
+            {
+                UploadRenamed(picked[0], renamed, rel);
+            }
+            return;
+        }
+        Upload(picked, rel);
+    }
+}
+
+/// <summary>
+/// A thin draggable edge between two header cells. It asks for a horizontal-resize cursor
+/// and nothing more; the drag itself is read from pointer capture on the owning grip.
+/// </summary>
+internal sealed class ResizeGrip : Grid
+{
+    public ResizeGrip()
+    {
+        // A transparent brush, not a null one, so the thin strip still takes pointer input and
+        // shows the cursor.
+        Background = new SolidColorBrush(Colors.Transparent);
+        ProtectedCursor = InputSystemCursor.Create(InputSystemCursorShape.SizeWestEast);
+    }
+}
