@@ -84,7 +84,7 @@ public sealed class ViewerFileDetails
             // The inclusive range 0–131,071 asks for exactly 131,072 bytes, which is 128 KB.
             req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(0, 131_071);
             using var resp = await Http.SendAsync(
-                client.HttpClient, req, cancellationToken: ct,
+                client.HttpClient, req, ct: ct,
                 completion: HttpCompletionOption.ResponseHeadersRead);
             var code = (int)resp.StatusCode;
             if (code < 200 || code > 299)

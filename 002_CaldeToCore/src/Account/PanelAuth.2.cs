@@ -12,6 +12,7 @@ namespace CaldeTo.Core.Account;
 /// Provisioning data returned by the panel: the client's per-account API key, the Nextcloud account
 /// credentials and where to reach the cloud. Only strings Core keeps, validated non-null.
 /// </summary>
+/// <param name="RequiresVpn">Whether this cloud needs the tunnel; null when the panel omitted the field.</param>
 public sealed record PanelLoginResult(
     string ApiKey,
     string NextcloudUsername,

@@ -5,17 +5,8 @@ using CaldeTo.Core.Localization;
 
 namespace CaldeTo.Core.Account;
 
-/// <summary>The user's credentials, resolved from the panel's answer.</summary>
-/// <param name="RequiresVpn">Whether this cloud needs the tunnel; null when the panel omitted the field.</param>
-public sealed record PanelLoginResult(
-    string ServerUrl,
-    string NextcloudUsername,
-    string NextcloudPassword,
-    string ApiKey,
-    bool? RequiresVpn);
-
 /// <summary>Why the panel rejected a login or did not answer one: bad credentials, the panel's own refusal such as rate limiting, or an answer this client does not understand — each a distinct thing for the person to act on.</summary>
-public enum PanelErrorKind { InvalidCredentials, RateLimited, Http, Malformed }
+public enum PanelErrorKind { InvalidCredentials, RateLimited, Http, InvalidResponse }
 
 /// <summary>Why the panel would not answer a login. `InvalidCredentials` is the only outcome that is the user's fault; the rest are the panel's or an upgrade's.</summary>
 public sealed class PanelAuthException : Exception

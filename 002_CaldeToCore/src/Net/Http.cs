@@ -50,9 +50,9 @@ namespace CaldeTo.Core.Net
         public static async Task<HttpResponseMessage> SendAsync(
             HttpClient client,
             HttpRequestMessage request,
-            TimeSpan? totalTimeout,
-            CancellationToken ct,
-            HttpCompletionOption option = HttpCompletionOption.ResponseHeadersRead)
+            TimeSpan? totalTimeout = null,
+            CancellationToken ct = default,
+            HttpCompletionOption completion = HttpCompletionOption.ResponseHeadersRead)
         {
             // When a total timeout is given it replaces the idle interval, and the watchdog is
             // then never kicked, so it acts as a fixed deadline for the whole send.
@@ -64,7 +64,7 @@ namespace CaldeTo.Core.Net
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, watchdog.Token);
             try
             {
-                return await client.SendAsync(request, option, linked.Token).ConfigureAwait(false);
+                return await client.SendAsync(request, completion, linked.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (watchdog.Token.IsCancellationRequested && !ct.IsCancellationRequested)
             {
@@ -77,7 +77,7 @@ namespace CaldeTo.Core.Net
         /// (sustituye a response.Content.ReadAsByteArrayAsync() que no tiene timeout).
         /// Las descargas reales usan <see cref="CopyWithInactivityAsync"/>.
         /// </summary>
-        public static async Task<byte[]> ReadBodyAsync(HttpResponseMessage response, TimeSpan? totalTimeout, CancellationToken ct)
+        public static async Task<byte[]> ReadBodyAsync(HttpResponseMessage response, TimeSpan? totalTimeout = null, CancellationToken ct = default)
         {
             using var ms = new MemoryStream();
             await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
@@ -92,9 +92,9 @@ namespace CaldeTo.Core.Net
         public static async Task CopyWithInactivityAsync(
             Stream source,
             Stream destination,
-            Action<long>? progress,
-            TimeSpan? totalTimeout,
-            CancellationToken ct)
+            Action<long>? progress = null,
+            TimeSpan? totalTimeout = null,
+            CancellationToken ct = default)
         {
             var buffer = new byte[81920];
             long total = 0;

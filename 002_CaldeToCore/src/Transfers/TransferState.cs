@@ -3,13 +3,15 @@ using System.Text.Json;
 namespace CaldeTo.Core.Transfers
 {
     /// <summary>
-    /// Lifecycle of a transfer; Done, Failed and Cancelled end it.
+    /// Lifecycle of a transfer; Done (also named Completed), Failed and Cancelled end it. A new
+    /// transfer starts Queued.
     /// </summary>
     public enum TransferState
     {
-        Waiting,
+        Queued,
         Running,
         Done,
+        Completed = Done,
         Failed,
         Cancelled
     }
