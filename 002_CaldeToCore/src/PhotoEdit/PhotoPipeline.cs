@@ -32,7 +32,8 @@ public sealed class PhotoPipeline
     /// <summary>
     /// The developed preview: the cropped, adjusted, straightened working image.
     /// </summary>
-    public PhotoPixels Render(PhotoAdjustments a, bool bgra = false,
+    /// <param name="async">true: BGRA for the screen; false: RGB for saving.</param>
+    public PhotoPixels Render(PhotoAdjustments a, bool async = false,
         CancellationToken ct = default)
     {
         Stage stage;
@@ -51,7 +52,7 @@ public sealed class PhotoPipeline
             stage = _stage;
         }
         ct.ThrowIfCancellationRequested();
-        return Develop(stage, a, bgra, ct);
+        return Develop(stage, a, async, ct);
     }
 
     /// <summary>Output dimensions for a geometry over a source size.</summary>

@@ -21,6 +21,27 @@ public sealed class ClipLabels
     /// older blobs.
     /// </summary>
     private const uint Magic = 0x424C434E;   /* "NCLB" */
+    private const string ResourceName = "CaldeTo.Core.Search.clip-labels.bin";
+
+    /// <summary>The label head shipped with the app; if it can't be read, one with no labels, no
+    /// aesthetics and distances left as they are.</summary>
+    public static ClipLabels Shared => _shared ??= Load();
+    private static ClipLabels? _shared;
+
+    private static ClipLabels Load()
+    {
+        try
+        {
+            using var stream = typeof(ClipLabels).Assembly.GetManifestResourceStream(ResourceName)
+                ?? throw new System.IO.FileNotFoundException(ResourceName);
+            using var buffer = new System.IO.MemoryStream();
+            stream.CopyTo(buffer);
+            return Deserialize(buffer.ToArray());
+        }
+        catch (System.IO.IOException e) { SearchLog.Info("❌ [Index] Etiquetas: " + e.Message); }
+        catch (System.IO.InvalidDataException e) { SearchLog.Info("❌ [Index] Etiquetas: " + e.Message); }
+        return new ClipLabels();
+    }
     private const ushort FormatVersion = 2;
     public int Dimensions { get; init; }
     public float Slope { get; init; }

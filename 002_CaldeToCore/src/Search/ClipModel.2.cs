@@ -43,19 +43,12 @@ public sealed partial class ClipModel
     /// </summary>
     public const long FileSize = 89_117_001;
 
-    public static string ModelsDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaldeTo", "models");
-
-    /// <summary>The copy shipped next to the app, if any.</summary>
-    private static string BundledPath { get; } =
-        Path.Combine(AppContext.BaseDirectory, "Assets", "ContentSearch", FileName);
-
     /// <summary>
     /// Holds at most one caller inside EnsureAsync, so concurrent callers never start a second
     /// download or load.
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
-    public ClipLabels Labels { get; } = ClipLabels.Shared;
+    public ClipLabels Labels => _labels ??= ClipLabels.Shared;
 
     /// <summary>Loaded and ready to embed with.</summary>
     public bool IsReady => Encoder != null;
@@ -64,7 +57,7 @@ public sealed partial class ClipModel
     /// do" apart from "ready to download".</summary>
     public bool IsPresent => Locate() != null;
 
-    private static string Locate()
+    private static string? Locate()
     {
         // The bundled copy wins over a downloaded one when both are the right size.
         foreach (var p in new[] { BundledPath, Path.Combine(ModelsDirectory, FileName) })
@@ -136,7 +129,7 @@ public sealed partial class ClipModel
     /// <summary>
     /// Stream to a <c>.part</c> while hashing. Any mismatch deletes the file.
     /// </summary>
-    private static async Task<string> DownloadAsync(IProgress<double> progress, CancellationToken ct)
+    private static async Task<string?> DownloadAsync(IProgress<double> progress, CancellationToken ct)
     {
         Directory.CreateDirectory(ModelsDirectory);
         var target = Path.Combine(ModelsDirectory, FileName);

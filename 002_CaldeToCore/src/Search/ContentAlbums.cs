@@ -9,5 +9,5 @@ public static class ContentAlbums
     /// <summary>
     /// Null until the UI registers its implementation.
     /// </summary>
-    public static IContentAlbumSource Source { get; set; }
+    public static IContentAlbumSource? Source { get; set; }
 }

@@ -579,7 +579,7 @@ public sealed partial class ContentIndexer : ObservableObject
                 return null;
             }
 
-            ImageAnalysis analysis = await ImageAnalyzer.AnalyzeAsync(pixels, deep: true).ConfigureAwait(false);
+            ImageAnalysis analysis = await ImageAnalyzer.AnalyzeAsync(pixels, recognizeText: true).ConfigureAwait(false);
             ContentIndexStore.Record record = new()
             {
                 Path = item.RelPath,

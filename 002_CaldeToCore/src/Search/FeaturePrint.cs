@@ -25,7 +25,7 @@ public static class FeaturePrint
         return blob;
     }
 
-    public static float[] Decode(byte[] blob)
+    public static float[]? Decode(byte[]? blob)
     {
         // Only 512-dimensional prints decode; any other length yields null even with a valid tag.
         if (blob == null || blob.Length != 4 + 512 * 4) return null;

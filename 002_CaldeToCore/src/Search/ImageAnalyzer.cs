@@ -4,7 +4,6 @@ using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.FaceAnalysis;
 using Windows.Media.Ocr;
-using CaldeTo.Core.Models;
 
 namespace CaldeTo.Core.Search;
 

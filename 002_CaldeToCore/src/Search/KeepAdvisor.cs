@@ -1,5 +1,3 @@
-using CaldeTo.Core.Models;
-
 namespace CaldeTo.Core.Search;
 
 /// <summary>

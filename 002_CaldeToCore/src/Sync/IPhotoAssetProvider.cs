@@ -37,7 +37,7 @@ namespace CaldeTo.Core.Sync
         /// Exports the asset's original to a local file and returns its path with a flag, under the
         /// given cancellation token.
         /// </summary>
-        Task<(string, bool)> ExportOriginalAsync(LibraryAsset asset, CancellationToken ct);
+        Task<(string Path, bool IsTemporary)> ExportOriginalAsync(LibraryAsset asset, CancellationToken ct);
     }
 
     public enum PhotoAuthorization
@@ -60,6 +60,13 @@ namespace CaldeTo.Core.Sync
         Skipped = 3,
         Failed = 4,
         Info = 5,
+        // Sync = a file arrived or was uploaded; Conflict = one was set aside next to its
+        // partner; Error = it could not be resolved.
+        Sync = Uploaded,
+        Conflict = 6,
+        Error = Failed,
+        Connect = 7,
+        Disconnect = 8,
     }
 
     /// <summary>
@@ -72,20 +79,14 @@ namespace CaldeTo.Core.Sync
         Uploaded = 1,
         AlreadyThere = 2,
         Skipped = 3,
-        Failed = 4
+        Failed = 4,
+        Ignored = Skipped
     }
 
     public enum SyncMode
     {
         Backup,
         Mirror
-    }
-
-    public enum SyncOutcomeKind
-    {
-        Uploaded,
-        AlreadyThere,
-        Failed,
     }
 
     public enum SyncPhaseKind
@@ -96,26 +97,18 @@ namespace CaldeTo.Core.Sync
         Paused,
         Waiting,
         NeedsAccess,
-        Error
+        Error,
+        // The names the views use for the same phases.
+        UpToDate = Idle,
+        Synced = Idle,
+        Checking = Scanning,
+        Attention = NeedsAccess,
+        Warning = Waiting
     }
 
     public enum SyncSourceKind
     {
         Photos,
         Folder
-    }
-
-    public enum SyncUploadErrorKind
-    {
-        // The reasons an upload ends without the photo arriving, and Cancel
-        // under a name of its own: a quota refusal, a session that ran out,
-        // a rejection such as a bad filename, and a cancel.
-        QuotaExceeded,
-        /// <summary>
-        /// An expired session, kept apart from a plain rejection.
-        /// </summary>
-        SessionExpired,
-        Rejected,
-        Cancelled
     }
 }

@@ -3,9 +3,9 @@ namespace CaldeTo.Core.Sync;
 /// <summary>Work the sync engine executes serially (R29102-00-09): hash, existence check
 /// and upload.</summary>
 /// <remarks>
-/// - Prepare executes on the queue's thread. Returns (md5, alreadyThere): if the file
-///   doesn't exist in <c>RemotePath</c> with the same md5, the engine uploads
-///   and notifies; if it already exists, it jumps straight to <c>Finish</c>.
+/// - Prepare executes on the queue's thread. Returns (File, IsTemporary): the local file
+///   to upload to <c>RemotePath</c>, and whether it is a temporary copy the engine deletes
+///   once the upload ends.
 ///   Raising an exception from Prepare marks the job as failed (reported as
 ///   <see cref="SyncOutcomeKind.Failed"/>).
 /// - Errors during the upload (HTTP 401/507...) don't travel through Prepare: the
@@ -14,8 +14,8 @@ namespace CaldeTo.Core.Sync;
 ///   and in cancellation).
 /// - Precheck is an optional second check executed just before the upload: Prepare's
 ///   result may be stale by then, so this detects a file that would overwrite one
-///   that already exists (R3). Returns the md5 of what's already there — empty string
-///   when the hash is unknown — or null when it's OK to upload.
+///   that already exists (R3). Returns the remote path of what's already there, or null
+///   when it's OK to upload.
 /// </remarks>
 public sealed class SyncJob
 {
@@ -65,13 +65,12 @@ public sealed class SyncJob
         NotBefore = notBefore,
     };
 
-    /// <summary>Executed on the queue's thread: calculates the md5 and decides
-    /// whether the file already exists remotely.</summary>
-    public required Func<CancellationToken, Task<(string? md5, bool alreadyThere)>> Prepare { get; init; }
+    /// <summary>Executed on the queue's thread: the local file to upload and whether it is a
+    /// temporary copy.</summary>
+    public required Func<CancellationToken, Task<(string File, bool IsTemporary)>> Prepare { get; init; }
 
-    /// <summary>Optional second existence check just before the upload: returns the md5
-    /// of what's already in the cloud — empty string when the hash is unknown —
-    /// or null when it's OK to upload (R3).</summary>
+    /// <summary>Optional second existence check just before the upload: returns the remote path
+    /// of what's already in the cloud, or null when it's OK to upload (R3).</summary>
     public Func<CancellationToken, Task<string?>>? Precheck { get; init; }
 
     /// <summary>Executed on the queue's thread, whatever came out of it:

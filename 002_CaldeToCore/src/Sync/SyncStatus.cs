@@ -109,8 +109,6 @@ public sealed record SyncStatus
         }
     }
 
-public enum SyncActivityKind { Sync, Conflict, Error } // Sync = un fichero llegado o subido; Conflict = se apartó uno junto a su compañero; Error = no pudo resolverse bien.
-
 public sealed record SyncActivity(Guid? SourceId, SyncActivityKind Kind, string Text) // SourceId = la fuente de la que viene, ninguna = la general
     {
     /// <summary>

@@ -7,7 +7,12 @@ namespace CaldeTo.Core.Sync;
 /// strings back to reconstruct the answer (R2026-05-04-A/S).</summary>
 public enum SyncUploadErrorKind
 {
+    // The reasons an upload ends without the photo arriving, and Cancel under a name of its own:
+    // a quota refusal, a session that ran out, a rejection such as a bad filename, and a cancel.
     QuotaExceeded,
+    /// <summary>
+    /// An expired session, kept apart from a plain rejection.
+    /// </summary>
     SessionExpired,
     Rejected,
     Cancelled,
@@ -19,6 +24,12 @@ public sealed class SyncUploadException : Exception
 {
     public SyncUploadErrorKind Kind { get; }
     public int Code { get; }
+
+    public SyncUploadException(SyncUploadErrorKind kind, int code = 0) : base(Describe(kind, code))
+    {
+        Kind = kind;
+        Code = code;
+    }
 
     /// <summary>
     /// Quota and session refusals can't be fixed by retrying the same file; the other kinds concern

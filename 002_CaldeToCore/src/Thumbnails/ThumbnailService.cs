@@ -48,17 +48,21 @@ public sealed class ThumbnailService
         => square ? PreviewSize : size;
 
     /// <summary>Warm path: the preview for this size if it is already in memory.</summary>
-    public DecodedImage? CachedInMemory(string relPath, int size = PreviewSize, bool square = true)
-        => _memory.Get(MemoryKey(relPath, Side(size, square), square));
+    /// <param name="retina">the square grid preview.</param>
+    public DecodedImage? CachedInMemory(string relPath, int size = PreviewSize, bool retina = true)
+        => _memory.Get(MemoryKey(relPath, Side(size, retina), retina));
 
     /// <summary>Large view already decoded and held in memory.</summary>
     public DecodedImage? CachedViewerPreview(string relPath)
         => _viewer.Get($"{relPath}|viewer|{ViewerSide}");
 
     /// <param name="size">requested side; square previews always use PreviewSize.</param>
+    /// <param name="retina">the square grid preview.</param>
     public async Task<DecodedImage?> ThumbnailAsync(
-        WebDavClient client, string relPath, int size = PreviewSize, bool square = true, CancellationToken ct = default)
+        WebDavClient client, string relPath, int size = PreviewSize, bool retina = true, CancellationToken token = default)
     {
+        bool square = retina;
+        CancellationToken ct = token;
         int side = Side(size, square);
         string key = MemoryKey(relPath, side, square);
         if (_memory.Get(key) is { } cached) return cached;
