@@ -32,6 +32,8 @@ public sealed record PairingStart(string Code, string Secret, int ExpiresIn, int
 public static class PanelAuthService
 {
     public const string BaseUrl = "https://panel.vendor.example/api/apps";
+    /// <summary>The panel's address: the setting `panel_url` when one is stored (a panel on another machine), else <see cref="BaseUrl"/>.</summary>
+    public static string PanelUrl => AppSettings.GetString("panel_url") ?? BaseUrl;
     private static readonly HttpClient Client = Http.CreateClient();
 
     /// <summary>POST /login with the user's panel email and password.</summary>
@@ -182,7 +184,7 @@ public static class PanelAuthService
     /// </summary>
     private static async Task<byte[]> PostAsync(string path, JsonObject body, CancellationToken ct)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Post, BaseUrl + path)
+        using var req = new HttpRequestMessage(HttpMethod.Post, PanelUrl + path)
         {
             Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
         };

@@ -18,7 +18,7 @@ public static class FileKind
         Add(FileCategory.Audio, "mp3", "m4a", "aac", "wav", "flac", "ogg", "aiff");
         Add(FileCategory.Pdf, "pdf");
         Add(FileCategory.Text, "txt", "md", "csv", "log", "rtf");
-        Add(FileCategory.Code, "cs", "js", "ts", "json", "xml", "html", "css", "py", "java", "c", "cpp", "h",
+        Add(FileCategory.Code, "cs", "js", "json", "xml", "html", "css", "py", "java", "c", "cpp", "h",
             "sh", "ps1", "yml", "yaml", "sql", "swift", "kt", "go", "rs", "php", "rb");
     }
 
