@@ -85,7 +85,7 @@ public static class SettingsForm
         Row(Title(title, subtitle), trailing, glyph);
 
     /// For rows whose title is more than a plain string.
-    public static MUXControls.Grid Row(UIElement title, UIElement? trailing, string? glyph = null)
+    public static MUXControls.Grid Row(UIElement title, UIElement? trailing = null, string? glyph = null)
     {
         var grid = new MUXControls.Grid
         {
@@ -203,7 +203,7 @@ public static class SettingsForm
         return b;
     }
 
-    public static MUXControls.ProgressBar SmallProgress(double fraction) => new()
+    public static MUXControls.ProgressBar SmallProgress(double fraction = 0) => new()
     {
         Minimum = 0, Maximum = 1,
         Value = Math.Clamp(fraction, 0, 1),
