@@ -20,7 +20,7 @@ public sealed class HomeUploadBanner : ContentControl
     private readonly FontIcon _icon = new() { FontSize = 14 };
     private readonly TextBlock _percent = SyncUi.Text("", 11, null, SyncUi.Secondary);
     private readonly Button _close = new();
-    private readonly TextBlock _error = SyncUi.Text("", 11, null, wrap: 2);
+    private readonly TextBlock _error = SyncUi.Text("", 11, null, maxLines: 2);
     /// <summary>
     /// Fraction is used as-is for Value, so the bar expects it in the 0 to 1 range.
     /// </summary>

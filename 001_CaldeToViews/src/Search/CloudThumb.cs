@@ -95,7 +95,7 @@ public sealed class CloudThumb : UserControl
         if (client is null) return;
         _load?.Cancel();
         var cts = _load = new CancellationTokenSource();
-        var image = await ThumbnailService.Shared.ThumbnailAsync(client, relPath, 256, token: cts.Token);
+        var image = await ThumbnailService.Shared.ThumbnailAsync(client, relPath, 256, ct: cts.Token);
         // A result that arrives after cancellation or after the tile was rebound to another path
         // is discarded, so a reused tile never shows a stale image.
         if (cts.IsCancellationRequested || relPath != _relPath) return;

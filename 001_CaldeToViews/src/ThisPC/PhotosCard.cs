@@ -128,9 +128,9 @@ public sealed class PhotosCard : ContentControl
         _content = null;
         var body = new StackPanel { Spacing = 12 };
         body.Children.Add(IconAndTitle(SyncUi.Text(Loc.T("Tus carpetas de fotos (Imágenes)"), 11,
-            color: SyncUi.Secondary, maxLines: 1, trimming: TextTrimming.CharacterEllipsis)));
+            brush: SyncUi.Secondary, maxLines: 1, trimming: TextTrimming.CharacterEllipsis)));
         body.Children.Add(SyncUi.Text(Loc.T("Se sube a tu Galería como desde el iPhone. Lo que tu iPhone ya subió no se repite."), 13,
-            color: SyncUi.Secondary, maxLines: 4, trimming: TextTrimming.CharacterEllipsis));
+            brush: SyncUi.Secondary, maxLines: 4, trimming: TextTrimming.CharacterEllipsis));
 
         var activate = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center };
         activate.Children.Add(SyncUi.Icon("\uEB9F", 13, new SolidColorBrush(Colors.White)));
@@ -172,10 +172,10 @@ public sealed class PhotosCard : ContentControl
         var badge = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         badge.Children.Add(SyncUi.Icon("\uE7BA", 11, new SolidColorBrush(SyncUi.OrangeColor)));
         badge.Children.Add(SyncUi.Text(Loc.T("No se encuentran tus carpetas de fotos"), 11,
-            color: new SolidColorBrush(SyncUi.OrangeColor), maxLines: 1, trimming: TextTrimming.CharacterEllipsis));
+            brush: new SolidColorBrush(SyncUi.OrangeColor), maxLines: 1, trimming: TextTrimming.CharacterEllipsis));
         body.Children.Add(IconAndTitle(badge));
         body.Children.Add(SyncUi.Text(Loc.T("Elige en qué carpeta guardas tus fotos."), 13,
-            color: SyncUi.Secondary, maxLines: 3, trimming: TextTrimming.CharacterEllipsis));
+            brush: SyncUi.Secondary, maxLines: 3, trimming: TextTrimming.CharacterEllipsis));
 
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var choose = new Button { Content = Loc.T("Elegir carpeta…"), Style = (Style)Application.Current.Resources["AccentButtonStyle"] };

@@ -82,7 +82,7 @@ namespace CaldeTo.Views.ThisPC
         private readonly SyncRing _ring = new(4, 13, TrackColor(),
             SyncUi.AccentColor, SyncUi.AccentColor) { Width = 36, Height = 36 };
         private readonly TextBlock _line = SyncUi.Text("", 11, null, SyncUi.Secondary,
-            trim: TextTrimming.CharacterEllipsis);
+            trimming: TextTrimming.CharacterEllipsis);
         private readonly StackPanel _rows = new() { Spacing = 8 };
         private readonly Button _pause = new() { FontSize = 12, Padding = new(10, 3, 10, 4) };
         private readonly Button _syncNow = new() { FontSize = 12, Padding = new(10, 3, 10, 4) };
@@ -100,7 +100,7 @@ namespace CaldeTo.Views.ThisPC
             head.Children.Add(_ring);
             var titles = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
             titles.Children.Add(SyncUi.Text(PcFolders.ComputerName, 14, FontWeights.SemiBold,
-                trim: TextTrimming.CharacterEllipsis));
+                trimming: TextTrimming.CharacterEllipsis));
             titles.Children.Add(_line);
             Grid.SetColumn(titles, 1);
             head.Children.Add(titles);
@@ -158,7 +158,7 @@ namespace CaldeTo.Views.ThisPC
                     row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
                     row.Children.Add(new SourceIcon(source, 18));
                     var name = SyncUi.Text(source.Name, 13,
-                        trim: TextTrimming.CharacterEllipsis);
+                        trimming: TextTrimming.CharacterEllipsis);
                     name.VerticalAlignment = VerticalAlignment.Center;
                     Grid.SetColumn(name, 1);
                     row.Children.Add(name);
@@ -243,7 +243,7 @@ namespace CaldeTo.Views.ThisPC
             _shown = items;
             Children.Clear();
             Children.Add(SyncUi.Text(Core.Localization.Loc.T("Actividad reciente"), 11,
-                FontWeights.SemiBold, SyncUi.Secondary, trim: TextTrimming.CharacterEllipsis));
+                FontWeights.SemiBold, SyncUi.Secondary, trimming: TextTrimming.CharacterEllipsis));
             // Only the four newest entries are shown, whatever the list length.
             foreach (var item in items.Take(4))
             {
@@ -252,7 +252,7 @@ namespace CaldeTo.Views.ThisPC
                 row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
                 row.Children.Add(SyncUi.Middle(item.Text, 11, null, null));
                 var date = SyncUi.Text(SyncUi.ShortTime(item.Date), 10,
-                    brush: SyncUi.Tertiary, trim: TextTrimming.CharacterEllipsis);
+                    brush: SyncUi.Tertiary, trimming: TextTrimming.CharacterEllipsis);
                 date.VerticalAlignment = VerticalAlignment.Center;
                 Grid.SetColumn(date, 1);
                 row.Children.Add(date);
