@@ -219,7 +219,7 @@ public sealed partial class MainPage : Page
             SidebarSection.Albums => _albums,
             SidebarSection.Files => _files,
             SidebarSection.ThisPC => _thisPC,
-            SidebarSection.Source => _sourceItems.GetValueOrDefault(item.SourceId) ?? _thisPC,
+            SidebarSection.SyncSource => _sourceItems.GetValueOrDefault(item.SourceId) ?? _thisPC,
             _ => _transfers,
         };
         // Setting SelectedItem raises SelectionChanged synchronously, so this flag keeps that
@@ -244,10 +244,10 @@ public sealed partial class MainPage : Page
             SidebarSection.Protect => typeof(ProtectPage),
             SidebarSection.Albums => typeof(AlbumsPage),
             SidebarSection.Files => typeof(FilesPage),
-            SidebarSection.ThisPC or SidebarSection.Source => typeof(ThisPCPage),
+            SidebarSection.ThisPC or SidebarSection.SyncSource => typeof(ThisPCPage),
             _ => typeof(TransfersPage),
         };
-        object? parameter = item.Section == SidebarSection.Source ? item.SourceId : null;
+        object? parameter = item.Section == SidebarSection.SyncSource ? item.SourceId : null;
         ContentFrame.Navigate(page, parameter, new SuppressNavigationTransitionInfo());
     }
 
@@ -349,7 +349,7 @@ public sealed partial class MainPage : Page
 
         // The previously selected source item was removed above, so the selection is reapplied to
         // point at the new item, or at This PC if the source is gone.
-        if (_nav.Selection.Section == SidebarSection.Source)
+        if (_nav.Selection.Section == SidebarSection.SyncSource)
             ApplySelection(_nav.Selection);
     }
 
