@@ -2,6 +2,15 @@ using CaldeTo.Core.Localization;
 
 namespace CaldeTo.Core.Protect;
 
+/// <summary>Qué protege el túnel. Nextcloud es el valor por defecto (0): «solo mi nube».</summary>
+public enum ShieldTraffic { Nextcloud, DnsOnly, FullTraffic }
+
+/// <summary>Nivel del filtro, de menos a más restrictivo.</summary>
+public enum ShieldLevel { None, Basic, Moderate, Strict }
+
+/// <summary>Categorías de amenaza; el orden cuenta para <see cref="ShieldLevelExtensions.Blocks"/>.</summary>
+public enum ShieldThreat { Malware, Phishing, Ads, Trackers, Adult }
+
 /// <summary>
 /// Maps each mode to the panel's wire value and to its localized title and description; any value
 /// outside the switch arms falls back to the nextcloud mapping.

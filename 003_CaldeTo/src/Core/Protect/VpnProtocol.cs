@@ -180,3 +180,13 @@ public sealed class VpnLineReader
     /// <summary>Texto UTF-8 de una línea (sólo para mensajes pequeños no sensibles).</summary>
     public static string Text(byte[] line) => System.Text.Encoding.UTF8.GetString(line);
 }
+
+/// <summary>Códigos que añade la app por su lado del protocolo.</summary>
+public static class VpnProtocol
+{
+    public static class Codes
+    {
+        /// <summary>El usuario canceló el cuadro de UAC (Win32 1223): vacío, el shield lo lee como «cancelado».</summary>
+        public const string Uac = "";
+    }
+}

@@ -36,7 +36,7 @@ internal static class WireGuardConfigBuffer
     public const ushort AfInet = 2;
     public const ushort AfInet6 = 23;
 
-    public static byte[] Build(WireGuardConfig config, IReadOnlyList<IPEndPoint> endpoints)
+    public static byte[] Build(WireGuardConfig config, IReadOnlyList<IPEndPoint?> endpoints)
     {
         // One interface record, then per peer its record plus 24 bytes per allowed network; e.g.
         // two peers with 1 and 3 networks give 80 + (136+24) + (136+72) = 448 bytes.

@@ -92,4 +92,72 @@ internal sealed class WireGuardNt
         }
     }
 
+    // --- envolturas -----------------------------------------------------------
+
+    public unsafe nint CreateAdapter(string name, string tunnelType, Guid guid)
+    {
+        fixed (char* n = name)
+        fixed (char* t = tunnelType)
+        {
+            var adapter = _createAdapter(n, t, &guid);
+            if (adapter == 0) throw new System.ComponentModel.Win32Exception(Marshal.GetLastSystemError());
+            return adapter;
+        }
+    }
+
+    public unsafe void SetAdapterLogging(nint adapter) => _setAdapterLogging(adapter, AdapterLogOn);
+
+    /// <summary>"mayor.menor" del controlador cargado, o null si no hay ninguno.</summary>
+    public unsafe string? RunningDriverVersion()
+    {
+        var version = _getRunningDriverVersion();
+        return version == 0 ? null : $"{version >> 16}.{version & 0xffff}";
+    }
+
+    public unsafe void SetConfiguration(nint adapter, byte[] buffer)
+    {
+        fixed (byte* b = buffer)
+            if (_setConfiguration(adapter, b, (uint)buffer.Length) == 0) throw LastError(nameof(SetConfiguration));
+    }
+
+    public unsafe void SetAdapterState(nint adapter, int state)
+    {
+        if (_setAdapterState(adapter, state) == 0) throw LastError(nameof(SetAdapterState));
+    }
+
+    public unsafe ulong GetAdapterLuid(nint adapter)
+    {
+        ulong luid;
+        _getAdapterLuid(adapter, &luid);
+        return luid;
+    }
+
+    public unsafe void EnableLogging() => _setLogger(&Logger);
+
+    public unsafe void CloseAdapter(nint adapter) => _closeAdapter(adapter);
+
+    /// <summary>La configuración con las estadísticas; el búfer crece mientras el controlador pida más.</summary>
+    public unsafe byte[] GetConfiguration(nint adapter)
+    {
+        const int ERROR_MORE_DATA = 234;
+        var size = 512u;
+        while (true)
+        {
+            var buffer = new byte[size];
+            fixed (byte* b = buffer)
+                if (_getConfiguration(adapter, b, &size) != 0) return buffer;
+            var error = Marshal.GetLastSystemError();
+            Array.Clear(buffer);
+            if (error != ERROR_MORE_DATA) throw new System.ComponentModel.Win32Exception(error);
+        }
+    }
+
+    /// <summary>Quita el controlador si ningún adaptador lo usa.</summary>
+    public unsafe bool DeleteDriver() => _deleteDriver() != 0;
+
+    private static System.ComponentModel.Win32Exception LastError(string what)
+    {
+        var error = Marshal.GetLastSystemError();
+        return new System.ComponentModel.Win32Exception(error, $"{what}: {new System.ComponentModel.Win32Exception(error).Message} ({error})");
+    }
 }
