@@ -660,7 +660,7 @@ public sealed partial class ProtectPage : Page
 
         // Transitioning wins over on, so a shield that reports both is drawn in its transitioning
         // phase.
-        var phase = shield.IsTransitioning ? ShieldHero.Phase.Transitioning : shield.IsOn ? ShieldHero.Phase.Protected : ShieldHero.Phase.Idle;
+        var phase = shield.IsTransitioning ? ShieldHero.Phase.Busy : shield.IsOn ? ShieldHero.Phase.On : ShieldHero.Phase.Off;
         _shieldHero.Update(tint, ShieldAppearance.HeroSymbol(shield), phase, animate);
 
         var headline = shield.Headline;
@@ -719,9 +719,9 @@ public sealed partial class ProtectPage : Page
 
         // The check row appears only when filtering traffic is chosen, the shield is on and a
         // level other than Off is selected.
-        _checkRow.Visibility = filters && shield.IsOn && shield.Level != ShieldLevel.Off ? Visibility.Visible : Visibility.Collapsed;
+        _checkRow.Visibility = filters && shield.IsOn && shield.Level != ShieldLevel.None ? Visibility.Visible : Visibility.Collapsed;
         UpdateCheck(filters && !shield.IsWorking);
-        _dnsNote.Visibility = filters && shield.Traffic == ShieldTraffic.SecureBrowsing && shield.Level != ShieldLevel.Off
+        _dnsNote.Visibility = filters && shield.Traffic == ShieldTraffic.DnsOnly && shield.Level != ShieldLevel.None
             ? Visibility.Visible
             : Visibility.Collapsed;
 
@@ -738,12 +738,12 @@ public sealed partial class ProtectPage : Page
         {
             button = _notConfigured;
         }
-        else if (shield.IsOn || shield.Status == ShieldStatus.Reconnecting)
+        else if (shield.IsOn || shield.Status == ShieldStatus.Reasserting)
         {
             _offButton.IsEnabled = !shield.IsWorking;
             ToolTipService.SetToolTip(
                 _offButton,
-                shield.DisplayTraffic == ShieldTraffic.NoProtection
+                shield.DisplayTraffic == ShieldTraffic.FullTraffic
                     ? Loc.T("Tu tráfico dejará de ir cifrado y se verá tu IP real.")
                     : shield.Subline);
             button = _offButton;
@@ -823,7 +823,7 @@ public sealed partial class ProtectPage : Page
         }
         else
         {
-            ProtectAnim.Fade(_notice, 0, 0.25, collapseOnHidden: true);
+            ProtectAnim.Fade(_notice, 0, 0.25, collapse: true);
         }
         _shownNotice = notice;
     }
@@ -907,15 +907,15 @@ public sealed partial class ProtectPage : Page
         _checkResult.Visibility = Visibility.Visible;
         // Only Filtering is shown in green; Partial and every other outcome use the orange warning
         // look.
-        var filtering = check == FilterCheck.Filtering;
+        var filtering = check == FilterCheck.Working;
         var color = filtering ? ShieldAppearance.Green(_dark) : ShieldAppearance.Orange(_dark);
         _checkIcon.Symbol = filtering ? ProtectSymbol.CheckmarkCircleFill : ProtectSymbol.WarningFill;
         _checkIcon.Brush = new SolidColorBrush(color);
         _checkText.Foreground = new SolidColorBrush(color);
         _checkText.Text = check switch
         {
-            FilterCheck.Filtering => Loc.T("El filtro funciona en este PC."),
-            FilterCheck.Partial => Loc.T("Filtra anuncios, pero aún no el contenido adulto: espera unos minutos (caché) y vuelve a comprobarlo."),
+            FilterCheck.Working => Loc.T("El filtro funciona en este PC."),
+            FilterCheck.PartiallyWorking => Loc.T("Filtra anuncios, pero aún no el contenido adulto: espera unos minutos (caché) y vuelve a comprobarlo."),
             _ => Loc.T("Este PC no está pasando por el filtro."),
         };
     }

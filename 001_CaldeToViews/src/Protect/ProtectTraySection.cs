@@ -186,7 +186,7 @@ internal sealed class ProtectTraySection : StackPanel
 /// <summary>Colors and symbols for a shield state.</summary>
 internal static class ShieldAppearance
 {
-    // System tints, one per mode: blue = all traffic, teal = DNS only, green = web only.
+    // System tints, one per mode: blue = all traffic, teal = DNS only, green = only the cloud.
     public static readonly Windows.UI.Color Blue = Rgb(1, 126, 252);
     public static Windows.UI.Color Orange(bool dark) => dark ? Rgb(255, 159, 10) : Rgb(255, 149, 0);
     public static Windows.UI.Color Red(bool dark) => dark ? Rgb(255, 69, 58) : Rgb(255, 59, 48);
@@ -198,16 +198,16 @@ internal static class ShieldAppearance
     public static Windows.UI.Color Tint(ShieldTraffic traffic, bool dark) => traffic switch
     {
         ShieldTraffic.DnsOnly => Teal(dark),
-        ShieldTraffic.WebOnly => Green(dark),
+        ShieldTraffic.Nextcloud => Green(dark),
         _ => Blue,
     };
 
     /// <summary>Level tile tint inside the shield-picker.</summary>
     public static Windows.UI.Color Tint(ShieldLevel level, bool dark) => level switch
     {
-        ShieldLevel.Essential => Blue,
-        ShieldLevel.Balanced => Orange(dark),
-        ShieldLevel.Maximum => Red(dark),
+        ShieldLevel.Basic => Blue,
+        ShieldLevel.Moderate => Orange(dark),
+        ShieldLevel.Strict => Red(dark),
         _ => Gray(dark),
     };
 
@@ -228,21 +228,21 @@ internal static class ShieldAppearance
     {
         if (shield.IsTransitioning) return ProtectSymbol.ShieldHalf;
         if (!shield.IsOn) return ProtectSymbol.ShieldSlash;
-        return shield.DisplayTraffic == ShieldTraffic.All ? ProtectSymbol.LockShieldFill : ProtectSymbol.CheckmarkShieldFill;
+        return shield.DisplayTraffic == ShieldTraffic.FullTraffic ? ProtectSymbol.LockShieldFill : ProtectSymbol.CheckmarkShieldFill;
     }
 
     /// <summary>Symbol for the traffic choice.</summary>
     public static ProtectSymbol Icon(ShieldTraffic traffic) => traffic switch
     {
         ShieldTraffic.DnsOnly => ProtectSymbol.GlobeShield,
-        ShieldTraffic.WebOnly => ProtectSymbol.Globe,
+        ShieldTraffic.Nextcloud => ProtectSymbol.Globe,
         _ => ProtectSymbol.CloudLockFill,
     };
     public static ProtectSymbol Icon(ShieldLevel level) => level switch
     {
-        ShieldLevel.Essential => ProtectSymbol.ShieldHalf,
-        ShieldLevel.Balanced => ProtectSymbol.ShieldFill,
-        ShieldLevel.Maximum => ProtectSymbol.CheckmarkShieldFill,
+        ShieldLevel.Basic => ProtectSymbol.ShieldHalf,
+        ShieldLevel.Moderate => ProtectSymbol.ShieldFill,
+        ShieldLevel.Strict => ProtectSymbol.CheckmarkShieldFill,
         _ => ProtectSymbol.Shield,
     };
 
@@ -251,7 +251,7 @@ internal static class ShieldAppearance
     {
         if (shield.IsTransitioning) return ProtectSymbol.Ellipsis;
         if (!shield.IsOn) return ProtectSymbol.PowerBold;
-        return shield.DisplayTraffic == ShieldTraffic.All ? ProtectSymbol.LockFill : ProtectSymbol.CheckmarkBold;
+        return shield.DisplayTraffic == ShieldTraffic.FullTraffic ? ProtectSymbol.LockFill : ProtectSymbol.CheckmarkBold;
     }
 
     /// <summary>Raw Segoe Fluent glyph codepoint for a shield state,
@@ -263,7 +263,7 @@ internal static class ShieldAppearance
         if (!shield.IsOn && !shield.IsTransitioning && !shield.CloudCutOff) return "\uEA18";
         if (shield.IsTransitioning) return "\uEA18";
         if (!shield.IsOn) return "\uE730";
-        return shield.DisplayTraffic == ShieldTraffic.All ? "\uE705" : "\uE83D";
+        return shield.DisplayTraffic == ShieldTraffic.FullTraffic ? "\uE705" : "\uE83D";
     }
 
     /// <summary>

@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using CaldeTo.Core.Infrastructure;
 using System.Numerics;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using WinUIColor = Windows.UI.Color;
 
 namespace CaldeTo.Views.Protect;
