@@ -44,6 +44,44 @@ public sealed class ProtectServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Answers_hello_connect_status_disconnect_remove_and_pushes_status_events()
+    {
+        using var client = new VpnServiceClient(_pipe) { VerifyServerProcess = _ => true };
+        var events = new List<string>();
+        client.StatusChanged += s => { lock (events) events.Add(s.State); };
+        client.StartWatching();
+
+        var hello = await client.HelloAsync();
+        Assert.Equal(VpnPipe.ProtocolVersion, hello.Protocol);
+        Assert.Equal(VpnStates.Disconnected, hello.Status!.State);
+        Assert.False(hello.Status.Installed);
+        await Until(() => client.IsAvailable);
+
+        var connected = await client.ConnectAsync(Config());
+        Assert.Equal(VpnStates.Connected, connected.Status!.State);
+        Assert.True(connected.Status.Installed && connected.Status.WantedUp);
+        Assert.Contains("rutas=0.0.0.0/1,128.0.0.0/1,::/1,8000::/1", _backend.Applied.Single());
+        Assert.DoesNotContain(PrivateKey, _backend.Applied.Single());
+        Assert.True(_store.WantedUp);
+
+        var stats = await client.StatsAsync();
+        Assert.True(stats.Status!.RxBytes > 0 && stats.Status.LastHandshake != null);
+        await Until(() => { lock (events) return events.Contains(VpnStates.Connected); });
+
+        var off = await client.DisconnectAsync();
+        Assert.Equal(VpnStates.Disconnected, off.Status!.State);
+        Assert.True(off.Status.Installed);
+        Assert.False(_store.WantedUp || _backend.Up);
+
+        // With the stored config, a connect with no config brings the same tunnel back.
+        Assert.Equal(VpnStates.Connected, (await client.SendAsync(VpnOps.Connect, null, TimeSpan.FromSeconds(5))).Status!.State);
+        var removed = await client.RemoveAsync();
+        Assert.False(removed.Status!.Installed);
+        Assert.False(_store.HasConfig);
+        await Until(() => { lock (events) return events.Count(e => e == VpnStates.Disconnected) >= 3; });
+    }
+
+    [Fact]
     public async Task Failed_requests_get_their_error_code_and_leave_the_stored_tunnel_alone()
     {
         Assert.Equal(VpnErrorCodes.NoConfig, (await Send(VpnOps.Connect)).ErrorCode);

@@ -33,7 +33,9 @@ public static class VpnProvisionService
 
     public static string Endpoint { get; set; } = DefaultEndpoint();
 
-    private static string DefaultEndpoint() => "https://panel.example/api/apps/caldeto/provision";
+    /// <summary>The <c>provision_endpoint</c> setting points the client at another panel, such as one on this machine.</summary>
+    private static string DefaultEndpoint() =>
+        AppSettings.GetString("provision_endpoint") ?? "https://panel.example/api/apps/caldeto/provision";
 
     /// <summary>Sesión VPN con Nextcloud. <paramref name="level"/> se ignora en mode nextcloud.</summary>
     public static async Task<ProvisionResult> ProvisionAsync(

@@ -59,7 +59,7 @@ public sealed class VpnServiceClient : IDisposable
     public Task<VpnMessage> StatsAsync(CancellationToken ct = default) =>
         SendAsync("stats", null, TimeSpan.FromSeconds(5), ct);
 
-    public Task<VpnMessage> ConnectAsync(string config, CancellationToken ct = default) =>
+    public Task<VpnMessage> ConnectAsync(string? config, CancellationToken ct = default) =>
         SendAsync("connect", config, TimeSpan.FromSeconds(90), ct);
 
     public Task<VpnMessage> DisconnectAsync(CancellationToken ct = default) =>
@@ -205,6 +205,21 @@ public sealed class VpnServiceClient : IDisposable
     /// </summary>
     private async Task<Stream> OpenAsync(TimeSpan timeout, CancellationToken ct)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // Fuera de Windows la tubería es un socket Unix, y no hay SCM con el que cotejar al servidor.
+            var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            try
+            {
+                await client.ConnectAsync(timeout, ct).ConfigureAwait(false);
+                return client;
+            }
+            catch (TimeoutException)
+            {
+                await client.DisposeAsync().ConfigureAwait(false);
+                throw new VpnServiceUnavailableException("No hay servicio");
+            }
+        }
         var path = @"\\.\pipe\" + _pipeName;
         var deadline = DateTime.UtcNow + timeout;
         while (true)

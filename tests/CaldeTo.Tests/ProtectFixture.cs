@@ -1,0 +1,34 @@
+using CaldeTo.Core.Infrastructure;
+
+namespace CaldeTo.Tests;
+
+/// <summary>
+/// The Protect tests that use the app's process-wide state (settings, the shared shield, the pipe
+/// name) run alone, with their own settings folder, temp folder (where the pipe's socket lives off
+/// Windows) and provisioning stand-in.
+/// </summary>
+[CollectionDefinition("Protect", DisableParallelization = true)]
+public sealed class ProtectCollection : ICollectionFixture<ProtectFixture>;
+
+public sealed class ProtectFixture : IDisposable
+{
+    private readonly string? _tmp = Environment.GetEnvironmentVariable("TMPDIR");
+    public string Dir { get; } = Directory.CreateTempSubdirectory("caldeto-protect-").FullName;
+    internal ProvisionServer Panel { get; } = new();
+
+    public ProtectFixture()
+    {
+        AppPaths.Root = Dir;
+        Environment.SetEnvironmentVariable("TMPDIR", Dir);
+        AppSettings.Set("api_key", Panel.ApiKey);
+        AppSettings.Set("provision_endpoint", Panel.Endpoint);
+    }
+
+    public void Dispose()
+    {
+        Panel.Dispose();
+        Environment.SetEnvironmentVariable("TMPDIR", _tmp);
+        AppSettings.Flush();
+        Directory.Delete(Dir, true);
+    }
+}
