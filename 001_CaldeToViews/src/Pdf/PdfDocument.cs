@@ -374,5 +374,3 @@ internal sealed class PdfDocument : IDisposable
         _textPages.Clear();
     }
 }
-
-internal sealed record PdfAddedAnnotation(int PageIndex, int AnnotIndex);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
@@ -432,7 +433,7 @@ public sealed class PdfEditorWindow : Window
     {
         // A stroke starting outside any page uses page 0's scale just for the preview; committing
         // it later finds no page and drops it.
-        var page = _pages.PageAt(start) is { } hit ? hit.PageIndex : 0;
+        var page = _pages.PageAt(start) is { } hit ? hit.Page : 0;
         return new Polyline
         {
             Stroke = new SolidColorBrush(Color.FromArgb((byte)Math.Round(StrokeAlpha * 255), _color.R, _color.G, _color.B)),
@@ -505,7 +506,7 @@ public sealed class PdfEditorWindow : Window
     void RotateCurrentPage()
     {
         var doc = _doc;
-        if (doc == null || _pages.CurrentPage is not var index || index < 0) return;
+        if (doc == null || _pages.CurrentPage is not (>= 0 and var index)) return;
         doc.RotateClockwise(index);
         // Rotation changes text positions, so cached text used for selection is invalidated before
         // the view updates.
@@ -517,7 +518,7 @@ public sealed class PdfEditorWindow : Window
     {
         var doc = _doc;
         // The last remaining page can never be deleted.
-        if (doc == null || doc.PageCount <= 1 || _pages.CurrentPage is not var index || index < 0) return;
+        if (doc == null || doc.PageCount <= 1 || _pages.CurrentPage is not (>= 0 and var index)) return;
         doc.DeletePage(index);
         // las anotaciones de las páginas siguientes se desplazan con ella
         for (var i = _added.Count - 1; i >= 0; i--)

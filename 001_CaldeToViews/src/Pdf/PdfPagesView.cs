@@ -339,7 +339,7 @@ namespace CaldeTo.Views.Pdf
                 if (hit is null) return;
                 // Pressing must land close to a glyph, with a slop of 4; dragging below uses a
                 // looser 6 so the selection keeps up with the pointer.
-                int ch = Document.CharAt(hit.Value.Page, Document.ToPage(hit.Value.Page, hit.Value.ViewSize, hit.Value.Origin), slop: 4);
+                int ch = Document.CharAt(hit.Value.Page, Document.ToPage(hit.Value.Page, hit.Value.ViewSize, hit.Value.Origin), tolerance: 4);
                 if (ch < 0) return;
                 _dragStart = (hit.Value.Page, ch);
                 // Capturing the pointer keeps move and release events coming when the pointer
@@ -359,7 +359,7 @@ namespace CaldeTo.Views.Pdf
                 var page = Document.ToPage(start.Item1, view, new Windows.Foundation.Point(
                     Math.Clamp(point.Position.X - origin.X, 0, view.Width),
                     Math.Clamp(point.Position.Y - origin.Y, 0, view.Height)));
-                int ch = Document.CharAt(start.Item1, page, slop: 6);
+                int ch = Document.CharAt(start.Item1, page, tolerance: 6);
                 if (ch < 0) return;
                 _selection = (start.Item1, Math.Min(start.Item2, ch), Math.Max(start.Item2, ch));
                 DrawSelection();
