@@ -16,6 +16,8 @@ using CaldeTo.Core.Localization;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace CaldeTo.Views.Viewer;
 
@@ -177,7 +179,7 @@ public static class ViewerUi
     /// <paramref name="distance"/> es lo que se desliza (el Y del
     /// TranslateTransform cuando está oculta).
     /// </summary>
-    public static void SlideFromBottom(FrameworkElement element, bool visible, double seconds, double distance = 40)
+    public static void SlideFromBottom(FrameworkElement element, bool visible, double seconds = 0.2, double distance = 40)
     {
         TranslateTransform transform;
         // An existing TranslateTransform is reused so a running slide continues from its current
