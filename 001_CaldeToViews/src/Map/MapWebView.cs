@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
 using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Localization;
-using CaldeTo.Core.Repo;
 
 namespace CaldeTo.Views.Map;
 
@@ -160,7 +159,7 @@ internal sealed class MapWebView : Grid
             {
                 var name = System.Web.HttpUtility.ParseQueryString(uri.Query)["r"];
                 // A thumbnail URL without "r", or with no bytes behind it, answers 404.
-                var bytes = name is null ? null : await Albums.ThumbBytes.GetAsync(name, 256);
+                var bytes = name is null ? null : await Albums.ThumbBytes.GetAsync(name, 256, square: true);
                 if (bytes is null) args.Response = sender.Environment.CreateWebResourceResponse(null, 404, "Not Found", "");
                 else
                 {

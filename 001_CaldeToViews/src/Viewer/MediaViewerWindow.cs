@@ -152,6 +152,118 @@ public sealed partial class MediaViewerWindow : Window, IPhotoEditorOwner
     /// <summary>Brush that stays pure white against the ultra-thin-dark chrome in both themes.</summary>
     private static readonly SolidColorBrush White = new(Microsoft.UI.Colors.White);
 
+    /// <summary>
+    /// Builds the frame: the pages, the chrome (caption buttons, arrows, day chip, filmstrip and
+    /// actions row), the busy shield and toast, and the information column; then the window and
+    /// the input handlers.
+    /// </summary>
+    public MediaViewerWindow()
+    {
+        _root = new ViewerRoot { Background = new SolidColorBrush(Microsoft.UI.Colors.Black), RequestedTheme = ElementTheme.Dark };
+        _infoColumn = new ColumnDefinition { Width = GridLength.Auto };
+        _main = new Grid();
+        _main.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        _main.ColumnDefinitions.Add(_infoColumn);
+        _pageHost = new Grid();
+        _chrome = new Grid { Opacity = 0, IsHitTestVisible = false };
+        _overlays = new Grid();
+
+        // Top: the day chip in the middle, fullscreen and close on the right.
+        _closeButton = CircleButton("\uE8BB", Loc.T("Cerrar (Esc)"), CloseViewer, out _);
+        _fullButton = CircleButton("\uE740", Loc.T("Pantalla completa (F11)"), ToggleFullScreen, out _fullIcon);
+        _chrome.Children.Add(new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(12),
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
+            Children = { _fullButton, _closeButton },
+        });
+        _dayText = new TextBlock { FontSize = 13, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = White };
+        _timeText = new TextBlock { FontSize = 12, Foreground = White, Opacity = 0.8, VerticalAlignment = VerticalAlignment.Center };
+        _capsule = new Border
+        {
+            Padding = new Thickness(14, 6, 14, 6), CornerRadius = new CornerRadius(16), Margin = new Thickness(0, 12, 0, 0),
+            Background = ViewerUi.UltraThinDark(), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top,
+            Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { _dayText, _timeText } },
+        };
+        _chrome.Children.Add(_capsule);
+
+        // Sides: previous and next.
+        _prevButton = CircleButton("\uE76B", Loc.T("Anterior"), () => Go(-1), out _);
+        _nextButton = CircleButton("\uE76C", Loc.T("Siguiente"), () => Go(1), out _);
+        _prevButton.HorizontalAlignment = HorizontalAlignment.Left;
+        _nextButton.HorizontalAlignment = HorizontalAlignment.Right;
+        _prevButton.Margin = _nextButton.Margin = new Thickness(16, 0, 16, 0);
+        _chrome.Children.Add(_prevButton);
+        _chrome.Children.Add(_nextButton);
+
+        // Bottom: the filmstrip over the actions row.
+        _filmstrip = new Filmstrip(() => Client);
+        _filmstrip.ItemClicked += Select;
+        _favoriteIcon = ViewerUi.Icon("\uEB51", 16, White);
+        _infoIcon = ViewerUi.Icon("\uE946", 16, White);
+        _shareButton = ActionButton(ViewerUi.Icon("\uE72D", 16, White), Loc.T("Compartir…"), Share);
+        _favoriteButton = ActionButton(_favoriteIcon, "", ToggleFavorite);
+        _albumMenu = new MenuFlyout { Placement = FlyoutPlacementMode.Top };
+        _albumMenu.Opening += (_, _) => BuildAlbumMenu(_albumMenu.Items);
+        _albumButton = ActionButton(ViewerUi.Icon("\uECCD", 16, White), Loc.T("Añadir a álbum"), null);
+        _albumButton.Flyout = _albumMenu;
+        _infoButton = ActionButton(_infoIcon, Loc.T("Información (Ctrl+I)"), ToggleInfo);
+        _editButton = ActionButton(ViewerUi.Icon("\uE9E9", 16, White), Loc.T("Editar (E)"), OpenEditor);
+        _downloadButton = ActionButton(ViewerUi.Icon("\uE896", 16, White), Loc.T("Descargar en Descargas"), Download);
+        _moreButton = ActionButton(Circled("\uE712"), Loc.T("Más"), null);
+        _moreButton.Flyout = BuildMoreMenu();
+        _deleteButton = ActionButton(ViewerUi.Icon("\uE74D", 16, White), Loc.T("Eliminar del servidor (Supr)"), RequestDelete);
+        var actions = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Center,
+            Children = { _shareButton, _favoriteButton, _albumButton, _infoButton, _editButton, _downloadButton, _moreButton, _deleteButton },
+        };
+        _bottomBar = new Border
+        {
+            Background = ViewerUi.UltraThinDark(), Padding = new Thickness(0, 8, 0, 8), VerticalAlignment = VerticalAlignment.Bottom,
+            Child = new StackPanel { Spacing = 6, Children = { _filmstrip, actions } },
+        };
+        _chrome.Children.Add(_bottomBar);
+
+        // Overlays: the busy shield and the toast.
+        _busyText = new TextBlock { FontSize = 14, Foreground = White, HorizontalAlignment = HorizontalAlignment.Center };
+        _busyPercent = new TextBlock { FontSize = 12, Foreground = White, Opacity = 0.8, HorizontalAlignment = HorizontalAlignment.Center, Visibility = Visibility.Collapsed };
+        _busyBar = new ProgressBar { Width = 220, Maximum = 1, Visibility = Visibility.Collapsed };
+        _busyView = new Border
+        {
+            Background = new SolidColorBrush(Windows.UI.Color.FromArgb(140, 0, 0, 0)), Visibility = Visibility.Collapsed,
+            Child = new StackPanel
+            {
+                Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+                Children = { new ProgressRing { IsActive = true, Width = 32, Height = 32, Foreground = White }, _busyText, _busyPercent, _busyBar },
+            },
+        };
+        _toastText = new TextBlock { FontSize = 13, Foreground = White, TextWrapping = TextWrapping.Wrap };
+        _toastView = new Border
+        {
+            Child = _toastText, Padding = new Thickness(16, 8, 16, 8), CornerRadius = new CornerRadius(10),
+            Background = ViewerUi.UltraThinDark(), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom,
+            Margin = new Thickness(0, 0, 0, BottomZone + 16), IsHitTestVisible = false, Visibility = Visibility.Collapsed,
+        };
+        _overlays.Children.Add(_busyView);
+        _overlays.Children.Add(_toastView);
+
+        // The information column, slid in and out by SetInfo.
+        _infoMove = new TranslateTransform { X = InfoPanelWidth };
+        _infoHost = new Grid { Width = InfoPanelWidth, Visibility = Visibility.Collapsed, RenderTransform = _infoMove };
+        Grid.SetColumn(_infoHost, 1);
+
+        _main.Children.Add(_pageHost);
+        _main.Children.Add(_chrome);
+        _main.Children.Add(_overlays);
+        _main.Children.Add(_infoHost);
+        _root.Children.Add(_main);
+        Content = _root;
+
+        SetupWindow();
+        SetupInput();
+    }
+
     // ------------------------------------------------------------------ present / close
 
     /// <summary>
@@ -706,8 +818,8 @@ public sealed partial class MediaViewerWindow : Window, IPhotoEditorOwner
                 // The user is moved onto the new copy only while still on its original.
                 if (_currentId == original.Id && !IsEditing) Select(copy.Id);
                 else UpdateChrome();
+                Show(Loc.F("Guardada como %@", name));
             }
-            Show(Loc.F("Guardada como %@", name));
         });
     }
 }

@@ -66,7 +66,7 @@ public sealed class MiniMap : Grid
         // posted.
         _span = Math.Clamp(_span * factor, MinSpan, MaxSpan);
         var bounds = Bounds();
-        _map.Post(("fit", bounds.South, bounds.West, bounds.North, bounds.East, 250));
+        _map.Post(new { Op = "fit", bounds.South, bounds.West, bounds.North, bounds.East, Animate = 250 });
     }
 
     /// <summary>
