@@ -16,8 +16,6 @@ using CaldeTo.Core.Localization;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI;
-using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
-using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace CaldeTo.Views.Viewer;
 
