@@ -7,6 +7,7 @@ using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Localization;
 using CaldeTo.Core.WebDav;
 using CaldeTo.Core.Net;
+using CaldeTo.Core.Photos;
 using CaldeTo.Core.Account;
 using CaldeTo.Views.Common;
 using Windows.Storage.Pickers;
@@ -277,7 +278,7 @@ public sealed partial class FilesPage : Page
                 Detail = Loc.T("Arrastra archivos aquí o pulsa Subir para añadirlos.")
             };
             var uploadButton = new Button { Content = Loc.T("Subir archivos…") };
-            uploadButton.Click += (_, _) => PickFilesToUpload();
+            uploadButton.Click += (_, _) => PickUploadAsync();
             emptyView.Actions.Add(uploadButton);
             placeholder = emptyView;
         }
@@ -353,7 +354,7 @@ public sealed partial class FilesPage : Page
     {
         // Si la biblioteca cambió con el visor abierto desde aquí, la carpeta actual
         // puede haber cambiado también: se vuelve a leer.
-        if (e.PropertyName != nameof(LibraryStore.Items) || !_viewerOpenedHere) return;
+        if (e.PropertyName != nameof(PhotoLibraryStore.Items) || !_viewerOpenedHere) return;
         // The cache entry is dropped first; otherwise LoadAsync would paint the stale cached
         // listing before fetching.
         FolderListingCache.Invalidate(CurrentRel);
@@ -378,7 +379,7 @@ public sealed partial class FilesPage : Page
 
     private void OnForwardClick(object sender, RoutedEventArgs e) => GoForward();
 
-    private void OnUploadClick(object sender, RoutedEventArgs e) => PickFilesToUpload();
+    private void OnUploadClick(object sender, RoutedEventArgs e) => PickUploadAsync();
 
     private void OnNewFolderClick(object sender, RoutedEventArgs e) => ShowNewFolderDialog();
 

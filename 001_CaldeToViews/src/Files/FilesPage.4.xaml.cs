@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Windows.Storage.Pickers;
 using CaldeTo.Core.Infrastructure;
-using CaldeTo.Dialogs;
 using Picker = Microsoft.Windows.Storage.Pickers.FileOpenPicker;
 
 namespace CaldeTo.Views.Files;

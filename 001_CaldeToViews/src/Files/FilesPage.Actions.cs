@@ -4,14 +4,12 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
+using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Localization;
-using CaldeTo.Core.Messaging;
 using CaldeTo.Core.Transfers;
 using CaldeTo.Core.WebDav;
 using CaldeTo.Views.Albums;
-using CaldeTo.Views.Lightbox;
 using CaldeTo.Views.Pdf;
-using CaldeTo.Views.Sharing;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 
@@ -317,29 +315,29 @@ public sealed partial class FilesPage
     {
         KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden; // invisible, but active on the page
 
-        Add(Windows.System.VirtualKey.Left,   Windows.System.VirtualKeyModifiers.Menu, GoBack);
-        Add(Windows.System.VirtualKey.Right,  Windows.System.VirtualKeyModifiers.Menu, GoForward);
-        Add((Windows.System.VirtualKey)219,   Windows.System.VirtualKeyModifiers.Control, GoBack);     // Ctrl+[
-        Add((Windows.System.VirtualKey)221,   Windows.System.VirtualKeyModifiers.Control, GoForward);  // Ctrl+]
-        Add(Windows.System.VirtualKey.Up,     Windows.System.VirtualKeyModifiers.Menu, GoUp);
-        Add(Windows.System.VirtualKey.Down,   Windows.System.VirtualKeyModifiers.Control, () => OpenSelection());
-        Add(Windows.System.VirtualKey.N,      Windows.System.VirtualKeyModifiers.Control | Windows.System.VirtualKeyModifiers.Shift, ShowNewFolderDialog);
-        Add(Windows.System.VirtualKey.D,      Windows.System.VirtualKeyModifiers.Control, () =>
+        AddShortcut(Windows.System.VirtualKey.Left,   Windows.System.VirtualKeyModifiers.Menu, GoBack);
+        AddShortcut(Windows.System.VirtualKey.Right,  Windows.System.VirtualKeyModifiers.Menu, GoForward);
+        AddShortcut((Windows.System.VirtualKey)219,   Windows.System.VirtualKeyModifiers.Control, GoBack);     // Ctrl+[
+        AddShortcut((Windows.System.VirtualKey)221,   Windows.System.VirtualKeyModifiers.Control, GoForward);  // Ctrl+]
+        AddShortcut(Windows.System.VirtualKey.Up,     Windows.System.VirtualKeyModifiers.Menu, GoUp);
+        AddShortcut(Windows.System.VirtualKey.Down,   Windows.System.VirtualKeyModifiers.Control, () => OpenSelection());
+        AddShortcut(Windows.System.VirtualKey.N,      Windows.System.VirtualKeyModifiers.Control | Windows.System.VirtualKeyModifiers.Shift, ShowNewFolderDialog);
+        AddShortcut(Windows.System.VirtualKey.D,      Windows.System.VirtualKeyModifiers.Control, () =>
         {
             var items = SelectedItems;
             // Ctrl+D copies into the current folder, which is the items' own parent, so the copy
             // takes a numbered name instead of clashing.
             if (items.Count > 0) PerformTransfer(FileTransferAction.Copy, items, CurrentRel);
         });
-        Add(Windows.System.VirtualKey.F5,     Windows.System.VirtualKeyModifiers.None, Reload);
-        Add(Windows.System.VirtualKey.R,      Windows.System.VirtualKeyModifiers.Control, Reload);
+        AddShortcut(Windows.System.VirtualKey.F5,     Windows.System.VirtualKeyModifiers.None, Reload);
+        AddShortcut(Windows.System.VirtualKey.R,      Windows.System.VirtualKeyModifiers.Control, Reload);
         // F2 renames only a single selection and skips sync-protected items here too, before the
         // dialog opens.
-        Add(Windows.System.VirtualKey.F2,     Windows.System.VirtualKeyModifiers.None, () => { var i = SelectedItems; if (i.Count == 1 && !IsSyncProtected(i[0])) ShowRenameDialog(i[0]); });
+        AddShortcut(Windows.System.VirtualKey.F2,     Windows.System.VirtualKeyModifiers.None, () => { var i = SelectedItems; if (i.Count == 1 && !IsSyncProtected(i[0])) ShowRenameDialog(i[0]); });
 
         // Ctrl+F: global search. We focus the bar that's already in the toolbar, even while typing.
-        Add(Windows.System.VirtualKey.F, Windows.System.VirtualKeyModifiers.Control,
-            () => SearchBox.Focus(FocusState.Keyboard), allowWhenTyping: true);
+        AddShortcut(Windows.System.VirtualKey.F, Windows.System.VirtualKeyModifiers.Control,
+            () => SearchBox.Focus(FocusState.Keyboard), evenWhileTyping: true);
     }
 
     /// <summary>True while the user is typing (don't hijack the shortcut). TextBox, or search bar in-place (its editor is an internal TextBox) or its dropdown.</summary>
@@ -369,8 +367,8 @@ public sealed partial class FilesPage
             double width;
             switch (e.PropertyName)
             {
-                case nameof(FileColumnWidths.Name): col = 0; width = _columns.Name.Value; break;
-                case nameof(FileColumnWidths.Kind): col = 3; width = _columns.Kind.Value; break;
+                case nameof(FilesColumns.Name): col = 0; width = _columns.Name.Value; break;
+                case nameof(FilesColumns.Kind): col = 3; width = _columns.Kind.Value; break;
                 default: return;
             }
             // Only a width change: grabbing the grip and letting go (no movement) isn't a change.
@@ -403,6 +401,28 @@ public sealed partial class FilesPage
         FileList.Loaded += (_, _) => ApplyPreviewLayout();       // the list's ScrollViewer only exists after loading
 
         UpdateHeader();
+    }
+
+    /// <summary>A header click: the sorted column flips its direction, another one sorts ascending.</summary>
+    private void SortBy(FileSortKey key) =>
+        SetSort(key == _sort.Key ? _sort with { Ascending = !_sort.Ascending } : new FileSort(key, true));
+
+    /// <summary>Keeps the Name width the grip left, for this layout and the next visits.</summary>
+    private void PersistColumns()
+    {
+        _columns.UserNameWidth = _columns.Name.Value;
+        AppSettings.Set("files.nameWidth", _columns.Name.Value);
+        ApplyPreviewLayout();
+    }
+
+    /// <summary>Fits the columns to the list's width, gives the header the same widths and lays the stripes.</summary>
+    private void ApplyPreviewLayout()
+    {
+        _columns.Layout(ListArea.ActualWidth);
+        HeaderRow.ColumnDefinitions[0].Width = _columns.Name;
+        HeaderRow.ColumnDefinitions[3].Width = _columns.Kind;
+        AttachStripeScroll();
+        UpdateStripes();
     }
 
     private void AddHeaderCell(int column, FileSortKey key, string titleKey, bool separator)

@@ -1,7 +1,16 @@
+using Microsoft.UI.Input;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Hosting;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using CaldeTo.Core.Infrastructure;
 using static CaldeTo.Core.Localization.Loc;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.System;
+using Windows.UI;
+using Windows.UI.Core;
 
 namespace CaldeTo.Views.Files;
 

@@ -4,6 +4,8 @@ using CaldeTo.Core.Account;
 using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Photos;
 using CaldeTo.Core.WebDav;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 
 namespace CaldeTo.Views.Files;
 
@@ -35,6 +37,7 @@ public sealed partial class FilesPage : Page
         // Any stored value other than "icons", including no value at all, opens the details view.
         _viewMode = AppSettings.GetString("files.viewMode") == "icons"
             ? FilesViewMode.Icons : FilesViewMode.Details;
+        _columns.UserNameWidth = AppSettings.GetDouble("files.nameWidth");
         FileList.ItemsSource = _rows;
         IconsRepeater.ItemsSource = _rows;
         BreadcrumbHost.Content = _breadcrumb;

@@ -21,9 +21,7 @@ using CaldeTo.Core.Net;
 using CaldeTo.Core.Search;
 using CaldeTo.Core.Transfers;
 using CaldeTo.Core.WebDav;
-using CaldeTo.Core.Wopi;
 using WinRT.Interop;
-using CaldeTo.Views.Chrome;
 
 namespace CaldeTo.Views.Files;
 
@@ -50,7 +48,7 @@ public sealed partial class FilesPage : Page
         Items =
         {
             Item("Nueva carpeta…", "\uE8F4", ShowNewFolderDialog),
-            Item("Subir archivos…", "\uE898", PickFilesToUpload),
+            Item("Subir archivos…", "\uE898", PickUploadAsync),
             new MenuFlyoutSeparator(),
             Item("Actualizar", "\uE72C", Reload),
         },

@@ -3,14 +3,15 @@ using CaldeTo.Core.Localization;
 using CaldeTo.Core.WebDav;
 using System.Runtime.InteropServices;
 using WinRT.Interop;
+namespace CaldeTo.Views.Files;
+
+// Inside the namespace, so they win over the CaldeTo.Views namespaces of the same names.
 using Account = CaldeTo.Core.Account;
 using Albums = CaldeTo.Core.Albums;
 using Net = CaldeTo.Core.Net;
 using Photos = CaldeTo.Core.Photos;
 using Sharing = CaldeTo.Core.Sharing;
 using Transfers = CaldeTo.Core.Transfers;
-
-namespace CaldeTo.Views.Files;
 
 /// <summary>
 /// The actions that do not depend on the browsing list: downloading to

@@ -130,7 +130,7 @@ internal sealed class PhotoPage : Grid
         if (cached != null) { SetImage(cached.Image as ImageSource, 1); }
         else
         {
-            cached = ThumbnailService.Shared.CachedInMemory(item.RelPath, 256, retina: true);
+            cached = ThumbnailService.Shared.CachedInMemory(item.RelPath, 256, square: true);
             if (cached != null) { SetImage(cached.Image as ImageSource, 0); }
         }
 
@@ -188,7 +188,7 @@ internal sealed class PhotoPage : Grid
         // Small thumbnail if we have no image yet, and the item's own
         // near-original preview.
         var small = _image.Source == null
-            ? ThumbnailService.Shared.ThumbnailAsync(client, Item.RelPath, 256, retina: true, ct)
+            ? ThumbnailService.Shared.ThumbnailAsync(client, Item.RelPath, 256, square: true, ct)
             : Task.FromResult<DecodedImage?>(null);
         var preview = ThumbnailService.Shared.ViewerPreviewAsync(client, Item.RelPath, ct);
 

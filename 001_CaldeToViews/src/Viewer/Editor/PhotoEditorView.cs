@@ -330,7 +330,7 @@ internal sealed class PhotoEditorView : Grid, IPhotoEditorHost
             // El viñeteado y el grano se retiran mientras se encuadra.
             var values = a with { Geometry = noCrop, Vignette = 0, Grain = 0 };
             // Empty histograms tell Present to leave the panel histogram unchanged.
-            return (_cropPipe.Render(values, async: true), [], [], []);
+            return (_cropPipe.Render(values, bgra: true), [], [], []);
         }
 
         // Long side of the cropped area in source pixels, so the pipeline resolution follows the
@@ -338,7 +338,7 @@ internal sealed class PhotoEditorView : Grid, IPhotoEditorHost
         double left = Math.Max(g.CropWidth * w, g.CropHeight * h);
         double scale1 = Math.Min(1.0, job.TargetLong / left);
         _adjustPipe = PipelineFor(_adjustPipe, scale1);
-        var pixels = _adjustPipe.Render(a, async: true);
+        var pixels = _adjustPipe.Render(a, bgra: true);
         if (job.Before) return (pixels, [], [], []);
 
         var (r, cg, b) = PhotoAnalysis.Histogram(pixels, true);
@@ -558,7 +558,7 @@ internal sealed class PhotoEditorView : Grid, IPhotoEditorHost
             {
                 _thumbSource ??= full.Downscale(320);
                 _thumbPipe ??= new PhotoPipeline(_thumbSource);
-                return _thumbPipe.Render(style.Values with { Geometry = geometry }, async: true, ct: ct);
+                return _thumbPipe.Render(style.Values with { Geometry = geometry }, bgra: true, ct: ct);
             }
         }, ct);
         // A null result tells the caller the thumbnail was cancelled or the editor closed.
@@ -710,7 +710,7 @@ internal sealed class PhotoEditorView : Grid, IPhotoEditorHost
                 var pipe = new PhotoPipeline(full);
                 // Rendered at full resolution from _full, so the saved size can be under the
                 // file's own only when LoadOriginal capped it to MaxPixels.
-                var pixels = pipe.Render(adjustments, async: false);
+                var pixels = pipe.Render(adjustments, bgra: false);
                 PhotoFile.SaveJpeg(original, pixels, output, 95);
                 // El archivo guardado conserva la fecha de modificación del original.
                 if (modified is { } m) File.SetLastWriteTimeUtc(output, m.UtcDateTime);
