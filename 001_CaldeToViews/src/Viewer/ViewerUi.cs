@@ -177,7 +177,7 @@ public static class ViewerUi
     /// <paramref name="distance"/> es lo que se desliza (el Y del
     /// TranslateTransform cuando está oculta).
     /// </summary>
-    public static void SlideFromBottom(FrameworkElement element, bool visible, double seconds, double distance = 40)
+    public static void SlideFromBottom(FrameworkElement element, bool visible, double seconds = 0.2, double distance = 40)
     {
         TranslateTransform transform;
         // An existing TranslateTransform is reused so a running slide continues from its current
