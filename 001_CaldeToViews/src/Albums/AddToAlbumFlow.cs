@@ -104,7 +104,7 @@ public static class AddToAlbumFlow
             };
             grid.Children.Add(icon);
             var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 1 };
-            text.Children.Add(Ui.Text(title, 14, FontWeights.Medium, lines: 1));
+            text.Children.Add(Ui.Text(title, 14, FontWeights.Medium, maxLines: 1));
             if (subtitle != null) text.Children.Add(Ui.Text(subtitle, 12, null, Ui.Secondary, 1));
             Grid.SetColumn(text, 1);
             grid.Children.Add(text);

@@ -312,7 +312,7 @@ internal static class AlbumNameSheet
         return name.Length == 0 ? null : name;
     }
 
-    public static async Task<(UserAlbum album, int added)?> CreateAsync(XamlRoot root, IReadOnlyList<string> paths)
+    public static async Task<(UserAlbum Album, int Added)?> CreateAsync(XamlRoot root, IReadOnlyList<string> paths)
     {
         string? name = await ShowAsync(root, Loc.T("Crear álbum"), "", Loc.T("Crear"));
         if (name == null) return null;

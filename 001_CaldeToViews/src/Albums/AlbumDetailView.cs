@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using CaldeTo.Core.Albums;
-using CaldeTo.Core.Connection;
 using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Localization;
 using CaldeTo.Core.Photos;

@@ -57,7 +57,7 @@ internal sealed class AlbumTypeRow : Grid
         Grid.SetColumn(count, 2);
         row.Children.Add(count);
 
-        var chevron = Ui.Glyph("\uE76C", size: 11, brush: Ui.Tertiary, weight: Microsoft.UI.Text.FontWeights.SemiBold);
+        var chevron = Ui.Glyph("\uE76C", size: 11, foreground: Ui.Tertiary, weight: Microsoft.UI.Text.FontWeights.SemiBold);
         chevron.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(chevron, 3);
         row.Children.Add(chevron);
@@ -140,7 +140,7 @@ internal sealed class AlbumToast : Grid
 internal sealed class AlbumCoverImage : Grid
 {
     private readonly Border _placeholder = new();
-    private readonly FontIcon _videoIcon = Ui.Glyph("\uE714", size: 16, brush: Ui.Secondary);
+    private readonly FontIcon _videoIcon = Ui.Glyph("\uE714", size: 16, foreground: Ui.Secondary);
     private readonly Image _back = new() { Stretch = Stretch.UniformToFill, IsHitTestVisible = false };
     private readonly Image _front = new() { Stretch = Stretch.UniformToFill, IsHitTestVisible = false };
 

@@ -7,7 +7,7 @@ namespace CaldeTo.Views.Albums;
 /// <summary>The precomputed albums home state — pure, no UI types.</summary>
 internal sealed class AlbumsHomeData
 {
-    public sealed record Entry(SmartAlbum Kind, int Count, DavItem Cover);
+    public sealed record Entry(SmartAlbum Kind, int Count, DavItem? Cover);
     public sealed record YearEntry(int Year, int Count, DavItem Cover);
     public sealed record Place(int Id, double Latitude, double Longitude, int Count);
 

@@ -1,5 +1,9 @@
 using CaldeTo.Core.Account;
 using CaldeTo.Core.Albums;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media.Animation;
 using Windows.System;
 
 namespace CaldeTo.Views.Albums;

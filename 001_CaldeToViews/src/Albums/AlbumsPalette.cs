@@ -1,4 +1,5 @@
 using Windows.UI;
+using Microsoft.UI.Xaml;
 
 namespace CaldeTo.Views.Albums;
 

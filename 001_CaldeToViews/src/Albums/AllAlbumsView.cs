@@ -14,7 +14,6 @@ using CaldeTo.Core.Localization;
 using CaldeTo.Core.Photos;
 using CaldeTo.Core.WebDav;
 using CaldeTo.Views;
-using CaldeTo.Views.Photos;
 using Button = Microsoft.UI.Xaml.Controls.Button;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using Microsoft.UI.Xaml.Media;
@@ -174,7 +173,7 @@ internal sealed class AllAlbumsView : AlbumsScreen
     private async Task CreateAsync()
     {
         // The sheet needs a XamlRoot, so nothing opens before the view is in a visual tree.
-        if (XamlRoot is { } root) await AlbumNameSheet.CreateAsync(root);
+        if (XamlRoot is { } root) await AlbumNameSheet.CreateAsync(root, []);
     }
 }
 

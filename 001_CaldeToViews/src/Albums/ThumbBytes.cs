@@ -50,7 +50,7 @@ internal static class ThumbBytes
     }
 
     public static async Task<byte[]?> GetAsync(
-        string relPath, int side, bool square, CancellationToken ct = default)
+        string relPath, int side, bool square = true, CancellationToken ct = default)
     {
         var client = AccountSession.Shared?.Client;
         if (client is null) return null;

@@ -75,7 +75,7 @@ internal static class Ui
         return icon;
     }
 
-    public static MenuFlyoutItem MenuItem(string text, string? glyph, Action action,
+    public static MenuFlyoutItem MenuItem(string text, string? glyph = null, Action onClick = null!,
         bool destructive = false)
     {
         var item = new MenuFlyoutItem { Text = text };
@@ -84,7 +84,7 @@ internal static class Ui
         if (glyph is not null) { item.Icon = new FontIcon { Glyph = glyph, FontFamily = Icons }; }
         if (destructive) { item.Foreground = AlbumsPalette.Resource("SystemFillColorCriticalBrush"); }
         // The action runs on every click, and the sender and arguments are not passed to it.
-        item.Click += (_, _) => action();
+        item.Click += (_, _) => onClick();
         return item;
     }
 
@@ -215,7 +215,7 @@ internal static class Ui
     }
 
     // Extension see https://github.com/microsoft/microsoft-ui-xaml/issues/10663.
-    public static void FadeTo(UIElement e, double opacity, double seconds)
+    public static void FadeTo(UIElement e, double opacity, double seconds = 0.18)
     {
         // One transition object is created and reused. Its duration is updated on every call, so
         // each fade uses the latest seconds value.
@@ -289,14 +289,18 @@ internal sealed class ShadowBox : Grid
     private ShapeVisual? _shape;
     private CompositionVisualSurface? _surface;
 
-    public ShadowBox(UIElement content, double cornerRadius, double opacity, double radius,
-        double offsetY)
+    /// <summary>
+    /// <paramref name="blur"/> and <paramref name="depth"/> are other names for
+    /// <paramref name="radius"/> and <paramref name="offsetY"/>; when given, they win.
+    /// </summary>
+    public ShadowBox(UIElement content, double cornerRadius, double opacity = 0.25, double radius = 8,
+        double offsetY = 0, double? blur = null, double? depth = null)
     {
         _corner = cornerRadius;
         _opacity = opacity;
         // The blur radius passed in is doubled before it is given to the composition DropShadow.
-        _blur = radius * 2;
-        _offsetY = offsetY;
+        _blur = (blur ?? radius) * 2;
+        _offsetY = depth ?? offsetY;
         Children.Add(_host);
         Children.Add(content);
         SizeChanged += (_, _) => Update();

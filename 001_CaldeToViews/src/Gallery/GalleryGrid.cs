@@ -15,6 +15,7 @@ using System.Linq;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace CaldeTo.Views.Gallery;
 
@@ -691,7 +692,7 @@ public sealed class GalleryGrid : UserControl
         string id = cell.Item.Id;
         cell.SetState(
             selected: _selection.Contains(id),
-            preview: _highlighted.Contains(id),
+            highlighted: _highlighted.Contains(id),
             selectMode: _selectMode,
             favorite: AlbumStore.Shared.IsFavorite(id));
     }
@@ -723,7 +724,7 @@ public sealed class GalleryGrid : UserControl
         // The affordance is an action, not a count.
         header.Configure(section.Title,
             allSelected ? _grouping.DeselectTitle() : _grouping.SelectTitle(),
-            active: _selectMode || _selection.Count > 0);
+            pinnedToggle: _selectMode || _selection.Count > 0);
     }
 
     private void OnHeaderToggle(GalleryHeader header)

@@ -18,6 +18,7 @@ using CaldeTo.Views.Common;
 using CaldeTo.Views.Viewer;
 using Windows.Foundation;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace CaldeTo.Views.Gallery;
 
@@ -933,7 +934,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
     private void ShowToast(string message)
     {
         ToastText.Text = message;
-        ViewerUi.SlideFromBottom(ToastView, true);
+        ViewerUi.SlideFromBottom(ToastView, true, 0.18);
         // One timer for the page. Restarting it on each toast gives the latest message the full
         // 2.5 seconds.
         _toastTimer ??= CreateToastTimer();
@@ -946,7 +947,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
         DispatcherQueueTimer timer = DispatcherQueue.CreateTimer();
         timer.Interval = TimeSpan.FromSeconds(2.5);
         timer.IsRepeating = false;
-        timer.Tick += (_, _) => ViewerUi.SlideFromBottom(ToastView, false);
+        timer.Tick += (_, _) => ViewerUi.SlideFromBottom(ToastView, false, 0.18);
         return timer;
     }
 
