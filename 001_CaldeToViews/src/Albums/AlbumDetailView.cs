@@ -149,8 +149,8 @@ internal sealed class AlbumDetailView : AlbumsScreen
         _grid.Clicked = Click;
         _grid.DoubleClicked = Open;
         _grid.FillMenu = (item, menu) => AlbumPhotoMenu.Fill(menu, MenuItems(item), _route.User,
-            onOpen: Open, onMove: paths => _ = CreateAlbumAsync(paths),
-            onDeleteRemote: items => _ = DeleteRemoteAsync(items), onMessage: ShowToast);
+            onPreview: Open, onNewAlbum: paths => _ = CreateAlbumAsync(paths),
+            onDelete: items => _ = DeleteRemoteAsync(items), onToast: ShowToast);
         _grid.DragPaths = DragPaths;
         _grid.Preview = _dragPreview;
         _gridHost.Child = _grid.View;
@@ -422,7 +422,7 @@ internal sealed class AlbumDetailView : AlbumsScreen
         UIElement content;
         if (_cover is { } cover)
         {
-            content = new AlbumCoverImage(cover.RelPath, cover.IsVideo, decodeDp: 1600);
+            content = new AlbumCoverImage(cover.RelPath, cover.IsVideo, 1600);
         }
         else // álbum vacío o portada sin foto (álbum manual): gradiente del tono + icono en marca de agua
         {
@@ -724,8 +724,8 @@ internal sealed class AlbumDetailView : AlbumsScreen
         more.Opening += (_, _) =>
         {
             more.Items.Clear();
-            AlbumPhotoMenu.Fill(more.Items, SelectedItems, _route.User, onMove: paths => _ = CreateAlbumAsync(paths),
-                onDeleteRemote: items => _ = DeleteRemoteAsync(items), onMessage: ShowToast);
+            AlbumPhotoMenu.Fill(more.Items, SelectedItems, _route.User, onNewAlbum: paths => _ = CreateAlbumAsync(paths),
+                onDelete: items => _ = DeleteRemoteAsync(items), onToast: ShowToast);
         };
         row.Children.Add(Ui.IconMenuButton(AlbumIcons.Create(AlbumIcon.MoreCircle, 19, Ui.Primary), Loc.T("Más"), more));
         if (_route.User is not null)

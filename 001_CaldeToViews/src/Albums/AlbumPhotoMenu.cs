@@ -21,10 +21,10 @@ internal static class AlbumPhotoMenu
         IList<MenuFlyoutItemBase> menu,
         IReadOnlyList<DavItem> items,
         Guid? userAlbumId,
-        Action<DavItem>? onPreview,
         Action<IReadOnlyList<string>> onNewAlbum,
         Action<IReadOnlyList<DavItem>> onDelete,
-        Action<string> onToast)
+        Action<string> onToast,
+        Action<DavItem>? onPreview = null)
     {
         var store = AlbumStore.Shared;
         var paths = items.Select(i => i.RelPath).ToList();

@@ -32,7 +32,7 @@ internal sealed class PhotoRepeater
     private readonly HashSet<AlbumPhotoCell> _realized = new();
     private IReadOnlyList<DavItem> _items = Array.Empty<DavItem>();
 
-    public PhotoRepeater(double minItem, double spacing, double corner)
+    public PhotoRepeater(double minItem, double spacing, double corner = 0)
     {
         Layout = new UniformGridLayout
         {
