@@ -32,8 +32,7 @@ public sealed class PhotoPipeline
     /// <summary>
     /// The developed preview: the cropped, adjusted, straightened working image.
     /// </summary>
-    /// <param name="async">true: BGRA for the screen; false: RGB for saving.</param>
-    public PhotoPixels Render(PhotoAdjustments a, bool async = false,
+    public PhotoPixels Render(PhotoAdjustments a, bool bgra = false,
         CancellationToken ct = default)
     {
         Stage stage;
@@ -52,7 +51,7 @@ public sealed class PhotoPipeline
             stage = _stage;
         }
         ct.ThrowIfCancellationRequested();
-        return Develop(stage, a, async, ct);
+        return Develop(stage, a, bgra, ct);
     }
 
     /// <summary>Output dimensions for a geometry over a source size.</summary>
