@@ -58,12 +58,17 @@ public sealed class SyncCenter : ObservableObject
     public IEnumerable<string> PhotoFolders(SyncSource source) => source.PhotoFolders ?? PicturesPhotoProvider.DefaultRoots();
     public IEnumerable<string> PhotoFolders() => PhotosSource is { } s ? PhotoFolders(s) : PicturesPhotoProvider.DefaultRoots();
 
-    /// <summary>Starts keeping a PC folder in the cloud, under <see cref="PcFolders.RemoteRoot"/>.
-    /// A folder already kept returns its source.</summary>
-    public SyncSource AddFolder(string localPath)
+    /// <summary>Starts keeping PC folders in the cloud, each under <see cref="PcFolders.RemoteRoot"/>.
+    /// A folder already kept is left as it is.</summary>
+    public void AddFolders(IReadOnlyList<string> localPaths)
     {
-        var path = PcFolders.Standardize(localPath);
-        if (_sources.FirstOrDefault(s => !s.IsPhotos && PcFolders.SamePath(s.LocalPath, path)) is { } known) return known;
+        foreach (var path in localPaths.Select(PcFolders.Standardize))
+            if (!_sources.Any(s => !s.IsPhotos && PcFolders.SamePath(s.LocalPath, path))) AddFolder(path);
+        EngineDidChange();
+    }
+
+    private void AddFolder(string path)
+    {
         var name = PcFolders.DisplayName(path);
         var remote = PcFolders.RemoteRoot + "/" + PcFolders.Sanitize(name);
         // Two folders with the same name get their own cloud folders.
@@ -74,8 +79,6 @@ public sealed class SyncCenter : ObservableObject
         Save();
         Attach(source);
         if (_session != null) _folders[source.Id].StartIfPossible();
-        EngineDidChange();
-        return source;
     }
 
     /// <summary>Stops keeping a source; what is already in the cloud stays there.</summary>
