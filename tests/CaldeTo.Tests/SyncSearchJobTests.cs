@@ -237,7 +237,7 @@ public class SyncSearchJobTests
 
     /// <summary>The app's UI thread as the core sees it: one thread that runs posted work in
     /// order and where awaits come back. Registered for one test, then the core's default again.</summary>
-    private sealed class UiLoop : SynchronizationContext, IDisposable
+    internal sealed class UiLoop : SynchronizationContext, IDisposable
     {
         private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> _work = new();
         private readonly Thread _thread;
@@ -262,14 +262,14 @@ public class SyncSearchJobTests
         public void Dispose() => UiThread.Register(() => true, a => ThreadPool.QueueUserWorkItem(_ => a()));
     }
 
-    private static async Task<AccountSession> SignInAsync()
+    internal static async Task<AccountSession> SignInAsync()
     {
         var session = new AccountSession();
         await session.LoginAsync(CoreInfraHost.Email, CoreInfraHost.PanelPassword);
         return session;
     }
 
-    private static async Task Until(Func<Task<bool>> condition)
+    internal static async Task Until(Func<Task<bool>> condition)
     {
         for (int i = 0; i < 200; i++)
         {
@@ -280,7 +280,7 @@ public class SyncSearchJobTests
     }
 
     /// <summary>A text file dated <paramref name="minutes"/> from now; returns its date in whole seconds.</summary>
-    private static DateTimeOffset Write(string root, string rel, string text, int minutes)
+    internal static DateTimeOffset Write(string root, string rel, string text, int minutes)
     {
         var path = Path.Combine(root, rel);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

@@ -232,7 +232,7 @@ public sealed class SyncCenter : ObservableObject
     /// <summary>A change of network or energy saver can open the gate: the lane looks again.</summary>
     private void WatchConditions()
     {
-        if (_watchingConditions) return;
+        if (_watchingConditions || !OperatingSystem.IsWindows()) return;
         _watchingConditions = true;
         void Recheck() => UiThread.Post(() => { Uploader.Pump(); EngineDidChange(); });
         try { Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += _ => Recheck(); }
