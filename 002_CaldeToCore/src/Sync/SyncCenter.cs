@@ -214,6 +214,7 @@ public sealed class SyncCenter : ObservableObject
 
     private static bool OnLimitedNetwork()
     {
+        if (!OperatingSystem.IsWindows()) return false;
         try
         {
             var cost = Windows.Networking.Connectivity.NetworkInformation.GetInternetConnectionProfile()?.GetConnectionCost();
@@ -225,6 +226,7 @@ public sealed class SyncCenter : ObservableObject
 
     private static bool SavingEnergy()
     {
+        if (!OperatingSystem.IsWindows()) return false;
         try { return Windows.System.Power.PowerManager.EnergySaverStatus == Windows.System.Power.EnergySaverStatus.On; }
         catch { return false; }
     }
