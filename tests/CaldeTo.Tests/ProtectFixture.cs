@@ -1,3 +1,4 @@
+using CaldeTo.Core.Account;
 using CaldeTo.Core.Infrastructure;
 
 namespace CaldeTo.Tests;
@@ -5,7 +6,7 @@ namespace CaldeTo.Tests;
 /// <summary>
 /// The Protect tests that use the app's process-wide state (settings, the shared shield, the pipe
 /// name) run alone, with their own settings folder, temp folder (where the pipe's socket lives off
-/// Windows) and provisioning stand-in.
+/// Windows) and provisioning stand-in; the rest of the run gets its state back afterwards.
 /// </summary>
 [CollectionDefinition("Protect", DisableParallelization = true)]
 public sealed class ProtectCollection : ICollectionFixture<ProtectFixture>;
@@ -13,6 +14,8 @@ public sealed class ProtectCollection : ICollectionFixture<ProtectFixture>;
 public sealed class ProtectFixture : IDisposable
 {
     private readonly string? _tmp = Environment.GetEnvironmentVariable("TMPDIR");
+    private readonly string _root = AppPaths.Root;
+    private readonly IShield _shield = Shield.Current;
     public string Dir { get; } = Directory.CreateTempSubdirectory("caldeto-protect-").FullName;
     internal ProvisionServer Panel { get; } = new();
 
@@ -29,6 +32,8 @@ public sealed class ProtectFixture : IDisposable
         Panel.Dispose();
         Environment.SetEnvironmentVariable("TMPDIR", _tmp);
         AppSettings.Flush();
+        AppPaths.Root = _root;
+        Shield.Current = _shield;
         Directory.Delete(Dir, true);
     }
 }
