@@ -119,9 +119,6 @@ public sealed partial class MainWindow : Window
         // Activate alone may not bring the window to the front when another process owns the
         // foreground.
         SetForegroundWindow(Hwnd);
-        // The Protect puck follows this window's theme; the first call finds the window as
-        // App.MainWindow, later ones return at once.
-        Views.Protect.ProtectSidebar.HookTheme();
     }
 
     public void CloseForReal()
