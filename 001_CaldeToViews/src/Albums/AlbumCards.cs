@@ -104,10 +104,10 @@ internal sealed class SectionHeader : Grid
         text.FontFamily = Ui.Rounded;
         text.VerticalAlignment = VerticalAlignment.Center;
         Children.Add(text);
-        if (trailing is null) return;
-        if (trailing is FrameworkElement actions) actions.VerticalAlignment = VerticalAlignment.Center;
-        SetColumn(trailing, 1);
-        Children.Add(trailing);
+        if (trailing is not FrameworkElement actions) return;
+        actions.VerticalAlignment = VerticalAlignment.Center;
+        SetColumn(actions, 1);
+        Children.Add(actions);
     }
 }
 

@@ -98,7 +98,7 @@ internal sealed class AlbumsHomeView : AlbumsScreen
             Key = Windows.System.VirtualKey.N,
             Modifiers = Windows.System.VirtualKeyModifiers.Control | Windows.System.VirtualKeyModifiers.Shift,
         };
-        shortcut.Invoked += (_, e) =>
+        shortcut.Invoked += (sender, e) =>
         {
             e.Handled = true;
             _ = CreateAlbumAsync(Array.Empty<string>());

@@ -65,7 +65,7 @@ internal sealed class AllAlbumsView : AlbumsScreen
         Toolbar.Children.Add(AlbumsHomeView.SortMenuButton());
         var create = Ui.ToolbarIconButton("\uE710", Loc.T("Crear álbum (Ctrl+Mayús+N)"), () => _ = CreateAsync());
         var accelerator = new KeyboardAccelerator { Key = VirtualKey.N, Modifiers = VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift };
-        accelerator.Invoked += (_, e) =>
+        accelerator.Invoked += (sender, e) =>
         {
             // Marking the accelerator handled stops the same shortcut from also reaching other
             // handlers.

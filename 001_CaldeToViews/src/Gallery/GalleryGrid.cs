@@ -15,7 +15,6 @@ using System.Linq;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI;
-using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace CaldeTo.Views.Gallery;
 

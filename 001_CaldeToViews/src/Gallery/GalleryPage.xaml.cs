@@ -18,7 +18,6 @@ using CaldeTo.Views.Common;
 using CaldeTo.Views.Viewer;
 using Windows.Foundation;
 using Windows.System;
-using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace CaldeTo.Views.Gallery;
 
