@@ -1,6 +1,3 @@
-using CaldeTo.Core.WebDav;
-using Microsoft.UI.Xaml;
-
 namespace CaldeTo.Views.Gallery;
 
 /// <summary>
@@ -12,20 +9,3 @@ public enum GalleryFilter { All = 0, Photos = 1, Videos = 2 }
 /// Section grouping of the timeline; persisted as "month" or "day".
 /// </summary>
 public enum GalleryGrouping { Month = 0, Day }
-
-/// <summary>
-/// What the grid asks of the page that hosts it: the client for thumbnails and the actions its
-/// keys, clicks and menus start.
-/// </summary>
-public interface IGalleryGridHost
-{
-    WebDavClient? Client { get; }
-    void SelectionChanged(IReadOnlyCollection<string> addedIds);
-    void Open(DavItem item);
-    void OpenSelected();
-    void QuickLook();
-    void Delete(IReadOnlyList<DavItem> items);
-    void Escape();
-    void Zoom(int step);
-    void ShowContextMenu(IReadOnlyList<DavItem> items, FrameworkElement anchor, Windows.Foundation.Point point);
-}
