@@ -47,7 +47,7 @@ internal sealed class DuplicatesView : UserControl
             calibration.ShowModal();
         };
         _delete.Click += async (_, _) => await DeleteAsync();
-        _level.SelectionChanged += _ => _ = LoadAsync();
+        _level.SelectionChanged += level => _ = LoadAsync();
 
         var titles = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         titles.Children.Add(new TextBlock { Text = Loc.T("Duplicados"), FontSize = 15, FontWeight = FontWeights.SemiBold });
