@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using CaldeTo.Core.Account;
 using CaldeTo.Core.Infrastructure;
 
@@ -5,15 +6,14 @@ namespace CaldeTo.Tests;
 
 /// <summary>
 /// The Protect tests that use the app's process-wide state (settings, the shared shield, the pipe
-/// name) run alone, with their own settings folder, temp folder (where the pipe's socket lives off
-/// Windows) and provisioning stand-in; the rest of the run gets its state back afterwards.
+/// name) run alone, with their own settings folder and provisioning stand-in; the rest of the run
+/// gets its state back afterwards.
 /// </summary>
 [CollectionDefinition("Protect", DisableParallelization = true)]
 public sealed class ProtectCollection : ICollectionFixture<ProtectFixture>;
 
 public sealed class ProtectFixture : IDisposable
 {
-    private readonly string? _tmp = Environment.GetEnvironmentVariable("TMPDIR");
     private readonly string _root = AppPaths.Root;
     private readonly IShield _shield = Shield.Current;
     public string Dir { get; } = Directory.CreateTempSubdirectory("caldeto-protect-").FullName;
@@ -22,7 +22,6 @@ public sealed class ProtectFixture : IDisposable
     public ProtectFixture()
     {
         AppPaths.Root = Dir;
-        Environment.SetEnvironmentVariable("TMPDIR", Dir);
         AppSettings.Set("api_key", Panel.ApiKey);
         AppSettings.Set("provision_endpoint", Panel.Endpoint);
     }
@@ -30,10 +29,29 @@ public sealed class ProtectFixture : IDisposable
     public void Dispose()
     {
         Panel.Dispose();
-        Environment.SetEnvironmentVariable("TMPDIR", _tmp);
         AppSettings.Flush();
         AppPaths.Root = _root;
         Shield.Current = _shield;
         Directory.Delete(Dir, true);
+    }
+}
+
+internal static class ProtectTempFolder
+{
+    /// <summary>
+    /// Off Windows a named pipe is a socket named after the pipe in the temp folder, which .NET fixes
+    /// at its first use; the shield only knows the service's one pipe name. A test run gets a temp
+    /// folder of its own, so runs side by side, or a socket a killed run left behind, don't meet there.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Use()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var dir = Directory.CreateTempSubdirectory("caldeto-tests-").FullName;
+        Environment.SetEnvironmentVariable("TMPDIR", dir);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        };
     }
 }
