@@ -207,7 +207,7 @@ public sealed class VpnServiceClient : IDisposable
     {
         if (!OperatingSystem.IsWindows())
         {
-            // Fuera de Windows la tubería es un socket Unix, y no hay SCM con el que cotejar al servidor.
+            // Off Windows the pipe is a Unix socket, and there is no SCM to check the server against.
             var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             try
             {
