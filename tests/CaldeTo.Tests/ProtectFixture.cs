@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Threading.Channels;
 using CaldeTo.Core.Account;
 using CaldeTo.Core.Infrastructure;
 
@@ -6,8 +7,8 @@ namespace CaldeTo.Tests;
 
 /// <summary>
 /// The Protect tests that use the app's process-wide state (settings, the shared shield, the pipe
-/// name) run alone, with their own settings folder and provisioning stand-in; the rest of the run
-/// gets its state back afterwards.
+/// name) run alone, with their own settings folder and provisioning stand-in, and with posted work
+/// run in order as the app's UI thread runs it; the rest of the run gets its state back afterwards.
 /// </summary>
 [CollectionDefinition("Protect", DisableParallelization = true)]
 public sealed class ProtectCollection : ICollectionFixture<ProtectFixture>;
@@ -18,9 +19,15 @@ public sealed class ProtectFixture : IDisposable
     private readonly IShield _shield = Shield.Current;
     public string Dir { get; } = Directory.CreateTempSubdirectory("caldeto-protect-").FullName;
     internal ProvisionServer Panel { get; } = new();
+    private readonly Channel<Action> _ui = Channel.CreateUnbounded<Action>(new() { SingleReader = true });
 
     public ProtectFixture()
     {
+        UiThread.Register(() => true, action => _ui.Writer.TryWrite(action));
+        _ = Task.Run(async () =>
+        {
+            await foreach (var action in _ui.Reader.ReadAllAsync()) action();
+        });
         AppPaths.Root = Dir;
         AppSettings.Set("api_key", Panel.ApiKey);
         AppSettings.Set("provision_endpoint", Panel.Endpoint);
@@ -32,6 +39,8 @@ public sealed class ProtectFixture : IDisposable
         AppSettings.Flush();
         AppPaths.Root = _root;
         Shield.Current = _shield;
+        UiThread.Register(() => true, action => ThreadPool.QueueUserWorkItem(_ => action()));
+        _ui.Writer.TryComplete();
         Directory.Delete(Dir, true);
     }
 }

@@ -27,8 +27,7 @@ public sealed class ProtectShieldTests(ProtectFixture fixture)
         Assert.DoesNotContain(fixture.Panel.Requests, r => r.Mode == "dns_only");
 
         await shield.TurnOnAsync();
-        await ProtectServiceTests.Until(() => shield.Status == ShieldStatus.Connected);
-        Assert.True(((IShield)shield).IsOn);
+        await ProtectServiceTests.Until(() => shield.Status == ShieldStatus.Connected && ((IShield)shield).IsOn);
         Assert.Equal((ShieldTraffic.DnsOnly, "España", null), (shield.DisplayTraffic, shield.ExitCountry, shield.Notice));
         Assert.Equal(("dns_only", "strict"), fixture.Panel.Requests.Last());
         Assert.Contains("dns=10.66.0.1", backend.Applied.Last());
