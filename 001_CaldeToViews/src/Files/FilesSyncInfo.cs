@@ -4,6 +4,12 @@ namespace CaldeTo.Views.Files;
 
 public static partial class FilesSyncInfo
 {
+    /// <summary>Every change of the sources' status (the sync center's Overall) reaches the rows through Changed.</summary>
+    static FilesSyncInfo() => SyncCenter.Shared.PropertyChanged += (_, e) =>
+    {
+        if (e.PropertyName == nameof(SyncCenter.Overall)) NotifyChanged();
+    };
+
     /// <summary>
     /// A folder with no covering source leaves info untouched, so the caller sees null.
     /// </summary>

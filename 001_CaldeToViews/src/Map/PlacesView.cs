@@ -18,13 +18,16 @@ internal sealed class PlacesView : AlbumsScreen
     private readonly MapWebView _map = new("lugares");
     private List<MapAnno> _annos = [];
     private List<MapCluster> _clusters = [];
+    private (MapRegion Region, double Columns)? _shown;
 
     public PlacesView()
     {
         ScreenTitle = Loc.T("Lugares");
-        _annos = GeoIndexService.Shared.Located(PhotoLibraryStore.Shared.Items)
-            .Select(l => new MapAnno(l.Item, l.Lat, l.Lon)).ToList();
-        if (_annos.Count == 0)
+        // Photos the server knows no position for are read once; the map takes them in as they come.
+        if (App.Current.Session.Client is { } client)
+            _ = GeoIndexService.Shared.EnsureIndexedAsync(client, PhotoLibraryStore.Shared.Items);
+        _annos = Located();
+        if (_annos.Count == 0 && !GeoIndexService.Shared.Indexing)
         {
             Content = new EmptyState { Glyph = "\uE707", TitleKey = "Aún no hay fotos con ubicación" };
             return;
@@ -33,23 +36,43 @@ internal sealed class PlacesView : AlbumsScreen
         _map.Message += OnMessage;
         _map.Failed += _ => Content = new EmptyState { Glyph = "\uE707", TitleKey = "No se pudo cargar el mapa" };
         Loaded += (_, _) => _map.Start((AlbumMapFit.FitRegion(_annos) ?? MapRegion.Default).Bounds);
+        GeoIndexService.Shared.PropertyChanged += OnGeoChanged;
     }
 
-    protected internal override void OnRemoved() => _map.Close();
+    protected internal override void OnRemoved()
+    {
+        GeoIndexService.Shared.PropertyChanged -= OnGeoChanged;
+        _map.Close();
+    }
+
+    private static List<MapAnno> Located() => GeoIndexService.Shared.Located(PhotoLibraryStore.Shared.Items)
+        .Select(l => new MapAnno(l.Item, l.Lat, l.Lon)).ToList();
+
+    private void OnGeoChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(GeoIndexService.Revision)) return;
+        _annos = Located();
+        if (_shown is var (region, columns)) PostClusters(region, columns);
+    }
+
+    private void PostClusters(MapRegion region, double columns)
+    {
+        _shown = (region, columns);
+        _clusters = MapClustering.Compute(_annos, region, columns);
+        _map.Post(new
+        {
+            Op = "clusters",
+            Clusters = _clusters.Select(c => new { c.Id, Latitude = c.Lat, Longitude = c.Lon, c.Count, Thumb = MapWebView.ThumbUrl(c.Representative.RelPath) }),
+        });
+    }
 
     private void OnMessage(JsonElement message)
     {
         switch (message.TryGetProperty("type", out var type) ? type.GetString() : null)
         {
             case "region":
-                var region = new MapRegion(message.GetProperty("Latitude").GetDouble(), message.GetProperty("Longitude").GetDouble(),
-                    message.GetProperty("SpanLat").GetDouble(), message.GetProperty("SpanLon").GetDouble());
-                _clusters = MapClustering.Compute(_annos, region, message.GetProperty("Columns").GetDouble());
-                _map.Post(new
-                {
-                    Op = "clusters",
-                    Clusters = _clusters.Select(c => new { c.Id, Latitude = c.Lat, Longitude = c.Lon, c.Count, Thumb = MapWebView.ThumbUrl(c.Representative.RelPath) }),
-                });
+                PostClusters(new MapRegion(message.GetProperty("Latitude").GetDouble(), message.GetProperty("Longitude").GetDouble(),
+                    message.GetProperty("SpanLat").GetDouble(), message.GetProperty("SpanLon").GetDouble()), message.GetProperty("Columns").GetDouble());
                 break;
             case "cluster":
                 var id = message.GetProperty("Id").GetString();
