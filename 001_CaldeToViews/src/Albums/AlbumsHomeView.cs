@@ -201,6 +201,8 @@ internal sealed class AlbumsHomeView : AlbumsScreen
         var items = _library.Items;
         var favorites = new HashSet<string>(_store.Favorites, StringComparer.Ordinal);
         var coords = _geo.Snapshot(items);
+        // Reads the GPS of photos the server gave no location; OnGeoChanged rebuilds when it ends.
+        if (items.Count > 0 && AccountSession.Shared?.Client is { } client) _ = _geo.EnsureIndexedAsync(client, items);
         _ = RebuildAsync(items, favorites, coords, immediate, cts.Token);
     }
 
