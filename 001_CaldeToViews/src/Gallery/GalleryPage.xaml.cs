@@ -933,7 +933,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
     private void ShowToast(string message)
     {
         ToastText.Text = message;
-        ViewerUi.SlideFromBottom(ToastView, true, 0.18);
+        ViewerUi.SlideFromBottom(ToastView, true);
         // One timer for the page. Restarting it on each toast gives the latest message the full
         // 2.5 seconds.
         _toastTimer ??= CreateToastTimer();
@@ -946,7 +946,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
         DispatcherQueueTimer timer = DispatcherQueue.CreateTimer();
         timer.Interval = TimeSpan.FromSeconds(2.5);
         timer.IsRepeating = false;
-        timer.Tick += (_, _) => ViewerUi.SlideFromBottom(ToastView, false, 0.18);
+        timer.Tick += (_, _) => ViewerUi.SlideFromBottom(ToastView, false);
         return timer;
     }
 
