@@ -23,9 +23,7 @@ internal sealed class PlacesView : AlbumsScreen
     public PlacesView()
     {
         ScreenTitle = Loc.T("Lugares");
-        // Photos the server knows no position for are read once; the map takes them in as they come.
-        if (App.Current.Session.Client is { } client)
-            _ = GeoIndexService.Shared.EnsureIndexedAsync(client, PhotoLibraryStore.Shared.Items);
+        // While the albums home is still reading the photos' GPS, the map takes them in as they come.
         _annos = Located();
         if (_annos.Count == 0 && !GeoIndexService.Shared.Indexing)
         {
