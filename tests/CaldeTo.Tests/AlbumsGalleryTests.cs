@@ -105,7 +105,7 @@ public sealed class AlbumsStoreTests
         var file = Path.Combine(AppPaths.Support, "user_albums.json");
 
         var album = store.CreateAlbum("Playa", ["Photos/a.jpg", "Photos/b.jpg"]);
-        Assert.Equal(1, store.Add(["Photos/b.jpg", "Photos/c.jpg"], album.Id));
+        Assert.Equal(1, store.Add(["Photos/b.jpg", "Photos/c.jpg", "Photos/c.jpg"], album.Id));
         store.SetCover(album.Id, "Photos/c.jpg");
         store.Remove(["Photos/c.jpg"], album.Id);
         Assert.Null(album.CoverPath);

@@ -71,9 +71,7 @@ public sealed partial class AlbumStore : ObservableObject
         int added = 0;
         foreach (var p in paths)
         {
-            // The set is taken before the loop and not updated inside it, so a path repeated
-            // within the input is added once per occurrence.
-            if (set.Contains(p)) continue;
+            if (!set.Add(p)) continue;
             a.Members.Add(p);
             added++;
         }
