@@ -37,7 +37,7 @@ public static class FileDragExport
             var storage = new List<IStorageItem>();
             foreach (var item in files)
             {
-                var path = Path.Combine(folder, item.Name);
+                var path = Path.Combine(folder, FilesFormat.LocalName(item.Name));
                 await NextcloudTunnel.WaitIfNeededAsync();
                 await client.DownloadAsync(item.RelPath, path, null);
                 if (item.Modified is { } modified) File.SetLastWriteTimeUtc(path, modified.UtcDateTime);
