@@ -95,7 +95,7 @@ internal sealed class AlbumToast : Grid
             BorderThickness = new Thickness(1),
         };
 
-        Children.Add(new ShadowBox(pill, 18, 0.12, offsetY: 6, blur: 2));
+        Children.Add(new ShadowBox(pill, 18, 0.12, offsetY: 6, radius: 2));
 
         HorizontalAlignment = HorizontalAlignment.Center;
         VerticalAlignment = VerticalAlignment.Bottom;

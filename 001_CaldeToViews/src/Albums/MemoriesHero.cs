@@ -40,7 +40,7 @@ internal sealed class MemoriesHero : Grid
         RoundedClip.Apply(_stage, 26);
         _button = new Button { Style = Ui.PlainButton, Content = _stage, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
         _button.Click += (_, _) => _onOpen(Current);
-        Children.Add(new ShadowBox(_button, 26, blur: 16, depth: 8));
+        Children.Add(new ShadowBox(_button, 26, radius: 16, offsetY: 8));
         CardEffects.Attach(this, 1.005);
 
         // Stepping is -1 for the left arrow and +1 for the right. Both arrows start invisible and

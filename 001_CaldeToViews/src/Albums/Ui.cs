@@ -289,18 +289,14 @@ internal sealed class ShadowBox : Grid
     private ShapeVisual? _shape;
     private CompositionVisualSurface? _surface;
 
-    /// <summary>
-    /// <paramref name="blur"/> and <paramref name="depth"/> are other names for
-    /// <paramref name="radius"/> and <paramref name="offsetY"/>; when given, they win.
-    /// </summary>
     public ShadowBox(UIElement content, double cornerRadius, double opacity = 0.25, double radius = 8,
-        double offsetY = 0, double? blur = null, double? depth = null)
+        double offsetY = 0)
     {
         _corner = cornerRadius;
         _opacity = opacity;
         // The blur radius passed in is doubled before it is given to the composition DropShadow.
-        _blur = (blur ?? radius) * 2;
-        _offsetY = depth ?? offsetY;
+        _blur = radius * 2;
+        _offsetY = offsetY;
         Children.Add(_host);
         Children.Add(content);
         SizeChanged += (_, _) => Update();
