@@ -13,7 +13,6 @@ public enum EditorMode { Adjust, Crop }
 internal interface IPhotoEditorHost
 {
     PhotoEditHistory History { get; }
-    bool HasChanges { get; }
     bool CanReplaceOriginal { get; }
     void SetMode(EditorMode mode);
     void Auto();
