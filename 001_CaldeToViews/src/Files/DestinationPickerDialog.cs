@@ -12,12 +12,10 @@ namespace CaldeTo.Views.Files;
 /// <summary>
 /// The remote folder browser behind <see cref="DestinationPicker"/>: lists the server's folders
 /// from the start folder, goes in and up, and answers the folder shown when the action button is
-/// pressed ("" is the root), or null when cancelled. A folder inside one of the moved folders
-/// can't be chosen.
+/// pressed ("" is the root), or null when cancelled.
 /// </summary>
 internal sealed class DestinationPickerDialog
 {
-    private readonly DestinationRequest _request;
     private readonly ContentDialog _dialog;
     private readonly ListView _list = new() { Height = 320, SelectionMode = ListViewSelectionMode.None, IsItemClickEnabled = true };
     private readonly TextBlock _where = new() { FontSize = 13, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
@@ -28,7 +26,6 @@ internal sealed class DestinationPickerDialog
 
     public DestinationPickerDialog(XamlRoot root, DestinationRequest request, string? startFolder)
     {
-        _request = request;
         _current = DavPath.Normalize(startFolder ?? "");
         var top = new Grid { ColumnSpacing = 8 };
         top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -70,8 +67,6 @@ internal sealed class DestinationPickerDialog
         _current = folder;
         _where.Text = "/" + folder;
         _up.IsEnabled = folder.Length > 0;
-        // Nothing goes into itself or into a folder below it.
-        _dialog.IsPrimaryButtonEnabled = !_request.Items.Any(i => i.IsFolder && RemotePath.IsInside(folder, i.RelPath));
         _list.Items.Clear();
         _status.Text = Loc.T("Cargando…");
         if (AccountSession.Shared?.Client is not { } client) { _status.Text = Loc.T("Sin conexión"); return; }
