@@ -76,7 +76,8 @@ internal sealed class PlacesView : AlbumsScreen
                 var id = message.GetProperty("Id").GetString();
                 if (_clusters.FirstOrDefault(c => c.Id == id) is not { } cluster) return;
                 // The photos around the cluster: every located photo in the region that fits its members.
-                var around = AlbumMapFit.FitRegion(_annos.Where(a => cluster.Members.Contains(a.Item)).ToList());
+                var members = cluster.Members.ToHashSet();
+                var around = AlbumMapFit.FitRegion(_annos.Where(a => members.Contains(a.Item)).ToList());
                 var items = around is { } r ? MapClustering.InRegion(_annos, r) : cluster.Members.ToList();
                 MediaViewer.Open(items, Math.Max(0, items.IndexOf(cluster.Representative)));
                 break;
