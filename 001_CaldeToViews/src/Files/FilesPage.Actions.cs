@@ -410,15 +410,20 @@ public sealed partial class FilesPage
     /// <summary>Keeps the Name width the grip left, for this layout and the next visits.</summary>
     private void PersistColumns()
     {
+        if (_fitting) return; // widths set by a fit to the list are not the user's
         _columns.UserNameWidth = _columns.Name.Value;
         AppSettings.Set("files.nameWidth", _columns.Name.Value);
         ApplyPreviewLayout();
     }
 
+    private bool _fitting;
+
     /// <summary>Fits the columns to the list's width, gives the header the same widths and lays the stripes.</summary>
     private void ApplyPreviewLayout()
     {
-        _columns.Layout(ListArea.ActualWidth);
+        _fitting = true;
+        try { _columns.Layout(ListArea.ActualWidth); }
+        finally { _fitting = false; }
         HeaderRow.ColumnDefinitions[0].Width = _columns.Name;
         HeaderRow.ColumnDefinitions[3].Width = _columns.Kind;
         AttachStripeScroll();
