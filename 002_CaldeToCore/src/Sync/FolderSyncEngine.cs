@@ -240,7 +240,7 @@ public sealed class FolderSyncEngine
             // Anything whose size or mtime differs from the index, or whose state is Failed or
             // unknown, is uploaded again.
             if (!(index.TryGetValue(rel, out var entry) && entry.Size == file.Size && entry.Mtime == file.Mtime
-                  && entry.State is SyncEntryState.Uploaded or SyncEntryState.AlreadyThere or SyncEntryState.Ignored))
+                  && entry.State is SyncEntryState.Uploaded or SyncEntryState.AlreadyThere or SyncEntryState.Skipped))
                 toUpload.Add((rel, file));
         }
 

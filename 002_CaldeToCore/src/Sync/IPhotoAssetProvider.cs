@@ -79,8 +79,7 @@ namespace CaldeTo.Core.Sync
         Uploaded = 1,
         AlreadyThere = 2,
         Skipped = 3,
-        Failed = 4,
-        Ignored = Skipped
+        Failed = 4
     }
 
     public enum SyncMode
