@@ -18,7 +18,9 @@ public static class AppSettings
     /// <summary>Raised with the key after every Set or Remove, on the caller's thread.</summary>
     public static event Action<string>? Changed;
 
-    private static string FilePath => Path.Combine(AppPaths.Support, "settings.json");
+    // The Support folder's path without AppPaths.Support's CreateDirectory: this is read on every
+    // Get, and the save creates the folder.
+    private static string FilePath => Path.Combine(AppPaths.Root, "settings.json");
 
     public static string? GetString(string key)
         => Read(key) is JsonValue v && v.TryGetValue(out string? s) ? s : null;
