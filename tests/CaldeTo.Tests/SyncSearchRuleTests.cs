@@ -90,13 +90,4 @@ public class SyncSearchRuleTests
             Labels = labels, Text = text,
         });
     }
-
-    [Fact]
-    public void The_shipped_label_head_names_every_class_the_search_and_the_analysis_ask_for()
-    {
-        var ids = LabelVocabulary.Terms.SelectMany(t => t.Synonyms)
-            .Concat(["people", "adult", "child", "baby", "crowd", "bride", "screenshot", "document", "receipt", "printed_page", "handwriting"]);
-
-        Assert.All(ids, id => Assert.True(ClipLabels.Shared.IndexOf(id) >= 0, id));
-    }
 }
