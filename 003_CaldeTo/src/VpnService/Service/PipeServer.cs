@@ -208,8 +208,8 @@ internal sealed class PipeServer
 				"status" => new() { Id = request.Id, Ok = true, Status = _manager.GetStatus() },
 				"stats" => new() { Id = request.Id, Ok = true, Status = _manager.GetStatus(true) },
 				"connect" => new() { Id = request.Id, Ok = true, Status = await _manager.ConnectAsync(request.Config, ct).ConfigureAwait(false) },
-				"disconnect" => new() { Id = request.Id, Ok = true, Status = await _manager.DisconnectAsync().ConfigureAwait(false) },
-				"remove" => new() { Id = request.Id, Ok = true, Status = await _manager.DisconnectAsync(removeAdapter: true).ConfigureAwait(false) },
+				"disconnect" => new() { Id = request.Id, Ok = true, Status = await _manager.DisconnectAsync(forget: false).ConfigureAwait(false) },
+				"remove" => new() { Id = request.Id, Ok = true, Status = await _manager.DisconnectAsync(forget: true).ConfigureAwait(false) },
 				_ => new() { Id = request.Id, Ok = false, ErrorCode = "bad_request", Error = $"Orden desconocida: {request.Op}" }
 			};
 		}

@@ -120,7 +120,7 @@ internal sealed class TunnelManager : IDisposable
         return GetStatus();
     }
 
-    public async Task<VpnStatus> DisconnectAsync(bool removeAdapter = false)
+    public async Task<VpnStatus> DisconnectAsync(bool forget)
     {
         // This waits without a token, so a disconnect always waits for an ongoing connect to
         // finish and cannot be abandoned.
@@ -134,7 +134,7 @@ internal sealed class TunnelManager : IDisposable
                 SetState("disconnecting");
                 SafeTeardown();
             }
-            if (removeAdapter) _store.DeleteConfig();
+            if (forget) _store.DeleteConfig();
             lock (_statusLock)
             {
                 _up = false;
@@ -143,7 +143,7 @@ internal sealed class TunnelManager : IDisposable
                 // error state.
                 _lastError = _lastErrorCode = null;
             }
-            ServiceLog.Write($"stopTunnel reason={(removeAdapter ? "remove" : "user")}");
+            ServiceLog.Write($"stopTunnel reason={(forget ? "remove" : "user")}");
             // force: tras "no querer" hay que avisar aunque ya esté desconectada.
             SetState("disconnected", force: true);
         }
