@@ -1,15 +1,14 @@
 // Stand-in for the panel's VPN provisioning endpoint (POST /api/apps/caldeto/provision), a server that
 // can't be had here. Tests start it on 127.0.0.1 and point VpnProvisionService at it. It checks the
 // X-Client-API-Key header and the body (license_key, mode, filter_level), then makes a fresh WireGuard
-// session for the mode: a new key pair slot, the next 10.66.0.x address, the cloud's /32 (plus the
-// filtering resolver for dns_only, everything for full_traffic). A mode it doesn't support falls back
-// to nextcloud, as a panel without that mode would answer.
+// session for the mode: a new private key, the next 10.66.0.x address, the cloud's /32 (plus the
+// filtering resolver for dns_only, everything for full_traffic).
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using CaldeTo.Stubs;
 
 namespace CaldeTo.Tests;
 
@@ -19,21 +18,13 @@ internal sealed class ProvisionServer : IDisposable
     private readonly string _peerKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
     private int _sessions;
 
-    public string ApiKey { get; init; } = "test-api-key";
-    public string[] SupportedModes { get; init; } = ["nextcloud", "dns_only", "full_traffic"];
-    public bool RequiresVpn { get; set; }
+    public string ApiKey { get; } = "test-api-key";
     public string Endpoint { get; }
     public List<(string Mode, string Level)> Requests { get; } = new();
 
     public ProvisionServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        Endpoint = $"http://127.0.0.1:{port}/api/apps/caldeto/provision";
+        Endpoint = new Uri(WebDavCloud.Listen(_listener), "api/apps/caldeto/provision").AbsoluteUri;
         _ = Task.Run(ServeAsync);
     }
 
@@ -70,23 +61,22 @@ internal sealed class ProvisionServer : IDisposable
             return (422, Refusal("invalid request"));
         lock (Requests) Requests.Add((mode, level));
 
-        var granted = SupportedModes.Contains(mode) ? mode : "nextcloud";
         var session = Interlocked.Increment(ref _sessions);
-        var allowed = granted switch
+        var allowed = mode switch
         {
             "full_traffic" => "0.0.0.0/0, ::/0",
             "dns_only" => "10.66.0.10/32, 10.66.0.1/32",
             _ => "10.66.0.10/32",
         };
         var config = $"[Interface]\nPrivateKey = {Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))}\n" +
-            $"Address = 10.66.0.{100 + session}/32\n" + (granted == "nextcloud" ? "" : "DNS = 10.66.0.1\n") +
+            $"Address = 10.66.0.{100 + session}/32\n" + (mode == "nextcloud" ? "" : "DNS = 10.66.0.1\n") +
             $"\n[Peer]\nPublicKey = {_peerKey}\nEndpoint = 127.0.0.1:51820\nAllowedIPs = {allowed}\nPersistentKeepalive = 25\n";
         return (201, new JsonObject
         {
             ["success"] = true,
             ["data"] = new JsonObject
             {
-                ["nextcloud"] = new JsonObject { ["requires_vpn"] = RequiresVpn },
+                ["nextcloud"] = new JsonObject { ["requires_vpn"] = false },
                 ["vpn"] = new JsonObject
                 {
                     ["session_id"] = session,
@@ -94,7 +84,7 @@ internal sealed class ProvisionServer : IDisposable
                     ["router_endpoint"] = "127.0.0.1:51820",
                     ["router_name"] = "router-local",
                     ["router_country"] = "España",
-                    ["mode"] = granted,
+                    ["mode"] = mode,
                 },
             },
         });
