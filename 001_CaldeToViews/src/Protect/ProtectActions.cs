@@ -4,6 +4,7 @@ using CaldeTo.Core.Account;
 using CaldeTo.Core.Localization;
 using CaldeTo.Core.Protect;
 using CaldeTo.Views.MenuBar;
+using CaldeTo.Views.Settings;
 
 namespace CaldeTo.Views.Protect;
 
@@ -31,7 +32,7 @@ internal static class ProtectActions
                 CloseButtonText = Loc.T("Cancelar"),
                 DefaultButton = ContentDialogButton.Close,
             };
-            if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+            if (await DialogQueue.ShowAsync(dialog) != ContentDialogResult.Primary) return;
         }
         await shield.TurnOffAsync();
     }
