@@ -60,8 +60,8 @@ public sealed class WireGuardConfig
                 switch (key)
                 {
                     case "privatekey": privateKey = Key(value, "PrivateKey"); break;
-                    case "address": addresses.AddRange(List<IpNetwork>(value, "Address", IpNetwork.TryParse)); break;
-                    case "dns": dns.AddRange(List<IPAddress>(value, "DNS", HostAddress)); break;
+                    case "address": addresses.AddRange(Items<IpNetwork>(value, "Address", IpNetwork.TryParse)); break;
+                    case "dns": dns.AddRange(Items<IPAddress>(value, "DNS", HostAddress)); break;
                     case "mtu":
                         if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out mtu) || mtu is < 576 or > 65535)
                             throw new WireGuardConfigException("MTU no válido");
@@ -78,7 +78,7 @@ public sealed class WireGuardConfig
                         if (!WireGuardEndpoint.TryParse(value, out var endpoint)) throw new WireGuardConfigException("Endpoint no válido");
                         peer!.Endpoint = endpoint;
                         break;
-                    case "allowedips": peer!.AllowedIPs.AddRange(List<IpNetwork>(value, "AllowedIPs", IpNetwork.TryParse)); break;
+                    case "allowedips": peer!.AllowedIPs.AddRange(Items<IpNetwork>(value, "AllowedIPs", IpNetwork.TryParse)); break;
                     case "persistentkeepalive":
                         if (value.Equals("off", StringComparison.OrdinalIgnoreCase)) peer!.Keepalive = 0;
                         else if (!ushort.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out peer!.Keepalive))
@@ -146,7 +146,7 @@ public sealed class WireGuardConfig
 
     private delegate bool TryParser<T>(string? text, out T value);
 
-    private static IEnumerable<T> List<T>(string value, string name, TryParser<T> parse) =>
+    private static IEnumerable<T> Items<T>(string value, string name, TryParser<T> parse) =>
         value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(item =>
             parse(item, out var parsed) ? parsed : throw new WireGuardConfigException($"{name} no válido: {item}")).ToList();
 
