@@ -208,7 +208,7 @@ internal sealed class DuplicatesView : UserControl
             DefaultButton = ContentDialogButton.Close,
             PrimaryButtonStyle = SettingsWindow.DestructiveButtonStyle(),
         };
-        if (await DialogQueue.ShowAsync(dialog) != ContentDialogResult.Primary) return;
+        if (await Files.FilesDialogs.ShowAsync(dialog) != ContentDialogResult.Primary) return;
         _delete.IsEnabled = false;
         var (deleted, _) = await MediaActions.DeleteFromServerAsync(doomed, client);
         foreach (var item in deleted)

@@ -45,7 +45,7 @@ public static class AppLanguage
             CloseButtonText = Loc.T("Más tarde"),
             DefaultButton = ContentDialogButton.Primary,
         };
-        if (await DialogQueue.ShowAsync(dialog) == ContentDialogResult.Primary)
+        if (await Files.FilesDialogs.ShowAsync(dialog) == ContentDialogResult.Primary)
             App.Current.Relaunch();
     }
 }

@@ -1,19 +1,13 @@
 using Microsoft.UI.Xaml.Controls;
+using CaldeTo.Views.Files;
 
 namespace CaldeTo.Views.Settings;
 
 /// <summary>
-/// Shows content dialogs one after another: WinUI allows a single open dialog per XamlRoot, and a
-/// second ShowAsync while one is open throws.
+/// Shows content dialogs one after another through the app's one dialog gate in
+/// <see cref="FilesDialogs"/>: WinUI allows a single open dialog at a time.
 /// </summary>
 public static class DialogQueue
 {
-    private static readonly SemaphoreSlim Turn = new(1, 1);
-
-    public static async Task<ContentDialogResult> ShowAsync(ContentDialog dialog)
-    {
-        await Turn.WaitAsync();
-        try { return await dialog.ShowAsync(); }
-        finally { Turn.Release(); }
-    }
+    public static Task<ContentDialogResult> ShowAsync(ContentDialog dialog) => FilesDialogs.ShowAsync(dialog);
 }
