@@ -1,6 +1,7 @@
 using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Localization;
 using CaldeTo.Core.Search;
+using CaldeTo.Views.Files;
 
 namespace CaldeTo.Views.Settings;
 
@@ -20,7 +21,7 @@ public static class CacheLocations
 
     /// <summary>The originals the quick preview, the viewer and the PDF editor download.</summary>
     public static IEnumerable<string> Originals =>
-        [Path.Combine(AppPaths.Temp, "CaldeToPreview"), AppPaths.ViewerTemp, Path.Combine(AppPaths.Temp, "CaldeToPDFEdit")];
+        [FilesTemp.Preview, AppPaths.ViewerTemp, FilesTemp.PdfEdit];
 
     public static IEnumerable<string> Indexes =>
         [SearchStorage.Directory, Path.Combine(AppPaths.Caches, "geoindex.json")];
