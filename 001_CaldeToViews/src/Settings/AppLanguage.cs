@@ -30,7 +30,6 @@ public static class AppLanguage
     public static void Apply(string code)
     {
         AppSettings.Set("language", code);
-        AppSettings.Flush();
     }
 
     public static async Task AskRestartAsync(XamlRoot root, ElementTheme theme)

@@ -11,7 +11,7 @@ public static class SearchModule
     public static void Register()
     {
         SettingsRegistry.Register("search", SettingsRegistry.Order.SearchContent, () => new ContentSearchSettingsSection());
-        AppServices.SessionStarted += session => ContentIndexer.Shared.Start(session);
+        AppServices.SessionStarted += ContentIndexer.Shared.Start;
         AppServices.SessionEnded += ContentIndexer.Shared.Stop;
     }
 }
