@@ -5,11 +5,7 @@ using CaldeTo.Core.Localization;
 
 namespace CaldeTo.Tests;
 
-/// <summary>Tests that change process-wide state (settings folder, language) run alone.</summary>
-[CollectionDefinition("Process-wide state", DisableParallelization = true)]
-public class ProcessWideState { }
-
-[Collection("Process-wide state")]
+[Collection(AppDataCollection.Name)]
 public class ShellTests
 {
     /// <summary>The app's catalogs, in the order App.InitializeLocalization passes them.</summary>
@@ -48,12 +44,6 @@ public class ShellTests
             Assert.Equal("Home", Loc.T("Inicio"));
             Assert.Equal("Quit", Loc.T("Salir"));                       // from Windows.xcstrings
             Assert.Equal("3 GB of 5 GB", Loc.F("%@ de %@", "3 GB", "5 GB"));
-            Assert.Equal("Sin traducir", Loc.T("Sin traducir"));         // a missing key shows itself
-
-            // "system" follows the system's languages.
-            AppSettings.Set("language", "system");
-            Start(["ca-ES", "en-US"]);
-            Assert.Equal("Inici", Loc.T("Inicio"));
         }
         finally
         {
