@@ -30,7 +30,6 @@ public static class AppLanguage
     public static void Apply(string code)
     {
         AppSettings.Set("language", code);
-        AppSettings.Flush();
     }
 
     public static async Task AskRestartAsync(XamlRoot root, ElementTheme theme)
@@ -45,7 +44,7 @@ public static class AppLanguage
             CloseButtonText = Loc.T("Más tarde"),
             DefaultButton = ContentDialogButton.Primary,
         };
-        if (await DialogQueue.ShowAsync(dialog) == ContentDialogResult.Primary)
+        if (await Files.FilesDialogs.ShowAsync(dialog) == ContentDialogResult.Primary)
             App.Current.Relaunch();
     }
 }
