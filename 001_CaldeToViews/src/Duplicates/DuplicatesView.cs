@@ -6,7 +6,6 @@ using CaldeTo.Core.Photos;
 using CaldeTo.Core.Search;
 using CaldeTo.Core.WebDav;
 using CaldeTo.Views.Search;
-using CaldeTo.Views.Settings;
 using CaldeTo.Views.Viewer;
 
 namespace CaldeTo.Views.Duplicates;
@@ -198,17 +197,8 @@ internal sealed class DuplicatesView : UserControl
     {
         if (_selection.Count == 0 || XamlRoot is null || App.Current.Session.Client is not { } client) return;
         var doomed = _selection.Where(_items.ContainsKey).Select(p => _items[p]).ToList();
-        var dialog = new ContentDialog
-        {
-            XamlRoot = XamlRoot,
-            Title = Loc.F("¿Eliminar %lld copias?", doomed.Count),
-            Content = Loc.T("Se eliminarán de tu nube. Se conserva una copia de cada grupo."),
-            PrimaryButtonText = Loc.T("Eliminar"),
-            CloseButtonText = Loc.T("Cancelar"),
-            DefaultButton = ContentDialogButton.Close,
-            PrimaryButtonStyle = SettingsWindow.DestructiveButtonStyle(),
-        };
-        if (await Files.FilesDialogs.ShowAsync(dialog) != ContentDialogResult.Primary) return;
+        if (!await Files.FilesDialogs.ConfirmDestructiveAsync(XamlRoot, Loc.F("¿Eliminar %lld copias?", doomed.Count),
+                Loc.T("Eliminar"), Loc.T("Se eliminarán de tu nube. Se conserva una copia de cada grupo."))) return;
         _delete.IsEnabled = false;
         var (deleted, _) = await MediaActions.DeleteFromServerAsync(doomed, client);
         foreach (var item in deleted)

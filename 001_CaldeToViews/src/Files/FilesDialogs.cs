@@ -117,12 +117,13 @@ public static class FilesDialogs
     }
 
     /// <summary>Confirmar lo destructivo (vaciar papelera, reemplazar algo).</summary>
-    public static async Task<bool> ConfirmDestructiveAsync(XamlRoot root, string title, string action)
+    public static async Task<bool> ConfirmDestructiveAsync(XamlRoot root, string title, string action, string? message = null)
     {
         var dialog = new ContentDialog
         {
             XamlRoot = root,
             Title = title,
+            Content = message,
             PrimaryButtonText = action,
             CloseButtonText = Loc.T("Cancelar"),
             DefaultButton = ContentDialogButton.Close,
