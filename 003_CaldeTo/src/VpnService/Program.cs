@@ -8,7 +8,8 @@ namespace CaldeTo.VpnService;
 
 /// <summary>
 /// Sin argumentos lo arranca el SCM. Con <c>install</c> (lo lanza la app elevado) crea o actualiza el
-/// servicio y lo arranca; el código de salida distinto de 0 se le muestra al usuario.
+/// servicio y lo arranca, o lo reinicia si ya estaba en marcha; el código de salida distinto de 0 se
+/// le muestra al usuario.
 /// </summary>
 internal static class Program
 {
@@ -55,7 +56,13 @@ internal static class Program
             CloseServiceHandle(scm);
         }
 
+        // Ya en marcha (colgado, o el de antes de una actualización): se para y se vuelve a arrancar.
         using var controller = new ServiceController(VpnPipe.ServiceName);
+        if (controller.Status == ServiceControllerStatus.Running)
+        {
+            controller.Stop();
+            controller.WaitForStatus(ServiceControllerStatus.Stopped);
+        }
         if (controller.Status == ServiceControllerStatus.Stopped) controller.Start();
     }
 
