@@ -169,7 +169,7 @@ public sealed class WelcomePage : Page
                 break;
             }
         }
-        catch (OperationCanceledException) when (cts.IsCancellationRequested) { return; }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested) { }
         catch (Exception ex) { ShowError(TransportErrors.Describe(ex)); }
         if (cts != _pairing) return;
         _code.Text = "";
