@@ -11,7 +11,7 @@ public static partial class FilesSyncInfo
     };
 
     /// <summary>
-    /// A folder with no covering source leaves info untouched, so the caller sees null.
+    /// A folder that is no source's cloud folder leaves info untouched, so the caller sees null.
     /// </summary>
     private static void SourceForPartial(string remoteFolder, ref SyncFolderInfo? info)
     {

@@ -50,9 +50,8 @@ public sealed class SyncCenter : ObservableObject
     public IReadOnlyList<SyncSource> FolderSources => _sources.Where(s => !s.IsPhotos).ToList();
     public SyncSource? PhotosSource => _sources.FirstOrDefault(s => s.IsPhotos);
 
-    /// <summary>The source whose cloud folder holds <paramref name="remoteFolder"/>.</summary>
-    public SyncSource? SourceForRemoteFolder(string remoteFolder) => _sources.FirstOrDefault(s =>
-        remoteFolder == s.RemoteFolder || remoteFolder.StartsWith(s.RemoteFolder + "/", StringComparison.Ordinal));
+    /// <summary>The source whose cloud folder is <paramref name="remoteFolder"/>.</summary>
+    public SyncSource? SourceForRemoteFolder(string remoteFolder) => _sources.FirstOrDefault(s => remoteFolder == s.RemoteFolder);
 
     /// <summary>The folders the photo library is read from: the chosen ones, else Pictures and Camera Roll.</summary>
     public IEnumerable<string> PhotoFolders(SyncSource source) => source.PhotoFolders ?? PicturesPhotoProvider.DefaultRoots();
