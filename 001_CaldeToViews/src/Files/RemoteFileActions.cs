@@ -10,6 +10,7 @@ using Account = CaldeTo.Core.Account;
 using Albums = CaldeTo.Core.Albums;
 using Net = CaldeTo.Core.Net;
 using Photos = CaldeTo.Core.Photos;
+using Search = CaldeTo.Core.Search;
 using Sharing = CaldeTo.Core.Sharing;
 using Transfers = CaldeTo.Core.Transfers;
 
@@ -404,6 +405,7 @@ public static class RemoteFileActions
         // Deleting a photo leaves it in every album it was in, a dead path in the grid
         // but still part of that album's list
         Albums.AlbumStore.Shared.PathsDeleted(removed);
+        Search.DriveIndexService.Shared.Remove(removed);
         return (deleted, failed);
     }
 

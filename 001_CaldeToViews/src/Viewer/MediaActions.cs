@@ -7,6 +7,7 @@ using CaldeTo.Core.Albums;
 using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Localization;
 using CaldeTo.Core.Photos;
+using CaldeTo.Core.Search;
 using CaldeTo.Core.Sharing;
 using CaldeTo.Core.Transfers;
 using CaldeTo.Core.WebDav;
@@ -289,6 +290,7 @@ public static class MediaActions
         {
             PhotoLibraryStore.Shared.Remove(paths);
             AlbumStore.Shared.PathsDeleted(paths);
+            DriveIndexService.Shared.Remove(paths);
         }
         return (deleted, failed);
     }

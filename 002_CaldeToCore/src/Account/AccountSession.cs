@@ -4,6 +4,7 @@ using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Localization;
 using CaldeTo.Core.Net;
 using CaldeTo.Core.Photos;
+using CaldeTo.Core.Search;
 using CaldeTo.Core.Thumbnails;
 using CaldeTo.Core.WebDav;
 
@@ -336,6 +337,7 @@ public sealed partial class AccountSession : ObservableObject
         try { await Shield.Current.SignOutAsync(); } catch { }
         PhotoLibraryStore.Shared.Reset();
         ThumbnailService.Shared.ClearAll();
+        DriveIndexService.Shared.Clear();
         AppSettings.Remove("serverURL");
         AppSettings.Remove("username");
         AppSettings.Remove("api_key");
