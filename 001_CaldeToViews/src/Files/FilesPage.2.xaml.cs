@@ -367,7 +367,10 @@ public sealed partial class FilesPage : Page
     {
         ToolTipService.SetToolTip(BackButton, Loc.T("Atrás (Alt+←)"));
         ToolTipService.SetToolTip(ForwardButton, Loc.T("Adelante (Alt+→)"));
+        SearchBox.PlaceholderText = Loc.T("Buscar");
         ToolTipService.SetToolTip(ViewSegment, Loc.T("Ver como lista o como iconos"));
+        ToolTipService.SetToolTip(ListModeButton, Loc.T("Lista"));
+        ToolTipService.SetToolTip(IconsModeButton, Loc.T("Iconos"));
         ToolTipService.SetToolTip(SortButton, Loc.T("Ordenar por"));
         ToolTipService.SetToolTip(ActionsButton, Loc.T("Acciones con lo seleccionado"));
         ToolTipService.SetToolTip(UploadButton, Loc.T("Subir archivos a esta carpeta"));
