@@ -23,9 +23,9 @@ internal sealed class PlacesView : AlbumsScreen
     public PlacesView()
     {
         ScreenTitle = Loc.T("Lugares");
-        // While the albums home is still reading the photos' GPS, the map takes them in as they come.
+        // While the library is still loading or the albums home is still reading the photos' GPS, the map takes them in as they come.
         _annos = Located();
-        if (_annos.Count == 0 && !GeoIndexService.Shared.Indexing)
+        if (_annos.Count == 0 && !GeoIndexService.Shared.Indexing && !PhotoLibraryStore.Shared.Loading)
         {
             Content = new EmptyState { Glyph = "\uE707", TitleKey = "Aún no hay fotos con ubicación" };
             return;
@@ -35,11 +35,13 @@ internal sealed class PlacesView : AlbumsScreen
         _map.Failed += _ => Content = new EmptyState { Glyph = "\uE707", TitleKey = "No se pudo cargar el mapa" };
         Loaded += (_, _) => _map.Start((AlbumMapFit.FitRegion(_annos) ?? MapRegion.Default).Bounds);
         GeoIndexService.Shared.PropertyChanged += OnGeoChanged;
+        PhotoLibraryStore.Shared.PropertyChanged += OnGeoChanged;
     }
 
     protected internal override void OnRemoved()
     {
         GeoIndexService.Shared.PropertyChanged -= OnGeoChanged;
+        PhotoLibraryStore.Shared.PropertyChanged -= OnGeoChanged;
         _map.Close();
     }
 
@@ -48,7 +50,7 @@ internal sealed class PlacesView : AlbumsScreen
 
     private void OnGeoChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(GeoIndexService.Revision)) return;
+        if (e.PropertyName is not (nameof(GeoIndexService.Revision) or nameof(PhotoLibraryStore.Items))) return;
         _annos = Located();
         if (_shown is var (region, columns)) PostClusters(region, columns);
     }

@@ -40,7 +40,8 @@ function toScreen(lat, lon) {
   return [map.clientWidth / 2 + dx, map.clientHeight / 2 + (Y(lat) - cy) * size];
 }
 
-function draw() {
+// Clusters the app sets (region = false) are only placed: the region goes back after a move, zoom, resize or fit.
+function draw(region = true) {
   const z = Math.min(MAX_ZOOM, Math.floor(zoom)), count = Math.pow(2, z);
   const size = TILE * Math.pow(2, zoom - z), full = world();
   const left = cx * full - map.clientWidth / 2, top = cy * full - map.clientHeight / 2;
@@ -64,7 +65,7 @@ function draw() {
     const [x, y] = toScreen(mark.lat, mark.lon);
     mark.el.style.left = `${x}px`; mark.el.style.top = `${y}px`;
   }
-  if (interactive) { clearTimeout(regionTimer); regionTimer = setTimeout(postRegion, 150); }
+  if (interactive && region) { clearTimeout(regionTimer); regionTimer = setTimeout(postRegion, 150); }
 }
 
 function postRegion() {
@@ -77,7 +78,7 @@ function postRegion() {
 function setMarks(list, make) {
   for (const mark of marks) mark.el.remove();
   marks = list.map(item => ({ lat: item.Latitude, lon: item.Longitude, el: map.appendChild(make(item)) }));
-  draw();
+  draw(false);
 }
 
 function place(p) {
@@ -105,7 +106,8 @@ function zoomAt(delta, px, py) {
 
 if (interactive) {
   let drag = null;
-  map.addEventListener("pointerdown", e => { drag = [e.clientX, e.clientY]; map.setPointerCapture(e.pointerId); });
+  // A press on a cluster is not captured, so its click reaches the cluster (and PlacesView), not the map.
+  map.addEventListener("pointerdown", e => { if (e.target.closest(".grupo")) return; drag = [e.clientX, e.clientY]; map.setPointerCapture(e.pointerId); });
   map.addEventListener("pointermove", e => {
     if (!drag) return;
     const full = world();
