@@ -313,7 +313,7 @@ public class SyncSearchJobTests
     /// <summary>The content model where the app keeps a downloaded one: the tiny test model
     /// (pixel_values [1,3,224,224] → mean colour → image_embeds [1,512]) padded to the pinned size
     /// with an unknown protobuf field, which ONNX Runtime skips.</summary>
-    private static void PlaceTinyModel()
+    internal static void PlaceTinyModel()
     {
         var model = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "tiny-clip.onnx"));
         byte[] tag = [0xC2, 0x3E];   // field 1000, length-delimited

@@ -10,6 +10,10 @@ using Windows.Storage.Streams;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
+using MetadataExtractor;
+using MetadataExtractor.Formats.Exif;
+using MetadataExtractor.Formats.Jpeg;
+
 using CaldeTo.Core.Account;
 using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Photos;
@@ -580,6 +584,9 @@ public sealed partial class ContentIndexer : ObservableObject
             }
 
             ImageAnalysis analysis = await ImageAnalyzer.AnalyzeAsync(pixels, recognizeText: true).ConfigureAwait(false);
+            // The metadata scan is read before the row is written, so a cancelled read leaves the
+            // photo pending.
+            ContentIndexStore.OriginalInfo original = await OriginalAsync(client, item, ct).ConfigureAwait(false);
             ContentIndexStore.Record record = new()
             {
                 Path = item.RelPath,
@@ -601,6 +608,7 @@ public sealed partial class ContentIndexer : ObservableObject
                 ColorGrid = analysis.ColorGrid,
             };
             await ContentIndexStore.Shared.UpsertAsync(record).ConfigureAwait(false);
+            await ContentIndexStore.Shared.SaveOriginalAsync(item.RelPath, original).ConfigureAwait(false);
             return sw.Elapsed.TotalMilliseconds;
         }
         catch (OperationCanceledException)
@@ -612,6 +620,39 @@ public sealed partial class ContentIndexer : ObservableObject
             SearchLog.Info($"[Index] {item.Name}: {e.Message}");
             return null;
         }
+    }
+
+    /// <summary>Escaneo de metadatos del original: tamaño y tipo del listado; ancho, alto y cámara de
+    /// la cabecera (primeros 128 KB), leída como GeoIndexService lee el GPS.</summary>
+    static async Task<ContentIndexStore.OriginalInfo> OriginalAsync(WebDavClient client, DavItem item, CancellationToken ct)
+    {
+        ContentIndexStore.OriginalInfo info = new() { FileSize = item.Size, FileType = item.ContentType };
+        try
+        {
+            byte[] head = await client.GetBytesAsync(item.RelPath, (0, 128 * 1024 - 1), null, ct).ConfigureAwait(false);
+            IReadOnlyList<MetadataExtractor.Directory> directories = ImageMetadataReader.ReadMetadata(new MemoryStream(head));
+            JpegDirectory? jpeg = directories.OfType<JpegDirectory>().FirstOrDefault();
+            ExifSubIfdDirectory? sub = directories.OfType<ExifSubIfdDirectory>().FirstOrDefault();
+            ExifIfd0Directory? ifd0 = directories.OfType<ExifIfd0Directory>().FirstOrDefault();
+            string make = ifd0?.GetString(ExifDirectoryBase.TagMake)?.Trim() ?? "";
+            string model = ifd0?.GetString(ExifDirectoryBase.TagModel)?.Trim() ?? "";
+            // As in the viewer's details: make and model, unless the model already names the make.
+            string camera = model.StartsWith(make, StringComparison.OrdinalIgnoreCase) ? model : $"{make} {model}".Trim();
+            return info with
+            {
+                // The JPEG frame header first, EXIF's pixel size for the other formats.
+                Width = Int(jpeg, JpegDirectory.TagImageWidth) ?? Int(sub, ExifDirectoryBase.TagExifImageWidth),
+                Height = Int(jpeg, JpegDirectory.TagImageHeight) ?? Int(sub, ExifDirectoryBase.TagExifImageHeight),
+                Camera = camera.Length > 0 ? camera : null,
+            };
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            return info;
+        }
+
+        static int? Int(MetadataExtractor.Directory? directory, int tag) =>
+            directory is not null && directory.TryGetInt32(tag, out int value) ? value : null;
     }
 
     /// <summary>Vista previa del servidor: sin caché ni reintentos.</summary>

@@ -148,7 +148,8 @@ public static class ImageAnalyzer
             if (!_faceDetectorTried)
             {
                 _faceDetectorTried = true;
-                if (FaceDetector.IsSupported)
+                // The Windows face detector only exists on Windows.
+                if (OperatingSystem.IsWindows() && FaceDetector.IsSupported)
                 {
                     _faceDetector = await FaceDetector.CreateAsync();
                     try { _faceDetector.MinDetectableFaceSize = new BitmapSize { Width = 20, Height = 20 }; }
@@ -196,8 +197,8 @@ public static class ImageAnalyzer
                 _ocrTried = true;
                 // Tries es-ES first and falls back to the profile languages; the log then notes
                 // which language was used.
-                _ocr = OcrEngine.TryCreateFromLanguage(new("es-ES"))
-                    ?? OcrEngine.TryCreateFromUserProfileLanguages();
+                _ocr = !OperatingSystem.IsWindows() ? null
+                    : OcrEngine.TryCreateFromLanguage(new("es-ES")) ?? OcrEngine.TryCreateFromUserProfileLanguages();
                 if (_ocr is null)
                     SearchLog.Info("[Index] Sin reconocimiento de texto: falta el paquete OCR de Windows (es-ES)");
                 else if (_ocr.RecognizerLanguage.LanguageTag != "es-ES")
