@@ -1,5 +1,6 @@
 using System.Net;
 using ImageMagick;
+using CaldeTo.Core.Photos;
 using CaldeTo.Core.WebDav;
 using CaldeTo.Stubs;
 using CaldeTo.Views.Viewer;

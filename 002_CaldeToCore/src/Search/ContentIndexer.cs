@@ -10,10 +10,6 @@ using Windows.Storage.Streams;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using MetadataExtractor;
-using MetadataExtractor.Formats.Exif;
-using MetadataExtractor.Formats.Jpeg;
-
 using CaldeTo.Core.Account;
 using CaldeTo.Core.Infrastructure;
 using CaldeTo.Core.Photos;
@@ -623,36 +619,13 @@ public sealed partial class ContentIndexer : ObservableObject
     }
 
     /// <summary>Escaneo de metadatos del original: tamaño y tipo del listado; ancho, alto y cámara de
-    /// la cabecera (primeros 128 KB), leída como GeoIndexService lee el GPS.</summary>
+    /// la cabecera, leída como la lee el panel de información del visor.</summary>
     static async Task<ContentIndexStore.OriginalInfo> OriginalAsync(WebDavClient client, DavItem item, CancellationToken ct)
     {
-        ContentIndexStore.OriginalInfo info = new() { FileSize = item.Size, FileType = item.ContentType };
-        try
-        {
-            byte[] head = await client.GetBytesAsync(item.RelPath, (0, 128 * 1024 - 1), null, ct).ConfigureAwait(false);
-            IReadOnlyList<MetadataExtractor.Directory> directories = ImageMetadataReader.ReadMetadata(new MemoryStream(head));
-            JpegDirectory? jpeg = directories.OfType<JpegDirectory>().FirstOrDefault();
-            ExifSubIfdDirectory? sub = directories.OfType<ExifSubIfdDirectory>().FirstOrDefault();
-            ExifIfd0Directory? ifd0 = directories.OfType<ExifIfd0Directory>().FirstOrDefault();
-            string make = ifd0?.GetString(ExifDirectoryBase.TagMake)?.Trim() ?? "";
-            string model = ifd0?.GetString(ExifDirectoryBase.TagModel)?.Trim() ?? "";
-            // As in the viewer's details: make and model, unless the model already names the make.
-            string camera = model.StartsWith(make, StringComparison.OrdinalIgnoreCase) ? model : $"{make} {model}".Trim();
-            return info with
-            {
-                // The JPEG frame header first, EXIF's pixel size for the other formats.
-                Width = Int(jpeg, JpegDirectory.TagImageWidth) ?? Int(sub, ExifDirectoryBase.TagExifImageWidth),
-                Height = Int(jpeg, JpegDirectory.TagImageHeight) ?? Int(sub, ExifDirectoryBase.TagExifImageHeight),
-                Camera = camera.Length > 0 ? camera : null,
-            };
-        }
-        catch (Exception e) when (e is not OperationCanceledException)
-        {
-            return info;
-        }
-
-        static int? Int(MetadataExtractor.Directory? directory, int tag) =>
-            directory is not null && directory.TryGetInt32(tag, out int value) ? value : null;
+        ViewerFileDetails? details = await ViewerFileDetails.ReadHeaderAsync(client, item.RelPath, ct).ConfigureAwait(false);
+        // A cancelled read comes back null like a failed one, and must leave the photo pending.
+        ct.ThrowIfCancellationRequested();
+        return new() { FileSize = item.Size, FileType = item.ContentType, Width = details?.Width, Height = details?.Height, Camera = details?.Camera };
     }
 
     /// <summary>Vista previa del servidor: sin caché ni reintentos.</summary>

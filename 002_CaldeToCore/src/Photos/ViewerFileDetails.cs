@@ -11,7 +11,7 @@ using CaldeTo.Core.Localization;
 using CaldeTo.Core.Net;
 using CaldeTo.Core.WebDav;
 
-namespace CaldeTo.Views.Viewer;
+namespace CaldeTo.Core.Photos;
 
 public sealed class ViewerFileDetails
 {
