@@ -180,6 +180,8 @@ public class CoreInfraJobTests
     public async Task The_transfers_queue_uploads_into_new_folders_and_downloads()
     {
         using var host = new CoreInfraHost();
+        // The queue and its progress posts run on one UI thread, as in the app.
+        using var ui = new SyncSearchJobTests.UiLoop();
         using var client = host.Client();
         var local = Path.Combine(host.DataRoot, "doc.pdf");
         File.WriteAllBytes(local, new byte[70_000]);
