@@ -191,6 +191,7 @@ internal static class AlbumActions
         // so a failed item stays visible.
         CaldeTo.Core.Photos.PhotoLibraryStore.Shared.Remove(gone);
         CaldeTo.Core.Albums.AlbumStore.Shared.PathsDeleted(gone);
+        CaldeTo.Core.Search.DriveIndexService.Shared.Remove(gone);
         return (ok, failed);
     }
 

@@ -704,6 +704,7 @@ public sealed partial class MediaViewerWindow
             SetBusy(null, null);
             PhotoLibraryStore.Shared.Remove(new[] { item.RelPath });
             AlbumStore.Shared.PathsDeleted(new[] { item.RelPath });
+            CaldeTo.Core.Search.DriveIndexService.Shared.Remove(new HashSet<string> { item.RelPath });
             // Other windows are notified before this list changes.
             MediaViewer.NotifyDeleted(item);
             _onDeleted?.Invoke(item);
