@@ -38,6 +38,7 @@ public sealed class GallerySegmented : UserControl
     readonly Border _thumb =
         new() { HorizontalAlignment = HorizontalAlignment.Left };
     readonly TranslateTransform _thumbMove = new();
+    Storyboard? _glide;
     readonly StackPanel _segments = new() { Orientation = Orientation.Horizontal };
     readonly List<Button> _buttons = [];
     readonly List<Rectangle> _dividers = [];
@@ -169,6 +170,8 @@ public sealed class GallerySegmented : UserControl
         _thumb.CornerRadius = Common.Corners.Of(5);
         if (!animated)
         {
+            _glide?.Stop();
+            _glide = null;
             _thumbMove.X = position.X;
             return;
         }
@@ -182,6 +185,7 @@ public sealed class GallerySegmented : UserControl
         Storyboard.SetTargetProperty(glide, "X");
         var storyboard = new Storyboard();
         storyboard.Children.Add(glide);
+        _glide = storyboard;
         storyboard.Begin();
     }
 }
