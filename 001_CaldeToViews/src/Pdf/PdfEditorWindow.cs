@@ -51,6 +51,7 @@ public sealed class PdfEditorWindow : Window
     List<Windows.Foundation.Point>? _stroke;
     Polyline? _live;
     bool _closed;
+    bool _saving;
 
     PdfEditorWindow(string path, string title, Action<string> onSave)
     {
@@ -148,10 +149,9 @@ public sealed class PdfEditorWindow : Window
         _closed = true;
         WindowHelpers.SetOwnerEnabled(_owner, true);
         App.Current.MainWindow?.ShowAndActivate();
-        // Any save running on a worker thread captured the document before this; disposing here
-        // assumes Save has already finished, since Save closes the window itself only after
-        // writing.
-        _doc?.Dispose();
+        // Any save running on a worker thread captured the document before this; while it runs,
+        // Save keeps the document and disposes it once writing has finished.
+        if (!_saving) _doc?.Dispose();
         _doc = null;
     }
 
@@ -533,11 +533,18 @@ public sealed class PdfEditorWindow : Window
     async void Save()
     {
         var doc = _doc;
-        if (doc == null) return;
+        if (doc == null || _saving) return;
+        _saving = true;
         var name = FilesFormat.LocalName(System.IO.Path.GetFileName(_path));
         var output = System.IO.Path.Combine(Core.Infrastructure.AppPaths.Temp,
             Guid.NewGuid().ToString("N") + "-" + name);
         var saved = await System.Threading.Tasks.Task.Run(() => doc.Save(output));
+        _saving = false;
+        if (_closed)
+        {
+            doc.Dispose();
+            return;
+        }
         if (!saved)
         {
             var failure = new ContentDialog
