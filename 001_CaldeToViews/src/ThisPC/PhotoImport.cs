@@ -131,6 +131,11 @@ public static class PhotoImport
         {
             dialog.Hide();
         }
+        catch
+        {
+            dialog.Hide();
+            throw;
+        }
     }
 
     private static async Task<PhotoImportSource?> ChooseSource(XamlRoot root, IReadOnlyList<PhotoImportSource> sources)
