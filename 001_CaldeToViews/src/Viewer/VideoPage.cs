@@ -37,6 +37,7 @@ internal sealed class VideoPage : Grid
     /// blocks the other.
     /// </summary>
     private bool _ready, _failed;
+    private bool _starting;
 
     /// <summary>The player this page owns (null before it is created and after Teardown) — the
     /// controller's taps/keys act on it when this page is the visible slot.</summary>
@@ -80,9 +81,10 @@ internal sealed class VideoPage : Grid
 
     private async Task StartAsync()
     {
-        // This guard only catches the second load after the first has assigned _player; two loads
-        // racing through the await can each create a player.
-        if (_player != null) return;
+        // This guard also catches a second load while the first is still awaiting player
+        // creation, so only one player is ever created.
+        if (_player != null || _starting) return;
+        _starting = true;
         var client = _viewer.Client;
         if (client == null) { ShowFailure(); return; }   // a withdrawn account never looks "still loading"
         var ct = _cts.Token;
