@@ -23,6 +23,9 @@ public sealed partial class GeoIndexService : ObservableObject
     public static GeoIndexService Shared { get; } = new();
 
     private Dictionary<string, double[]> _coords;
+    // Photos whose read failed in this session. They are not stored, so a later session reads them
+    // again, and not retried now, so the rebuild that follows a pass does not start another at once.
+    private readonly HashSet<string> _unread = new();
     private static string FilePath => Path.Combine(AppPaths.Caches, "geoindex.json");
 
     private GeoIndexService()
@@ -74,7 +77,7 @@ public sealed partial class GeoIndexService : ObservableObject
         // One pass at a time; a second call while indexing returns at once without queuing its
         // items.
         if (Indexing) return;
-        var todo = items.Where(i => i.IsImage && !i.HasServerLocation && !_coords.ContainsKey(i.RelPath)).ToList();
+        var todo = items.Where(i => i.IsImage && !i.HasServerLocation && !_coords.ContainsKey(i.RelPath) && !_unread.Contains(i.RelPath)).ToList();
         if (todo.Count == 0) return;
 
         var pass = new CancellationTokenSource();
@@ -85,11 +88,11 @@ public sealed partial class GeoIndexService : ObservableObject
             foreach (var batch in todo.Chunk(4))
             {
                 if (pass.IsCancellationRequested) break;
-                var got = await Task.WhenAll(batch.Select(i => FetchGpsAsync(client, i.RelPath, pass.Token)));
+                var got = await Task.WhenAll(batch.Select(i => TryFetchGpsAsync(client, i.RelPath, pass.Token)));
                 // Checked again after the await so a ClearAll during the fetch cannot write old
                 // coordinates into the freshly emptied map.
                 if (pass.IsCancellationRequested) break;
-                for (int i = 0; i < batch.Length; i++) { _coords[batch[i].RelPath] = got[i] is { } p ? [p.Latitude, p.Longitude] : []; ProgressDone++; }
+                for (int i = 0; i < batch.Length; i++) { if (got[i].Ok) _coords[batch[i].RelPath] = got[i].Point is { } p ? [p.Latitude, p.Longitude] : []; else _unread.Add(batch[i].RelPath); ProgressDone++; }
                 Revision++;
                 Persist();
             }
@@ -105,7 +108,13 @@ public sealed partial class GeoIndexService : ObservableObject
             var bytes = await client.GetBytesAsync(relPath, (0, 128 * 1024 - 1), null, ct).ConfigureAwait(false);
             return ReadGps(bytes);
         }
-        catch { return null; }
+        catch when (ct.IsCancellationRequested) { return null; }
+    }
+
+    private static async Task<(bool Ok, GeoPoint? Point)> TryFetchGpsAsync(WebDavClient client, string relPath, CancellationToken ct)
+    {
+        try { return (true, await FetchGpsAsync(client, relPath, ct).ConfigureAwait(false)); }
+        catch { return (false, null); }
     }
 
     public static GeoPoint? ReadGps(byte[] bytes)
@@ -135,6 +144,7 @@ public sealed partial class GeoIndexService : ObservableObject
     {
         _pass?.Cancel();
         _coords = new();
+        _unread.Clear();
         Revision++;
         try { File.Delete(FilePath); } catch { }
     }
