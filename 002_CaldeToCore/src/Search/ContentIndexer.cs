@@ -285,9 +285,12 @@ public sealed partial class ContentIndexer : ObservableObject
         }
         catch (Exception e)
         {
-            // An exception leaves ModelState unchanged, so a Downloading state stays set and
-            // blocks RetryModel.
+            // A Downloading state is cleared so PrepareModel and RetryModel can try again.
             SearchLog.Info($"❌ [Index] {e.Message}");
+            if (ModelState == AnalysisModelState.Downloading)
+            {
+                SetModelState(cts.IsCancellationRequested ? AnalysisModelState.Unknown : AnalysisModelState.Failed);
+            }
             return;
         }
         // Cancellation is checked after EnsureAsync returns. Leaving the state as Downloading
