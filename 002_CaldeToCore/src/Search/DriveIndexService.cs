@@ -61,7 +61,7 @@ public sealed partial class DriveIndexService : ObservableObject
         // Switching accounts loads that account's cached index first, so search has results while
         // the crawl runs; on a cache miss the old index stays visible.
         if (key != _indexedAccount) LoadFromDisk(key);
-        if (_lastRefresh is { } last &&
+        if (key == _indexedAccount && _lastRefresh is { } last &&
             DateTimeOffset.UtcNow - last <= (maxAge ?? TimeSpan.FromSeconds(300)))
             return;
         Refresh(session);
