@@ -247,7 +247,8 @@ public sealed class FolderSyncEngine
         // Files gone from disk. If the same bytes also appear under a *new*
         // name, it's a rename/move — carry it over with one server-side MOVE
         // instead of losing the link and re-uploading the whole file.
-        var gone = index.Keys.Where(k => !local.ContainsKey(k) && !unstable.Contains(k)).ToList();
+        var gone = index.Keys.Where(k => !local.ContainsKey(k) && !unstable.Contains(k)
+            && !unstable.Any(p => p.EndsWith('/') && ("/" + k).StartsWith(p, StringComparison.Ordinal))).ToList();
         // Only files with no index entry can be rename targets; a changed file at a known path
         // keeps its own upload.
         if (gone.Count > 0 && toUpload.Count > 0)
@@ -389,7 +390,7 @@ public sealed class FolderSyncEngine
         _center.RefreshCounts(src.Id);
         _center.EngineDidChange();
         // Recently written files were skipped, so another scan picks them up once they settle.
-        if (unstable.Count > 0) ScheduleScan(6);
+        if (unstable.Any(k => !k.EndsWith('/'))) ScheduleScan(6);
     }
 
     // MARK: - paths
@@ -447,10 +448,17 @@ public sealed class FolderSyncEngine
         var now = DateTime.UtcNow;
         var options = new EnumerationOptions
         {
-            IgnoreInaccessible = true,
+            IgnoreInaccessible = false,
             AttributesToSkip = FileAttributes.None,   // keep Hidden-filtering manual
             RecurseSubdirectories = false,
         };
+        // A folder that could not be read in full is recorded as a path prefix ending in '/', so
+        // the files it held are not taken as gone in this pass.
+        void MarkUnread(string d)
+        {
+            var r = Path.GetRelativePath(root, d).Replace('\\', '/').Trim('/').Normalize(NormalizationForm.FormC);
+            unstable.Add(r == "." ? "/" : "/" + r + "/");
+        }
         var stack = new Stack<string>();
         stack.Push(root);
         while (stack.Count > 0)
@@ -458,12 +466,13 @@ public sealed class FolderSyncEngine
             var dir = stack.Pop();
             IEnumerator<FileSystemInfo> entries;
             try { entries = new DirectoryInfo(dir).EnumerateFileSystemInfos("*", options).GetEnumerator(); }
-            catch { continue; }
+            catch (DirectoryNotFoundException) { continue; }
+            catch { MarkUnread(dir); continue; }
             using var e = entries;
             while (true)
             {
                 // A read error mid-folder stops that folder only; entries already seen are kept.
-                try { if (!e.MoveNext()) break; } catch { break; }
+                try { if (!e.MoveNext()) break; } catch { MarkUnread(dir); break; }
                 var info = e.Current;
                 FileAttributes attrs;
                 try { attrs = info.Attributes; } catch { continue; }
