@@ -207,10 +207,10 @@ public sealed class PicturesPhotoProvider : IPhotoAssetProvider
             }
         }
 
-        // Newest first by file write time. The path is NFC-normalised so the same file gets the
-        // same Id whatever Unicode form the file system reports.
+        // Newest first by file write time. The Id is the path exactly as the file system reports
+        // it, so it can be opened again later.
         return files.OrderByDescending(f => f.utc)
-            .Select(f => new AssetStub(f.path.Normalize(System.Text.NormalizationForm.FormC), new DateTimeOffset(f.utc, TimeSpan.Zero), f.video))
+            .Select(f => new AssetStub(f.path, new DateTimeOffset(f.utc, TimeSpan.Zero), f.video))
             .ToList();
     }
 
