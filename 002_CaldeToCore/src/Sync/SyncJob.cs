@@ -22,7 +22,7 @@ public sealed class SyncJob
     /// <summary>Stable identity of the job (R29102-00-14): a job can be retried or
     /// deferred, and the same path can have several jobs, so the identity can't be
     /// the path.</summary>
-    public Guid Id { get; } = Guid.NewGuid();
+    public Guid Id { get; private init; } = Guid.NewGuid();
 
     /// <summary>Sync source the job belongs to. It tells jobs of one source apart from
     /// another source's sharing the same path.</summary>
@@ -53,6 +53,7 @@ public sealed class SyncJob
     /// new attempt with its backoff already scheduled.</summary>
     public SyncJob Retry(DateTimeOffset notBefore) => new()
     {
+        Id = Id,
         SourceId = SourceId,
         Name = Name,
         Size = Size,
