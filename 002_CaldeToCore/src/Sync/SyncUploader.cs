@@ -218,7 +218,7 @@ public sealed partial class SyncUploader
         if (error is SyncUploadException u)
             return u.Kind == SyncUploadErrorKind.Rejected
                 ? u.Code >= 500 || u.Code is 409 or 423   // transitoria; el resto de 4xx es definitivo
-                : u.Kind == SyncUploadErrorKind.Cancelled && u.Code == UserCancelled;
+                : u.Kind == SyncUploadErrorKind.Cancelled && u.Code != UserCancelled;
 
         if (error is WebDavException dav)
             return dav.Kind == WebDavErrorKind.Http && (dav.StatusCode >= 500 || dav.StatusCode == 423);
