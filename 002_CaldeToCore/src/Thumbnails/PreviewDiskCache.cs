@@ -96,7 +96,7 @@ public sealed class PreviewDiskCache
         {
             if (total <= MaxBytes) break;
             // A file that cannot be deleted is skipped and its size stays counted in the total.
-            try { file.Delete(); total -= file.Length; } catch { }
+            try { long len = file.Length; file.Delete(); total -= len; } catch { }
         }
     }
 }
