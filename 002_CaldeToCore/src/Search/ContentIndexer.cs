@@ -626,8 +626,9 @@ public sealed partial class ContentIndexer : ObservableObject
     static async Task<ContentIndexStore.OriginalInfo> OriginalAsync(WebDavClient client, DavItem item, CancellationToken ct)
     {
         ViewerFileDetails? details = await ViewerFileDetails.ReadHeaderAsync(client, item.RelPath, ct).ConfigureAwait(false);
-        // A cancelled read comes back null like a failed one, and must leave the photo pending.
+        // A cancelled or failed read comes back null, and must leave the photo pending.
         ct.ThrowIfCancellationRequested();
+        if (details == null) throw new IOException("Cabecera no leída");
         return new() { FileSize = item.Size, FileType = item.ContentType, Width = details?.Width, Height = details?.Height, Camera = details?.Camera };
     }
 
