@@ -1,6 +1,7 @@
 using System.Net;
 using CaldeTo.Core.Search;
 using CaldeTo.Core.Sync;
+using CaldeTo.Core.Transfers;
 using CaldeTo.Core.WebDav;
 
 namespace CaldeTo.Tests;
@@ -20,6 +21,20 @@ public class SyncSearchRuleTests
             if (request.Method != HttpMethod.Put || !Full) return base.SendAsync(request, ct);
             Interlocked.Increment(ref Refused);
             return Task.FromResult(new HttpResponseMessage((HttpStatusCode)507));
+        }
+    }
+
+    /// <summary>A cloud whose PUTs never answer; only cancelling one ends it.</summary>
+    private sealed class StalledCloud() : DelegatingHandler(new SocketsHttpHandler())
+    {
+        public int Puts;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.Method != HttpMethod.Put) return await base.SendAsync(request, ct);
+            Interlocked.Increment(ref Puts);
+            await Task.Delay(Timeout.Infinite, ct);
+            throw new OperationCanceledException(ct);
         }
     }
 
@@ -61,6 +76,49 @@ public class SyncSearchRuleTests
         {
             await ui.Run(() => { center.Remove(id); center.Stop(); return 0; });
         }
+    }
+
+    [Fact]
+    public async Task An_upload_the_user_cancels_is_not_sent_again()
+    {
+        using var host = new CoreInfraHost();
+        var session = await SyncSearchJobTests.SignInAsync();
+        using var ui = new SyncSearchJobTests.UiLoop();
+        var local = Directory.CreateTempSubdirectory("pc-folder-").FullName;
+        SyncSearchJobTests.Write(local, "a.txt", "uno", -60);
+        var center = SyncCenter.Shared;
+        var cloud = new StalledCloud();
+        var id = await ui.Run(() =>
+        {
+            center.Start(session);
+            center.Uploader.Client = new WebDavClient(session.Client!.Auth, cloud);
+            center.AddFolders([local]);
+            return center.FolderSources.Single(s => s.LocalPath == PcFolders.Standardize(local)).Id;
+        });
+        try
+        {
+            await CoreInfraHost.Until(() => cloud.Puts == 1);
+            // What the cancel button on the upload's row in the transfers list does.
+            await ui.Run(() => { TransferQueue.Shared.Transfers.First(t => t.Name == "a.txt").Cancel(); return 0; });
+            await SyncSearchJobTests.Until(() => ui.Run(() => center.Uploader.PendingCount(id) == 0));
+            Assert.Equal(1, cloud.Puts);
+        }
+        finally
+        {
+            await ui.Run(() => { center.Remove(id); center.Stop(); return 0; });
+        }
+    }
+
+    [Fact]
+    public async Task A_photo_named_in_decomposed_unicode_is_listed_and_handed_over_from_its_own_path()
+    {
+        var pictures = Directory.CreateTempSubdirectory("pictures-").FullName;
+        var path = Path.Combine(pictures, "Espan\u0303a.jpg");
+        File.WriteAllBytes(path, [0xFF, 0xD8, 0xFF, 0xD9]);
+        var provider = new PicturesPhotoProvider(() => [pictures], () => []);
+
+        var asset = Assert.Single(provider.Details(provider.AssetList(includeVideos: false)));
+        Assert.Equal((path, false), await provider.ExportOriginalAsync(asset, default));
     }
 
     [Fact]
