@@ -285,9 +285,12 @@ public sealed partial class ContentIndexer : ObservableObject
         }
         catch (Exception e)
         {
-            // An exception leaves ModelState unchanged, so a Downloading state stays set and
-            // blocks RetryModel.
+            // A Downloading state is cleared so PrepareModel and RetryModel can try again.
             SearchLog.Info($"❌ [Index] {e.Message}");
+            if (ModelState == AnalysisModelState.Downloading)
+            {
+                SetModelState(cts.IsCancellationRequested ? AnalysisModelState.Unknown : AnalysisModelState.Failed);
+            }
             return;
         }
         // Cancellation is checked after EnsureAsync returns. Leaving the state as Downloading
@@ -623,8 +626,9 @@ public sealed partial class ContentIndexer : ObservableObject
     static async Task<ContentIndexStore.OriginalInfo> OriginalAsync(WebDavClient client, DavItem item, CancellationToken ct)
     {
         ViewerFileDetails? details = await ViewerFileDetails.ReadHeaderAsync(client, item.RelPath, ct).ConfigureAwait(false);
-        // A cancelled read comes back null like a failed one, and must leave the photo pending.
+        // A cancelled or failed read comes back null, and must leave the photo pending.
         ct.ThrowIfCancellationRequested();
+        if (details == null) throw new IOException("Cabecera no leída");
         return new() { FileSize = item.Size, FileType = item.ContentType, Width = details?.Width, Height = details?.Height, Camera = details?.Camera };
     }
 
