@@ -539,7 +539,7 @@ public sealed partial class ContentIndexer : ObservableObject
         UpdateStatus();
     }
 
-    /// <summary>Espejo para las superficies de la app (paso 6).</summary>
+    /// <summary>Espejo para las superficies de la app.</summary>
     void UpdateStatus()
     {
         ContentAnalysisStatus status = ContentAnalysisStatus.Shared;

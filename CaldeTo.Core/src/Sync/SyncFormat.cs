@@ -3,7 +3,7 @@ using CaldeTo.Core.Localization;
 
 namespace CaldeTo.Core.Sync;
 
-/// <summary>Same-formatting helpers for the monitor's surfaces (R6): relative age,
+/// <summary>Same-formatting helpers for the monitor's surfaces: relative age,
 /// robust counts, in plain words.</summary>
 public static class SyncFormat
 {
@@ -69,7 +69,7 @@ public static class SyncFormat
         };
     }
 
-    /// <summary>Robust count for the UI (R5): real numbers only, with the active
+    /// <summary>Robust count for the UI: real numbers only, with the active
     /// culture (“1.243” in es, “1,243” in en). Below ten thousand in es and gl, the plain
     /// digits. Bytes and timestamps bypass this helper: they're honest identifiers.</summary>
     public static string Count(long n)

@@ -1,6 +1,6 @@
 namespace CaldeTo.Core.Sync;
 
-/// <summary>Work the sync engine executes serially (R29102-00-09): hash, existence check
+/// <summary>Work the sync engine executes serially: hash, existence check
 /// and upload.</summary>
 /// <remarks>
 /// - Prepare executes on the queue's thread. Returns (File, IsTemporary): the local file
@@ -14,12 +14,12 @@ namespace CaldeTo.Core.Sync;
 ///   and in cancellation).
 /// - Precheck is an optional second check executed just before the upload: Prepare's
 ///   result may be stale by then, so this detects a file that would overwrite one
-///   that already exists (R3). Returns the remote path of what's already there, or null
+///   that already exists. Returns the remote path of what's already there, or null
 ///   when it's OK to upload.
 /// </remarks>
 public sealed class SyncJob
 {
-    /// <summary>Stable identity of the job (R29102-00-14): a job can be retried or
+    /// <summary>Stable identity of the job: a job can be retried or
     /// deferred, and the same path can have several jobs, so the identity can't be
     /// the path.</summary>
     public Guid Id { get; private init; } = Guid.NewGuid();
@@ -36,17 +36,17 @@ public sealed class SyncJob
     /// </summary>
     public long Size { get; init; }
 
-    /// <summary>Remote folder of the sync (RemotePath in R29102).</summary>
+    /// <summary>Remote folder of the sync.</summary>
     public required string RemotePath { get; init; }
 
     /// <summary>Modification date of the file.</summary>
     public required DateTimeOffset Mtime { get; init; }
 
     /// <summary>Attempt number (0 the first time, counts up with each retry). Needed so
-    /// backoff doesn't depend on how much the engine re-queues (R29102-00-14).</summary>
+    /// backoff doesn't depend on how much the engine re-queues.</summary>
     public int Attempts { get; private init; }
 
-    /// <summary>Earliest moment at which the engine's worker may take the job (R29102-00-14).</summary>
+    /// <summary>Earliest moment at which the engine's worker may take the job.</summary>
     public DateTimeOffset NotBefore { get; private init; } = DateTimeOffset.MinValue;
 
     /// <summary>Returns the job to the queue marked for a given retry: same intention,
@@ -71,7 +71,7 @@ public sealed class SyncJob
     public required Func<CancellationToken, Task<(string File, bool IsTemporary)>> Prepare { get; init; }
 
     /// <summary>Optional second existence check just before the upload: returns the remote path
-    /// of what's already in the cloud, or null when it's OK to upload (R3).</summary>
+    /// of what's already in the cloud, or null when it's OK to upload.</summary>
     public Func<CancellationToken, Task<string?>>? Precheck { get; init; }
 
     /// <summary>Executed on the queue's thread, whatever came out of it:

@@ -4,7 +4,7 @@ namespace CaldeTo.Core.Sync;
 
 /// <summary>How an upload refusal arrived — classified while the cause is still at hand,
 /// so the conclusions (keep the queue, pause, diagnose) don't have to read Spanish
-/// strings back to reconstruct the answer (R2026-05-04-A/S).</summary>
+/// strings back to reconstruct the answer.</summary>
 public enum SyncUploadErrorKind
 {
     // The reasons an upload ends without the photo arriving, and Cancel under a name of its own:
