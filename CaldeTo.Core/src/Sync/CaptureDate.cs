@@ -33,7 +33,7 @@ public static class CaptureDate
                     System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime wall)) continue;
             // 0x9011 is the EXIF OffsetTimeOriginal tag, for example "+02:00". If it is missing or
             // invalid, the PC's offset at that wall time is used, DST included.
-            if (TryOffset(exif.GetString(0x9011), out TimeSpan offset)) return new DateTimeOffset(wall, offset);
+            if (TryOffset(exif.GetString(ExifDirectoryBase.TagTimeZoneOriginal), out TimeSpan offset)) return new DateTimeOffset(wall, offset);
             return new DateTimeOffset(wall, TimeZoneInfo.Local.GetUtcOffset(wall));
         }
         return null;
@@ -44,13 +44,13 @@ public static class CaptureDate
     {
         foreach (QuickTimeMetadataHeaderDirectory meta in dirs.OfType<QuickTimeMetadataHeaderDirectory>())
         {
-            if (ParseIso(meta.GetString(7)) is { } parsed) return parsed;
+            if (ParseIso(meta.GetString(QuickTimeMetadataHeaderDirectory.TagCreationDate)) is { } parsed) return parsed;
         }
         foreach (QuickTimeMovieHeaderDirectory movie in dirs.OfType<QuickTimeMovieHeaderDirectory>())
         {
             // A value of 1970 or earlier is taken to mean the header had no real date and is
             // ignored.
-            if (movie.TryGetDateTime(3, out DateTime utc) && utc.Year > 1970)
+            if (movie.TryGetDateTime(QuickTimeMovieHeaderDirectory.TagCreated, out DateTime utc) && utc.Year > 1970)
                 return new DateTimeOffset(DateTime.SpecifyKind(utc, DateTimeKind.Utc));
         }
         return null;
