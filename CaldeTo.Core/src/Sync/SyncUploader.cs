@@ -353,16 +353,16 @@ public sealed partial class SyncUploader
 
         try
         {
-            string? converted;
-            bool protect;
+            string? file;
+            bool isTemporary;
             // El prepare es del job (puede dejar un temporal, que este finally borra).
             try
             {
-                (converted, protect) = await job.Prepare(ct).ConfigureAwait(false);
+                (file, isTemporary) = await job.Prepare(ct).ConfigureAwait(false);
                 // The result of Prepare is stored before anything else can throw. The finally
                 // block can then still delete the temporary file when a later step fails or is
                 // cancelled.
-                prepared = (converted, protect);
+                prepared = (file, isTemporary);
                 // Cancellation requested during Prepare stops the job here, before any folder is
                 // created or any PUT is sent.
                 ct.ThrowIfCancellationRequested();
@@ -371,14 +371,14 @@ public sealed partial class SyncUploader
                 string folder = DavPath.ParentOf(job.RemotePath);
                 await EnsureFolderAsync(folder, client).ConfigureAwait(false);
 
-                try { await PutAsync(converted, job.RemotePath, job.Mtime, client, transfer, ct).ConfigureAwait(false); }
+                try { await PutAsync(file, job.RemotePath, job.Mtime, client, transfer, ct).ConfigureAwait(false); }
                 catch (SyncUploadException ex) when (ex.Kind == SyncUploadErrorKind.Rejected && ex.Code == 409)
                 {
                     // 409 con la carpeta en caché: la borraron mientras tanto. Se olvida,
                     // se recrea y se repite el PUT una vez.
                     ForgetFolder(client.Auth.User + "|" + folder);
                     await EnsureFolderAsync(folder, client).ConfigureAwait(false);
-                    await PutAsync(converted, job.RemotePath, job.Mtime, client, transfer, ct).ConfigureAwait(false);
+                    await PutAsync(file, job.RemotePath, job.Mtime, client, transfer, ct).ConfigureAwait(false);
                 }
                 return SyncOutcome.Uploaded(job.RemotePath);
             }
