@@ -40,10 +40,10 @@ public sealed class PhotosSyncEngine
     {
         // A change to the folder choice, or to whether videos are included, alters which assets
         // the library yields and needs a new scan; a folder change alone also needs new watchers.
-        bool folders = newSource.IncludeVideos != Source.IncludeVideos || !(newSource.PhotoFolders ?? []).SequenceEqual(Source.PhotoFolders ?? []);
-        bool choice = !(newSource.PhotoFolders ?? []).SequenceEqual(Source.PhotoFolders ?? []);
+        bool needsScan = newSource.IncludeVideos != Source.IncludeVideos || !(newSource.PhotoFolders ?? []).SequenceEqual(Source.PhotoFolders ?? []);
+        bool foldersChanged = !(newSource.PhotoFolders ?? []).SequenceEqual(Source.PhotoFolders ?? []);
         Source = newSource;
-        if (choice)
+        if (foldersChanged)
         {
             (_provider as PicturesPhotoProvider)?.RefreshWatchers();
             // Choosing folders can grant access, so a NeedsAccess phase is reset and
@@ -53,7 +53,7 @@ public sealed class PhotosSyncEngine
             _center.EngineDidChange();
             return;
         }
-        if (folders) ScheduleScan(0.5);
+        if (needsScan) ScheduleScan(0.5);
     }
 
     public PhotoAuthorization Authorization => _provider.Authorization;
