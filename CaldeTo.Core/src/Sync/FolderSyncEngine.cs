@@ -144,16 +144,16 @@ public sealed class FolderSyncEngine
         var cts = _scan = new CancellationTokenSource();
         _ = Run(client, cts);  // long-running: keep it off the debounce chain
 
-        async Task Run(WebDavClient c, CancellationTokenSource token)
+        async Task Run(WebDavClient c, CancellationTokenSource scan)
         {
-            try { await ScanAsync(c, token.Token); }
-            catch (Exception ex) when (!token.IsCancellationRequested)
+            try { await ScanAsync(c, scan.Token); }
+            catch (Exception ex) when (!scan.IsCancellationRequested)
             {
                 Log.Write("Sync", $"repaso de {Source.Name}: {ex.Message}");
             }
             catch { }
             // Clears the slot only if no newer scan has replaced this one.
-            if (_scan == token) _scan = null;
+            if (_scan == scan) _scan = null;
             if (_rescanRequested)
             {
                 _rescanRequested = false;
