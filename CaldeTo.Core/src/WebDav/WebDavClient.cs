@@ -264,7 +264,7 @@ public sealed class WebDavClient : IDisposable
         var xml = Encoding.UTF8.GetString(await Net.Http.ReadBodyAsync(resp, timeout, ct).ConfigureAwait(false));
         // A missing or unparsable tag reads as 0; a negative available value, such as the server's
         // unknown/unlimited marker, is also shown as 0 free.
-        long used = of(xml, "quota-used-bytes"), free = Math.Max(of(xml, "quota-available-bytes"), 0);
+        long used = ReadLongProperty(xml, "quota-used-bytes"), free = Math.Max(ReadLongProperty(xml, "quota-available-bytes"), 0);
         return (used, free);
     }
 
@@ -272,7 +272,7 @@ public sealed class WebDavClient : IDisposable
     /// Plain text search for the "d:" prefix only; a reply that uses another namespace prefix
     /// yields 0.
     /// </summary>
-    internal static long of(string xml, string tag)
+    internal static long ReadLongProperty(string xml, string tag)
     {
         var open = "<d:" + tag + ">"; var close = "</d:" + tag + ">";
         int s = xml.IndexOf(open, StringComparison.Ordinal); if (s < 0) return 0;
