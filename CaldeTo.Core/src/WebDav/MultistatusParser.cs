@@ -138,8 +138,8 @@ internal static class MultistatusParser
                         };
                         // Coordinates are set only when both parse and pass IsValidCoordinate;
                         // otherwise both stay unset.
-                        if (lat is { } la2 && lon is { } lo2 && DavItem.IsValidCoordinate(la2, lo2))
-                            item = item with { Latitude = la2, Longitude = lo2 };
+                        if (lat is { } latitude && lon is { } longitude && DavItem.IsValidCoordinate(latitude, longitude))
+                            item = item with { Latitude = latitude, Longitude = longitude };
                         items.Add(item);
                         break;
                     }
