@@ -35,11 +35,10 @@ namespace CaldeTo.Core.Net
 
         public static HttpClient CreateClient(HttpMessageHandler? handler = null)
         {
-            var client = new HttpClient(handler ?? CreateHandler(), disposeHandler: true)
+            return new HttpClient(handler ?? CreateHandler(), disposeHandler: true)
             {
                 Timeout = Timeout.InfiniteTimeSpan // acotado por operación
             };
-            return client;
         }
 
         /// <summary>
