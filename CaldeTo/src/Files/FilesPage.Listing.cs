@@ -21,6 +21,12 @@ namespace CaldeTo.Views.Files;
 public sealed partial class FilesPage : Page
 {
     /// <summary>
+    /// Membership is case-sensitive because the set uses the default string comparer.
+    /// </summary>
+    public static readonly HashSet<string> HiddenRootFolders =
+        new() { "thumb" };
+
+    /// <summary>
     /// Loads CurrentRel in two phases: any cached listing is painted at once, then the server
     /// listing replaces it. A newer call cancels the previous one through _loadCts, and results for
     /// a folder the user has already left are dropped.

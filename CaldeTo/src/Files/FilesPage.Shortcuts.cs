@@ -8,12 +8,6 @@ namespace CaldeTo.Views.Files;
 public sealed partial class FilesPage : Page
 {
     /// <summary>
-    /// Membership is case-sensitive because the set uses the default string comparer.
-    /// </summary>
-    public static readonly HashSet<string> HiddenRootFolders =
-        new() { "thumb" };
-
-    /// <summary>
     /// Sets up a <see cref="KeyboardAccelerator"/>,
     /// which on <see cref="KeyboardAccelerator.Invoked"/> will run the given <paramref name="action"/>.
     /// </summary>
