@@ -397,8 +397,8 @@ public sealed partial class FilesPage
         HeaderRow.Children.Add(grip);
 
         // One row = list + footer; the side preview sits over the two, full height.
-        ListArea.SizeChanged += (_, _) => ApplyPreviewLayout(); // availability may change with the width
-        FileList.Loaded += (_, _) => ApplyPreviewLayout();       // the list's ScrollViewer only exists after loading
+        ListArea.SizeChanged += (_, _) => ApplyColumnLayout(); // availability may change with the width
+        FileList.Loaded += (_, _) => ApplyColumnLayout();       // the list's ScrollViewer only exists after loading
 
         UpdateHeader();
     }
@@ -413,13 +413,13 @@ public sealed partial class FilesPage
         if (_fitting) return; // widths set by a fit to the list are not the user's
         _columns.UserNameWidth = _columns.Name.Value;
         AppSettings.Set("files.nameWidth", _columns.Name.Value);
-        ApplyPreviewLayout();
+        ApplyColumnLayout();
     }
 
     private bool _fitting;
 
     /// <summary>Fits the columns to the list's width, gives the header the same widths and lays the stripes.</summary>
-    private void ApplyPreviewLayout()
+    private void ApplyColumnLayout()
     {
         _fitting = true;
         try { _columns.Layout(ListArea.ActualWidth); }

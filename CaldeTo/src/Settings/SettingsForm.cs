@@ -143,7 +143,7 @@ public static class SettingsForm
             var applied = set(sw.IsOn);
             if (applied != sw.IsOn) { updating = true; sw.IsOn = applied; updating = false; }
         };
-        AutomationProperties(sw, title);
+        SetAccessibleName(sw, title);
         toggle = sw;
         return Row(title, subtitle, sw);
     }
@@ -211,6 +211,6 @@ public static class SettingsForm
     };
 
     /// Names the control for the screen reader without restyling it.
-    private static void AutomationProperties(DependencyObject element, string name) =>
+    private static void SetAccessibleName(DependencyObject element, string name) =>
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(element, name);
 }

@@ -104,13 +104,13 @@ namespace CaldeTo.Views.ThisPC
             titles.Children.Add(_line);
             Grid.SetColumn(titles, 1);
             head.Children.Add(titles);
-            var head2 = new PlainButton { Content = head };
-            head2.Click += (_, _) =>
+            var headButton = new PlainButton { Content = head };
+            headButton.Click += (_, _) =>
             {
                 Core.Account.AppNavigator.Shared.Selection = Core.Account.SidebarItem.ThisPC;
                 App.Current.ShowMainWindow();
             };
-            Children.Add(head2);
+            Children.Add(headButton);
             Children.Add(_rows);
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             _pause.Click += (_, _) => Sync.Paused = !Sync.Paused;
