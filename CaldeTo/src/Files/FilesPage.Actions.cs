@@ -357,8 +357,8 @@ public sealed partial class FilesPage
     {
         // Columns + a grip at the right edge of the Name column (over the separator line) to resize it.
         HeaderRow.ColumnDefinitions.Add(new() { Width = _columns.Name });
-        HeaderRow.ColumnDefinitions.Add(new() { Width = new GridLength(90) });
-        HeaderRow.ColumnDefinitions.Add(new() { Width = new GridLength(160) });
+        HeaderRow.ColumnDefinitions.Add(new() { Width = new GridLength(FilesColumns.SizeWidth) });
+        HeaderRow.ColumnDefinitions.Add(new() { Width = new GridLength(FilesColumns.ModifiedWidth) });
         HeaderRow.ColumnDefinitions.Add(new() { Width = _columns.Kind });
 
         _columns.PropertyChanged += (_, e) => // persist the width the grip changed (not on the initial load)

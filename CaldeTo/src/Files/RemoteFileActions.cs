@@ -123,7 +123,7 @@ public static class RemoteFileActions
             // At most three workers run at once, and fewer when there are fewer files. They all
             // drain one shared queue, so a slow file does not hold up the rest.
             await Task.WhenAll(
-                Enumerable.Range(0, Math.Min(3, pending.Count))
+                Enumerable.Range(0, Math.Min(Transfers.TransferQueue.MaxConcurrent, pending.Count))
                     .Select(_ => WorkAsync()).ToList());
             onFinish?.Invoke(ok, failed);
         }

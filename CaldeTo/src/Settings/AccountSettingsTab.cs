@@ -44,8 +44,8 @@ internal sealed class AccountSettingsTab : SettingsTabPage
         // Sin sesión viva no hay nada de la cuenta que mostrar: un bloque con la marca y el aviso,
         // para que la hoja nunca quede vacía.
         if (!_session.IsLoggedIn)
-            return [(0, BuildSignedOut)];
-        return [(0, BuildAccount), (10, BuildStorage)];
+            return [(SettingsRegistry.Order.AccountAccount, BuildSignedOut)];
+        return [(SettingsRegistry.Order.AccountAccount, BuildAccount), (SettingsRegistry.Order.AccountStorage, BuildStorage)];
     }
 
     private UIElement BuildAccount()

@@ -24,8 +24,8 @@ internal sealed class GeneralSettingsTab : SettingsTabPage
     protected override IEnumerable<(int Order, Func<UIElement> Build)> OwnSections()
         =>
         [
-            (0, BuildLanguage),                   // idioma
-            (10, BuildStartup),                   // inicio con el sistema
+            (SettingsRegistry.Order.GeneralLanguage, BuildLanguage),   // idioma
+            (SettingsRegistry.Order.GeneralStartup, BuildStartup),     // inicio con el sistema
         ];
 
     private UIElement BuildLanguage()
