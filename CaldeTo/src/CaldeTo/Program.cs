@@ -21,7 +21,7 @@ public static class Program
         // COM wrappers must be set up before any WinRT call, including the instance lookup below.
         WinRT.ComWrappersSupport.InitializeComWrappers();
 
-        var instance = AppInstance.FindOrRegisterForKey(Key());
+        var instance = AppInstance.FindOrRegisterForKey(InstanceKey);
         if (!instance.IsCurrent)
         {
             var activation = AppInstance.GetCurrent().GetActivatedEventArgs();
@@ -40,6 +40,4 @@ public static class Program
         });
         return 0;
     }
-
-    public static string Key() => InstanceKey;
 }

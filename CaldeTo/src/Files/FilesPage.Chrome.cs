@@ -185,7 +185,7 @@ public sealed partial class FilesPage
         if (args.TryGetPosition(FileList, out var point))
             menu.ShowAt(FileList, point);
         else
-            menu.ShowAt((sender as FrameworkElement) ?? (FrameworkElement)FileList);
+            menu.ShowAt((sender as FrameworkElement) ?? FileList);
     }
 
     private void OnListPreviewKeyDown(object sender, KeyRoutedEventArgs e)
