@@ -418,7 +418,7 @@ public sealed partial class HomePage : Page
     private void QuickLook(DavItem item)
     {
         var client = _session.Client; if (client == null) return;
-        string folder = System.IO.Path.Combine(AppPaths.Temp, "CaldeToPreview");
+        string folder = Views.Files.FilesTemp.Preview;
         string dest = System.IO.Path.Combine(folder, item.RelPath.Replace('/', System.IO.Path.DirectorySeparatorChar));
         Core.Transfers.TransferQueue.Shared.EnqueueDownload(client, item, dest, Views.Common.QuickPreview.Show);
     }

@@ -25,7 +25,7 @@ public sealed class SyncRing : Grid
     /// <summary>The brand card's colours: a faint white track and a cyan-to-blue arc.</summary>
     public SyncRing(double thickness, double radius)
         : this(thickness, radius, Color.FromArgb(46, 255, 255, 255),
-               Color.FromArgb(255, 75, 224, 224), Color.FromArgb(255, 1, 126, 252)) { }
+               SyncUi.Cyan, SyncUi.Blue) { }
 
     public SyncRing(double thickness, double radius, Color track, Color start, Color end)
     {
