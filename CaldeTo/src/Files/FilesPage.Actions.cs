@@ -357,8 +357,8 @@ public sealed partial class FilesPage
     {
         // Columns + a grip at the right edge of the Name column (over the separator line) to resize it.
         HeaderRow.ColumnDefinitions.Add(new() { Width = _columns.Name });
-        HeaderRow.ColumnDefinitions.Add(new() { Width = new GridLength(90) });
-        HeaderRow.ColumnDefinitions.Add(new() { Width = new GridLength(160) });
+        HeaderRow.ColumnDefinitions.Add(new() { Width = new GridLength(FilesColumns.SizeWidth) });
+        HeaderRow.ColumnDefinitions.Add(new() { Width = new GridLength(FilesColumns.ModifiedWidth) });
         HeaderRow.ColumnDefinitions.Add(new() { Width = _columns.Kind });
 
         _columns.PropertyChanged += (_, e) => // persist the width the grip changed (not on the initial load)
@@ -397,8 +397,8 @@ public sealed partial class FilesPage
         HeaderRow.Children.Add(grip);
 
         // One row = list + footer; the side preview sits over the two, full height.
-        ListArea.SizeChanged += (_, _) => ApplyPreviewLayout(); // availability may change with the width
-        FileList.Loaded += (_, _) => ApplyPreviewLayout();       // the list's ScrollViewer only exists after loading
+        ListArea.SizeChanged += (_, _) => ApplyColumnLayout(); // availability may change with the width
+        FileList.Loaded += (_, _) => ApplyColumnLayout();       // the list's ScrollViewer only exists after loading
 
         UpdateHeader();
     }
@@ -413,13 +413,13 @@ public sealed partial class FilesPage
         if (_fitting) return; // widths set by a fit to the list are not the user's
         _columns.UserNameWidth = _columns.Name.Value;
         AppSettings.Set("files.nameWidth", _columns.Name.Value);
-        ApplyPreviewLayout();
+        ApplyColumnLayout();
     }
 
     private bool _fitting;
 
     /// <summary>Fits the columns to the list's width, gives the header the same widths and lays the stripes.</summary>
-    private void ApplyPreviewLayout()
+    private void ApplyColumnLayout()
     {
         _fitting = true;
         try { _columns.Layout(ListArea.ActualWidth); }
