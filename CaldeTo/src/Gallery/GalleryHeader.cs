@@ -28,8 +28,8 @@ internal sealed class GalleryHeader : Grid
     /// </summary>
     public int SectionIndex { get; set; } = -1;
 
-    // rightInset slides the action cluster left to stay clear of the
-    // overlay scrollbar (WinUI reserves no gutter).
+    // rightInset takes back room the header's own right margin already leaves (the pinned header
+    // has Margin 12), so the action lines up with the headers in the list (margin 12 - rightInset).
     public GalleryHeader(double rightInset = 0)
     {
         Height = 44;

@@ -603,8 +603,8 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
             button.IsEnabled = any;
 
         bool dark = ActualTheme == ElementTheme.Dark;
-        // IsFavorite is called with the selection entries, which are ids, whereas the context menu
-        // checks RelPath.
+        // The selection holds ids, and DavItem.Id is the RelPath, so these are the same keys the
+        // context menu checks.
         bool favorites = any && PhotoGrid.Selection.All(_albums.IsFavorite);
         BarFavoriteIcon.Glyph = favorites ? "\uEB52" : "\uEB51";
         BarFavoriteIcon.Foreground = favorites ? ViewerUi.Pink(dark) : ViewerUi.Res("TextFillColorPrimaryBrush");
