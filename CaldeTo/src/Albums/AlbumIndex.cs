@@ -42,7 +42,7 @@ internal sealed class AlbumIndex
             var extra = new HashSet<string>(StringComparer.Ordinal) { "screenshot", "document", "receipt", "handwriting" };
             interest.UnionWith(extra);
 
-            foreach (var hit in await source.LabelHitsAsync(interest, 0.45f).ConfigureAwait(false))
+            foreach (var hit in await source.LabelHitsAsync(interest, ContentCategories.MinConfidence).ConfigureAwait(false))
             {
                 // Screenshot is tested before the other extra labels, so a "screenshot" hit never
                 // lands in DocumentLabels.

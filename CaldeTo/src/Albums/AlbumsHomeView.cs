@@ -31,7 +31,7 @@ internal sealed class AlbumsHomeView : AlbumsScreen
     {
         Spacing = 40,
         MaxWidth = 1536,
-        Padding = new Thickness(28, 18, 28, 36),
+        Padding = new Thickness(Gutter, 18, Gutter, 36),
     };
     readonly Grid _loading = new();
     readonly AlbumToast _toast = new() { BottomInset = 16 };
@@ -178,7 +178,7 @@ internal sealed class AlbumsHomeView : AlbumsScreen
 
     void OnSettingChanged(string key)
     {
-        if (key == "albums.sort") UiThread.Post(RenderAlbums);
+        if (key == AlbumSorting.StorageKey) UiThread.Post(RenderAlbums);
     }
 
     void UpdateLoading()
@@ -374,7 +374,7 @@ internal sealed class AlbumsHomeView : AlbumsScreen
         var section = _albumsSection;
         section.Children.Clear();
         _cards.Clear();
-        var (columns, side) = AlbumGrid.Layout(_width, 160, 24);
+        var (columns, side) = AlbumGrid.Layout(_width, 160, AlbumSpacing);
         // Two rows are shown, with one slot kept free for the "new album" tile. Example: 5 columns
         // show at most 9 albums plus the tile.
         var limit = columns * 2 - 1;
@@ -406,7 +406,7 @@ internal sealed class AlbumsHomeView : AlbumsScreen
         {
             Columns = columns,
             ItemWidth = side,
-            ColumnSpacing = 24,
+            ColumnSpacing = AlbumSpacing,
             RowSpacing = 26,
         };
         foreach (var album in visible) grid.Children.Add(AlbumCard(album, tile));

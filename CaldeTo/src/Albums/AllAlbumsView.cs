@@ -112,7 +112,7 @@ internal sealed class AllAlbumsView : AlbumsScreen
     private void OnSettingChanged(string key)
     {
         // The settings event may be raised off the UI thread, so the render is posted to it.
-        if (key == "albums.sort") UiThread.Post(Render);
+        if (key == AlbumSorting.StorageKey) UiThread.Post(Render);
     }
 
     private void RebuildIndex()
