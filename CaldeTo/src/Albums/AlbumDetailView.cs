@@ -187,7 +187,7 @@ internal sealed class AlbumDetailView : AlbumsScreen
 
         _panel = new AlbumsDropPanel(route.User, paths => _ = CreateAlbumAsync(paths), ShowToast,
             id => Navigate(new AlbumDetailView(AlbumRoute.ForUser(id))));
-        _panelHost.Children.Add(PanelChrome.Wrap(_panel, () => _panelWidth, w => { _panelWidth = w; ApplyPanel(); }, 220, HeaderHeight, 52));
+        _panelHost.Children.Add(PanelChrome.Wrap(_panel, () => _panelWidth, w => { _panelWidth = w; ApplyPanel(); }, 220, 360, 52));
 
         var layout = new Grid();
         layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

@@ -27,7 +27,7 @@ internal sealed class AlbumPhotoPicker
     };
     private readonly ScrollViewer _scroll = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
     private readonly Button _add = new() { Style = (Style)global::Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"], IsEnabled = false };
-    private readonly TextBlock _pinnedTitle = Ui.Text("", Pad, Microsoft.UI.Text.FontWeights.SemiBold);
+    private readonly TextBlock _pinnedTitle = Ui.Text("", 14, Microsoft.UI.Text.FontWeights.SemiBold);
     private readonly HyperlinkButton _pinnedToggle = new() { Style = Ui.LinkButton };
     private readonly FrameworkElement _pinned;
     private readonly HashSet<RowView> _realized = new();
@@ -66,7 +66,7 @@ internal sealed class AlbumPhotoPicker
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var title = Ui.Text(Loc.F("Añadir a \"%@\"", albumName), Pad, Microsoft.UI.Text.FontWeights.SemiBold);
+        var title = Ui.Text(Loc.F("Añadir a \"%@\"", albumName), 14, Microsoft.UI.Text.FontWeights.SemiBold);
         title.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(title);
         var cancel = new Button { Content = Loc.T("Cancelar") };

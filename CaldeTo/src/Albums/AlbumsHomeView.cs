@@ -71,7 +71,7 @@ internal sealed class AlbumsHomeView : AlbumsScreen
             VerticalAlignment = VerticalAlignment.Center,
             Children =
             {
-                new ProgressRing { IsActive = true, Width = Gutter, Height = Gutter },
+                new ProgressRing { IsActive = true, Width = 28, Height = 28 },
                 Ui.Text(Loc.T("Cargando fotos…"), 13, foreground: Ui.Secondary),
             },
         };
