@@ -224,13 +224,13 @@ internal sealed class AlbumCoverImage : Grid
     {
         // Same path and detail level means no reload, but tint and video flag are still applied
         // below, because a recycled cell may reuse the path with a different look.
-        bool refresh = path == _path && side == _side;
+        bool unchanged = path == _path && side == _side;
 
         _isVideo = isVideo;
         _tint = tint;
         PaintPlaceholder();
 
-        if (refresh) return;
+        if (unchanged) return;
 
         _path = path;
         _side = side;

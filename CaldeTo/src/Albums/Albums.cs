@@ -45,7 +45,7 @@ internal static class AlbumSorting
             .OrderByDescending(i => i.AlbumDate()).ToList();
         if (resolved.Count == 0) return resolved;
         // A cover path that no longer resolves falls back to the newest item.
-        var cover = album.CoverPath is { } p2 && index.TryGetValue(p2, out var hit) ? hit : resolved[0];
+        var cover = album.CoverPath is { } coverPath && index.TryGetValue(coverPath, out var hit) ? hit : resolved[0];
         var result = new List<CaldeTo.Core.WebDav.DavItem> { cover };
         // At most three items come back: the cover plus two others, skipping the cover by path so
         // it never appears twice.

@@ -5,7 +5,6 @@ using CaldeTo.Core.Albums;
 using CaldeTo.Core.Localization;
 using CaldeTo.Core.Photos;
 using CaldeTo.Core.WebDav;
-using ApplicationModel_DataTransfer = global::Windows.ApplicationModel.DataTransfer;
 
 namespace CaldeTo.Views.Albums;
 
@@ -157,7 +156,7 @@ internal sealed class AlbumsDropPanel : UserControl
             // Unhandled payloads leave the operation at none, so the row neither highlights nor
             // accepts the drop.
             if (!AlbumDragPayload.CanAccept(e.DataView)) return;
-            e.AcceptedOperation = ApplicationModel_DataTransfer.DataPackageOperation.Copy;
+            e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy;
             // Hides the system caption over the drag visual.
             e.DragUIOverride.IsCaptionVisible = false;
             e.Handled = true;

@@ -133,7 +133,7 @@ internal sealed class AlbumsHomeData
     public static (System.Collections.Generic.List<Place> Places, int Located) BuildPlaces(
         System.Collections.Generic.IReadOnlyList<DavItem> all, System.Collections.Generic.IReadOnlyDictionary<string, GeoPoint> coords)
     {
-        const double p = 0.25;   // grid cell ≈ 27 km
+        const double cellDegrees = 0.25;   // grid cell ≈ 27 km
         var buckets = new System.Collections.Generic.Dictionary<long, (double Lat, double Lon, int N)>();
         int located = 0;
         foreach (var itm in all)
@@ -146,7 +146,7 @@ internal sealed class AlbumsHomeData
             // Packs the cell row into the high 32 bits and the column into the low bits; both are
             // non-negative after the +90/+180 shift. Example: latitude 48.85, longitude 2.35 gives
             // row 555, column 729.
-            var k = ((long)((gp.Latitude + 90) / p) << 32) | (long)((gp.Longitude + 180) / p);
+            var k = ((long)((gp.Latitude + 90) / cellDegrees) << 32) | (long)((gp.Longitude + 180) / cellDegrees);
             var b = buckets.GetValueOrDefault(k);
             // Keeps coordinate sums, not averages, so the place centre is the mean of its members
             // when divided by N.

@@ -647,9 +647,9 @@ internal sealed class AlbumsHomeView : AlbumsScreen
         var teasers = new[] { ContentCategory.Beach, ContentCategory.Pets, ContentCategory.Mountain };
         for (var index = 0; index < teasers.Length; index++)
         {
-            var glyph = teasers[index];
+            var category = teasers[index];
             var bubble = CollectionTile.TintCircle(
-                ContentCategories.Icon(glyph), AlbumsPalette.Resolve(ContentCategories.Tint(glyph), dark), 40, 16);
+                ContentCategories.Icon(category), AlbumsPalette.Resolve(ContentCategories.Tint(category), dark), 40, 16);
             bubble.Children.Add(new Microsoft.UI.Xaml.Shapes.Ellipse
             {
                 StrokeThickness = 2,
