@@ -583,7 +583,7 @@ internal sealed class AlbumDetailView : AlbumsScreen
     private void Move(int delta)
     {
         if (_items.Count == 0) return;
-        var current = _anchor is null ? (int?)null : IndexOf(_anchor);
+        var current = _anchor is null ? null : IndexOf(_anchor);
         // Without an anchor, the first item is selected. Otherwise the move is clamped, so Up on
         // the first row stays at its edge instead of wrapping.
         var index = current is { } c ? Math.Clamp(c + delta, 0, _items.Count - 1) : 0;

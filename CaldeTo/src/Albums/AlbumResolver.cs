@@ -77,8 +77,7 @@ internal static class AlbumResolver
         foreach (var item in items)
         {
             if (item.IsVideo) continue;
-            var b = index.Beauty(item);
-            if (b is not { } score) continue;
+            if (index.Beauty(item) is not { } score) continue;
 
             // The best score is tracked regardless of use, giving a fallback when every scored
             // photo is taken.

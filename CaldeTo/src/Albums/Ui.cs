@@ -123,19 +123,19 @@ internal static class Ui
     /// </summary>
     public static Style ToolbarButton => _toolbarButton ??= MakeStyle(
         typeof(Button), "DefaultButtonStyle",
-        (Control.BackgroundProperty, (object)new SolidColorBrush(Colors.Transparent)),
-        (Control.BorderThicknessProperty, (object)new Thickness(0)),
-        (Control.PaddingProperty, (object)new Thickness(0)),
-        (FrameworkElement.MinWidthProperty, (object)34d),
-        (FrameworkElement.HeightProperty, (object)30d),
-        (Control.CornerRadiusProperty, (object)Corners.Of(5)));
+        (Control.BackgroundProperty, new SolidColorBrush(Colors.Transparent)),
+        (Control.BorderThicknessProperty, new Thickness(0)),
+        (Control.PaddingProperty, new Thickness(0)),
+        (FrameworkElement.MinWidthProperty, 34d),
+        (FrameworkElement.HeightProperty, 30d),
+        (Control.CornerRadiusProperty, Corners.Of(5)));
 
     // summary sliver (HyperlinkButton) — transparent fill, secondary text.
     public static Style LinkButton => _linkButton ??= MakeStyle(
         typeof(HyperlinkButton), "DefaultHyperlinkButtonStyle",
-        (Control.PaddingProperty, (object)new Thickness(2, 0, 2, 0)),
-        (FrameworkElement.MinHeightProperty, (object)0d),
-        (Control.ForegroundProperty, (object)AlbumsPalette.Resource("AlsalixAccentBrush")));
+        (Control.PaddingProperty, new Thickness(2, 0, 2, 0)),
+        (FrameworkElement.MinHeightProperty, 0d),
+        (Control.ForegroundProperty, AlbumsPalette.Resource("AlsalixAccentBrush")));
 
     private static Style MakeStyle(Type target, string basedOn,
         params (DependencyProperty Prop, object Value)[] setters)
