@@ -93,8 +93,8 @@ public sealed class GalleryGrid : UserControl
 
     // ---- Layout metrics --------------------------------------------------
 
-    private double _target = GalleryMetrics.Side(2);
-    private double _side = GalleryMetrics.Side(2);
+    private double _target = GalleryMetrics.Side(GalleryMetrics.DefaultZoom);
+    private double _side = GalleryMetrics.Side(GalleryMetrics.DefaultZoom);
     private int _columns = 1;
     private double _columnStep;
     private double _lastWidth;
@@ -339,14 +339,14 @@ public sealed class GalleryGrid : UserControl
         }
         _lastWidth = width;
 
-        double gap = 4;
+        double gap = GalleryMetrics.Spacing;
         double available = width - 32;
         // Columns are the count whose width comes closest to the target side, rounding half up.
         // For example, width 1032 gives available 1000; with target 196, (1000 + 4) / (196 + 4) =
         // 5.02, so 5 columns, and side = floor((1000 - 16) / 5) = 196.
         int columns = Math.Max(1, (int)Math.Round((available + gap) / (_target + gap),
             MidpointRounding.AwayFromZero));
-        double side = Math.Max(40, Math.Floor((available - gap * (columns - 1)) / columns));
+        double side = Math.Max(GalleryMetrics.MinSide, Math.Floor((available - gap * (columns - 1)) / columns));
 
         bool changed = side != _side || columns != _columns || _layout.Count == 0;
 
@@ -376,7 +376,7 @@ public sealed class GalleryGrid : UserControl
             Rect r = ItemRect(anchor);
             // The anchored item lands just under the 44 px header strip, with a 6 px margin, so
             // the pinned header does not cover it.
-            double top = Math.Max(0, r.Y - 44 - 6);
+            double top = Math.Max(0, r.Y - GalleryMetrics.HeaderHeight - 6);
             _scroll.ChangeView(null, top, null, disableAnimation: true);
             UpdateViewport(top, force: true);
         }
@@ -399,7 +399,7 @@ public sealed class GalleryGrid : UserControl
         List<LayoutSection> layout = new(_sections.Count);
         double top = 0;
         int flat = 0;
-        double rowStep = _side + 4;
+        double rowStep = _side + GalleryMetrics.Spacing;
         foreach (GallerySection s in _sections)
         {
             int n = s.Items.Count;
@@ -411,13 +411,13 @@ public sealed class GalleryGrid : UserControl
                 Section = s,
                 FlatStart = flat,
                 Top = top,
-                ItemsTop = top + 44 + 2,
+                ItemsTop = top + GalleryMetrics.HeaderHeight + GalleryMetrics.SectionTop,
                 Rows = rows,
             };
             // The last row's trailing gap is dropped and 20 px of section spacing is added. For
             // example, 10 items in 5 columns at side 196 give 2 rows, so Bottom = Top + 46 + (2 ×
             // 200 - 4) + 20 = Top + 462. An empty section is just its header plus spacing.
-            ls.Bottom = ls.ItemsTop + (rows > 0 ? rows * rowStep - 4 : 0) + 20;
+            ls.Bottom = ls.ItemsTop + (rows > 0 ? rows * rowStep - GalleryMetrics.Spacing : 0) + GalleryMetrics.SectionBottom;
             top = ls.Bottom;
             flat += n;
             layout.Add(ls);
@@ -466,14 +466,14 @@ public sealed class GalleryGrid : UserControl
         LayoutSection ls = _layout[SectionOfFlat(flat)];
         int local = flat - ls.FlatStart;
         int row = local / _columns, col = local % _columns;
-        return new Rect(16 + col * _columnStep, ls.ItemsTop + row * (_side + 4), _side, _side);
+        return new Rect(GalleryMetrics.SideInset + col * _columnStep, ls.ItemsTop + row * (_side + GalleryMetrics.Spacing), _side, _side);
     }
 
     private int FirstVisibleIndex()
     {
         if (_layout.Count == 0 || _flat.Count == 0) return -1;
         double y = _scroll.VerticalOffset;
-        double rowStep = _side + 4;
+        double rowStep = _side + GalleryMetrics.Spacing;
         for (int i = SectionAtY(y); i < _layout.Count; i++)
         {
             LayoutSection ls = _layout[i];
@@ -497,11 +497,11 @@ public sealed class GalleryGrid : UserControl
         if (_layout.Count == 0) return -1;
         LayoutSection ls = _layout[SectionAtY(p.Y)];
         if (p.Y < ls.ItemsTop || p.Y >= ls.Bottom) return -1;
-        double rowStep = _side + 4;
+        double rowStep = _side + GalleryMetrics.Spacing;
         int row = (int)Math.Floor((p.Y - ls.ItemsTop) / rowStep);
         // A point in the 4 px gap between rows, or past the last row, hits nothing.
         if (row >= ls.Rows || (p.Y - ls.ItemsTop) - row * rowStep > _side) return -1;
-        double x = p.X - 16;
+        double x = p.X - GalleryMetrics.SideInset;
         if (x < 0) return -1;
         int col = (int)Math.Floor(x / _columnStep);
         // The same rule applies across columns: the gap plus any spread slack belongs to no cell.
@@ -516,10 +516,10 @@ public sealed class GalleryGrid : UserControl
         if (_layout.Count == 0) return false;
         // The pinned header occupies the top strip of the viewport while it is
         // shown; don't rely solely on the canvas header strip.
-        if (p.Y - _scroll.VerticalOffset < 44 && _pinned.Visibility == Visibility.Visible)
+        if (p.Y - _scroll.VerticalOffset < GalleryMetrics.HeaderHeight && _pinned.Visibility == Visibility.Visible)
             return true;
         LayoutSection ls = _layout[SectionAtY(p.Y)];
-        return p.Y >= ls.Top && p.Y < ls.Top + 44;
+        return p.Y >= ls.Top && p.Y < ls.Top + GalleryMetrics.HeaderHeight;
     }
 
     // ======================================================================
@@ -550,14 +550,14 @@ public sealed class GalleryGrid : UserControl
 
         if (_layout.Count > 0 && _columns > 0)
         {
-            double rowStep = _side + 4;
+            double rowStep = _side + GalleryMetrics.Spacing;
             int firstSection = SectionAtY(Math.Max(0, top));
             for (int s = firstSection; s < _layout.Count; s++)
             {
                 LayoutSection ls = _layout[s];
                 if (ls.Top > bottom) break;
                 // A header is realised while any part of its 44 px strip is inside the window.
-                if (ls.Top + 44 > top) neededHeaders.Add(s);
+                if (ls.Top + GalleryMetrics.HeaderHeight > top) neededHeaders.Add(s);
                 if (ls.Rows == 0) continue;
                 // Clamped to row 0, and below to the last row, so sections partly in the window
                 // only realise their overlapping rows.
@@ -672,7 +672,7 @@ public sealed class GalleryGrid : UserControl
         }
         // Once the section's bottom is within 44 px of the top, the pinned header slides up by the
         // overlap. This lets the next section's header push it out instead of the two overlapping.
-        double push = Math.Min(0, ls.Bottom - offset - 44);
+        double push = Math.Min(0, ls.Bottom - offset - GalleryMetrics.HeaderHeight);
         _pinned.RenderTransform = push < 0 ? new TranslateTransform { Y = push } : null;
 
         // One reader only: hide the canvas copy of the same section if realised.
@@ -925,14 +925,14 @@ public sealed class GalleryGrid : UserControl
         var hit = new HashSet<string>(StringComparer.Ordinal);
         if (_layout.Count == 0) return hit;
 
-        double rowStep = _side + 4;
+        double rowStep = _side + GalleryMetrics.Spacing;
         // Clamp to the grid's real column span first. A drag far to the left,
         // right or below would otherwise walk a runaway range and freeze the
         // app — and there is nothing to select out there anyway.
-        int firstCol = Math.Max(0, (int)Math.Floor((rect.X - 16) / _columnStep));
+        int firstCol = Math.Max(0, (int)Math.Floor((rect.X - GalleryMetrics.SideInset) / _columnStep));
         // The column range is clamped to the real columns. If the band lies wholly left or right
         // of them, the range is empty.
-        int lastCol = Math.Min(_columns - 1, (int)Math.Floor((rect.Right - 16) / _columnStep));
+        int lastCol = Math.Min(_columns - 1, (int)Math.Floor((rect.Right - GalleryMetrics.SideInset) / _columnStep));
         if (lastCol < firstCol) return hit;
 
         int firstSection = SectionAtY(Math.Max(0, rect.Y));
@@ -950,7 +950,7 @@ public sealed class GalleryGrid : UserControl
 
                 for (int c = firstCol; c <= lastCol; c++)
                 {
-                    double colX = 16 + c * _columnStep;
+                    double colX = GalleryMetrics.SideInset + c * _columnStep;
                     if (colX > rect.Right || colX + _side < rect.X) continue;
                     int local = r * _columns + c;
                     if (local < ls.Section.Items.Count) hit.Add(ls.Section.Items[local].Id);
@@ -975,7 +975,7 @@ public sealed class GalleryGrid : UserControl
             // The top 44 px are treated as outside because the pinned header covers them. Speed
             // grows with distance at half a pixel per pixel plus 2, capped at 40 px per 16 ms
             // tick; for example, y = 0 scrolls 24 px per tick.
-            if (y < 44) dy = -Math.Min(40, (44 - y) / 2 + 2);
+            if (y < GalleryMetrics.HeaderHeight) dy = -Math.Min(40, (GalleryMetrics.HeaderHeight - y) / 2 + 2);
             else if (y > height) dy = Math.Min(40, (y - height) / 2 + 2);
             if (dy == 0) return;
 
@@ -1258,8 +1258,8 @@ public sealed class GalleryGrid : UserControl
         double viewH = _scroll.ViewportHeight;
         double? target = null;
         // An item under the 44 px header strip is brought down to 6 px below it.
-        if (r.Y < top + 44)
-            target = Math.Max(0, r.Y - 44 - 6);
+        if (r.Y < top + GalleryMetrics.HeaderHeight)
+            target = Math.Max(0, r.Y - GalleryMetrics.HeaderHeight - 6);
         else if (r.Bottom > top + viewH - _bottomInset)
             target = r.Bottom - viewH + _bottomInset + 6;
         if (target is { } t)

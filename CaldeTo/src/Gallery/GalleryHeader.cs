@@ -32,7 +32,7 @@ internal sealed class GalleryHeader : Grid
     // has Margin 12), so the action lines up with the headers in the list (margin 12 - rightInset).
     public GalleryHeader(double rightInset = 0)
     {
-        Height = 44;
+        Height = GalleryMetrics.HeaderHeight;
         // Starts with the light material; the Loaded and theme-change handlers below re-pick it
         // once ActualTheme is known and whenever it flips.
         Background = ViewerUi.HeaderMaterial(false);

@@ -39,7 +39,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
 
     private GalleryFilter _filter;
     private GalleryGrouping _grouping;
-    private int _zoom = 2;
+    private int _zoom = GalleryMetrics.DefaultZoom;
     private List<GallerySection> _sections = [];
     private Dictionary<string, DavItem> _itemIndex = new(StringComparer.Ordinal);
     private bool _built;
@@ -58,7 +58,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
 
         // A stored zoom outside the level range, for example from another build of the app, is
         // clamped. A missing value falls back to level 2.
-        _zoom = (int)Math.Clamp(AppSettings.GetLong(ZoomKey) ?? 2,
+        _zoom = (int)Math.Clamp(AppSettings.GetLong(ZoomKey) ?? GalleryMetrics.DefaultZoom,
                                 0, GalleryMetrics.ZoomLevels.Length - 1);
         _grouping = GalleryModelExtensions.ParseGrouping(AppSettings.GetString(GroupingKey));
 
