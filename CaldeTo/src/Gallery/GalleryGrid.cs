@@ -319,7 +319,7 @@ public sealed class GalleryGrid : UserControl
     /// <summary>
     /// Before the first measure ViewportWidth is 0, so the control's own width stands in.
     /// </summary>
-    private double Width0 => _scroll.ViewportWidth > 0 ? _scroll.ViewportWidth : _scroll.ActualWidth;
+    private double AvailableWidth => _scroll.ViewportWidth > 0 ? _scroll.ViewportWidth : _scroll.ActualWidth;
 
     // ======================================================================
     // Layout
@@ -327,7 +327,7 @@ public sealed class GalleryGrid : UserControl
 
     private void Relayout(bool anchorTop)
     {
-        double width = Width0;
+        double width = AvailableWidth;
         if (width <= 0) return;
 
         // Vertical scrolling does not change any of these. Bailing out avoids
@@ -430,7 +430,7 @@ public sealed class GalleryGrid : UserControl
     {
         double bottom = _layout.Count > 0 ? _layout[^1].Bottom : 0;
         _canvas.Height = bottom + _bottomInset;
-        _canvas.Width = Math.Max(0, Width0);
+        _canvas.Width = Math.Max(0, AvailableWidth);
     }
 
     private int SectionOfFlat(int flat)
@@ -614,7 +614,7 @@ public sealed class GalleryGrid : UserControl
                 ConfigureHeader(h);
             }
             Canvas.SetTop(h, _layout[s].Top);
-            h.Width = Width0;
+            h.Width = AvailableWidth;
         }
 
         UpdatePinned(offset);

@@ -205,7 +205,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
             : "photos";
 
         // The one view that stays visible; the loop below collapses the other three.
-        UIElement hidden = state switch
+        UIElement visible = state switch
         {
             "loading" => LoadingPanel,
             "error" => Empty,
@@ -236,8 +236,8 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
         }
 
         foreach (UIElement view in new UIElement[] { LoadingPanel, Empty, BuildingRing, PhotoGrid })
-            view.Visibility = view == hidden ? Visibility.Visible : Visibility.Collapsed;
-        BuildingRing.IsActive = hidden == BuildingRing;
+            view.Visibility = view == visible ? Visibility.Visible : Visibility.Collapsed;
+        BuildingRing.IsActive = visible == BuildingRing;
 
         // Counts the built index, so it shows the filtered total, not the whole library.
         SubtitleText.Text = _built && _sections.Count > 0
@@ -698,9 +698,9 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
     {
         // Open order: the quick-look item, then the focused item if it is still selected, then the
         // first selected item.
-        if (_quickLookId is not null && _itemIndex.TryGetValue(_quickLookId, out DavItem? focused))
+        if (_quickLookId is not null && _itemIndex.TryGetValue(_quickLookId, out DavItem? quickLookItem))
         {
-            OpenViewer(focused);
+            OpenViewer(quickLookItem);
             return;
         }
         if (_focusId is not null && PhotoGrid.Selection.Contains(_focusId) && _itemIndex.TryGetValue(_focusId, out DavItem? item))
