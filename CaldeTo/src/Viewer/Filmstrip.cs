@@ -23,7 +23,7 @@ internal sealed class Filmstrip : Grid
     public event Action<string>? ItemClicked;
 
     const double Spacing = 3;
-    const double Normal = 36, Current = 52, Height52 = 52;
+    const double Normal = 36, Current = 52, ItemHeight = 52;
 
     readonly ScrollViewer _scroll;
     readonly ItemsRepeater _repeater;
@@ -153,7 +153,7 @@ internal sealed class Filmstrip : Grid
             element.Children.Add(slot.Image);
             element.Children.Add(slot.Video);
             element.Children.Add(slot.Frame);
-            element.Height = Height52;
+            element.Height = ItemHeight;
             element.Tag = slot;
             element.Tapped += (s, e) =>
             {

@@ -262,7 +262,7 @@ internal sealed class PhotoEditorView : Grid, IPhotoEditorHost
                 // After Close the result is dropped so nothing writes into images whose sources
                 // were cleared.
                 if (_closed) break;
-                if (result is { } out_) Present(job, out_.pixels, out_.r, out_.g, out_.b);
+                if (result is { } output) Present(job, output.pixels, output.r, output.g, output.b);
                 // A failed render still advances _done, so one exception cannot make the loop spin
                 // on the same ticket.
                 _done = ticket;
@@ -335,9 +335,9 @@ internal sealed class PhotoEditorView : Grid, IPhotoEditorHost
 
         // Long side of the cropped area in source pixels, so the pipeline resolution follows the
         // crop rather than the whole photo.
-        double left = Math.Max(g.CropWidth * w, g.CropHeight * h);
-        double scale1 = Math.Min(1.0, job.TargetLong / left);
-        _adjustPipe = PipelineFor(_adjustPipe, scale1);
+        double longSide = Math.Max(g.CropWidth * w, g.CropHeight * h);
+        double scale = Math.Min(1.0, job.TargetLong / longSide);
+        _adjustPipe = PipelineFor(_adjustPipe, scale);
         var pixels = _adjustPipe.Render(a, bgra: true);
         if (job.Before) return (pixels, [], [], []);
 
