@@ -542,7 +542,7 @@ public sealed partial class MediaViewerWindow : Window, IPhotoEditorOwner
             double scale = Scale; // device pixels per point
 
             // Caption: the top 30 pt strip, in device pixels.
-            double captionW = _editor != null ? Math.Max(0, _main.ActualWidth - 340) : _main.ActualWidth;
+            double captionW = _editor != null ? Math.Max(0, _main.ActualWidth - EditorPanel.PanelWidth) : _main.ActualWidth;
             nonClient.SetRegionRects(NonClientRegionKind.Caption,
                 new[] { new RectInt32(0, 0, (int)(captionW * scale), (int)(30 * scale)) });
 

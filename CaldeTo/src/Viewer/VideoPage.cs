@@ -66,7 +66,7 @@ internal sealed class VideoPage : Grid
         VideoPlayback.HideWindowButtons(controls);
         // The transport controls end ABOVE the viewer's bottom navigation bar so the timeline
         // slider is not covered by it.
-        controls.Margin = new Thickness(0, 0, 0, 124);
+        controls.Margin = new Thickness(0, 0, 0, MediaViewerWindow.BottomZone);
         Children.Add(_element);
 
         _spinner = new ProgressRing { IsActive = true, Width = 40, Height = 40,
