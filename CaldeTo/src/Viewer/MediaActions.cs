@@ -114,9 +114,8 @@ public static class MediaActions
         // When every name was rejected, onFinish still runs with (0, 0), so the caller always
         // hears back once.
         if (pending == 0) { onFinish?.Invoke(0, 0); return; }
-        foreach (var (it, dest) in planned)
+        foreach (var (item, dest) in planned)
         {
-            var item = it;
             var modified = item.Modified;
             var transfer = TransferQueue.Shared.EnqueueDownload(client, item, dest,
                 path =>

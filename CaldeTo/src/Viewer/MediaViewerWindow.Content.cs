@@ -783,7 +783,7 @@ public sealed partial class MediaViewerWindow
     /// </summary>
     private void UpdateBusyProgress()
     {
-        double? fraction = _busyKey is { } relPath ? Originals.Progress(relPath) : (double?)null;
+        double? fraction = _busyKey is { } relPath ? Originals.Progress(relPath) : null;
         bool show = fraction.HasValue;
         _busyPercent.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         _busyBar.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
