@@ -186,7 +186,7 @@ internal static class MapClustering
 
         // Only the 120 largest merged entries survive because of the descending sort; smaller
         // clusters beyond that are dropped entirely, not folded in.
-        var buckets2 = merged.Take(120).Select(cell =>
+        var clusters = merged.Take(120).Select(cell =>
         {
             // Representative = member with the latest album date.
             var representative = cell.Members[0].Item;
@@ -198,8 +198,8 @@ internal static class MapClustering
                 cell.Lat, cell.Lon, representative, cell.Members.Select(m => m.Item).ToList());
         }).ToList();
         // Clusters are returned north to south, which decides draw order when tiles overlap.
-        buckets2.Sort((a, b) => b.Lat.CompareTo(a.Lat));
-        return buckets2;
+        clusters.Sort((a, b) => b.Lat.CompareTo(a.Lat));
+        return clusters;
     }
 
     /// <summary>

@@ -64,8 +64,8 @@ public static class PlaceNames
     {
         City? best = null;
         var bestKm = double.MaxValue;
-        var rows = (int)Math.Floor(lat);
-        var cols = (int)Math.Floor(lon);
+        var row = (int)Math.Floor(lat);
+        var col = (int)Math.Floor(lon);
         const double kmPerRing = 111 * 1; // one degree
         // At most four rings (a 9×9-cell block) are searched. Past that the nearest hit found so
         // far is returned, or none if nothing was found.
@@ -77,9 +77,9 @@ public static class PlaceNames
                     // Only the cells on the ring's border are new; the inner cells were visited in
                     // earlier rings.
                     if (Math.Max(Math.Abs(dc), Math.Abs(dr)) != ring) continue;
-                    // Column indices wrap into -180..179. For example, cols 179 with dc 1 gives
+                    // Column indices wrap into -180..179. For example, col 179 with dc 1 gives
                     // -180, so the cell across the antimeridian is found.
-                    var key = (rows + dr, ((cols + dc + 180) % 360 + 360) % 360 - 180);
+                    var key = (row + dr, ((col + dc + 180) % 360 + 360) % 360 - 180);
                     if (!table.Grid.TryGetValue(key, out var cell)) continue;
                     foreach (var city in cell)
                     {
