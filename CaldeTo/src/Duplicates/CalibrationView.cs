@@ -26,8 +26,8 @@ internal sealed class CalibrationView : UserControl
     /// Settings fall back to 0.15 and 0.4 when unset; the "defaults" button applies the same
     /// values.
     /// </summary>
-    private double _exact = AppSettings.GetDouble("dup.exactThreshold") ?? 0.15;
-    private double _near = AppSettings.GetDouble("dup.nearThreshold") ?? 0.4;
+    private double _exact = AppSettings.GetDouble(DuplicateDetector.ExactKey) ?? DuplicateDetector.DefaultExact;
+    private double _near = AppSettings.GetDouble(DuplicateDetector.NearKey) ?? DuplicateDetector.DefaultNear;
     private List<ContentIndexStore.DupPair> _samples = [];
     private bool _onlyNearThreshold;
     private bool _isLoading = true;
@@ -69,7 +69,7 @@ internal sealed class CalibrationView : UserControl
         _nearSlider.ValueChanged += (_, e) => SetNear(e.NewValue);
 
         var defaults = new Button { Content = Loc.T("Valores por defecto"), AllowFocusOnInteraction = false };
-        defaults.Click += (_, _) => { SetExact(0.15); SetNear(0.4); };
+        defaults.Click += (_, _) => { SetExact(DuplicateDetector.DefaultExact); SetNear(DuplicateDetector.DefaultNear); };
 
         var help = new TextBlock
         {
@@ -174,10 +174,10 @@ internal sealed class CalibrationView : UserControl
         // 0.1549 becomes 0.15. Every change is saved right away, so there is no separate save
         // step.
         _exact = System.Math.Round(value * 100) / 100;
-        AppSettings.Set("dup.exactThreshold", _exact);
+        AppSettings.Set(DuplicateDetector.ExactKey, _exact);
         // Keeps the rule exact ≤ near. Raising exact past near drags near up to the same value,
         // and both settings are saved so they stay consistent.
-        if (_near < _exact) { _near = _exact; AppSettings.Set("dup.nearThreshold", _near); }
+        if (_near < _exact) { _near = _exact; AppSettings.Set(DuplicateDetector.NearKey, _near); }
         SyncSliders();
     }
 
@@ -185,9 +185,9 @@ internal sealed class CalibrationView : UserControl
     {
         if (_syncing) return;
         _near = System.Math.Round(value * 100) / 100;
-        AppSettings.Set("dup.nearThreshold", _near);
+        AppSettings.Set(DuplicateDetector.NearKey, _near);
         // Mirror of the rule in SetExact: lowering near below exact pulls exact down with it.
-        if (_exact > _near) { _exact = _near; AppSettings.Set("dup.exactThreshold", _exact); }
+        if (_exact > _near) { _exact = _near; AppSettings.Set(DuplicateDetector.ExactKey, _exact); }
         SyncSliders();
     }
 
