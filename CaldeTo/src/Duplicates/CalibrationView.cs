@@ -124,17 +124,17 @@ internal sealed class CalibrationView : UserControl
         grid.Children.Add(divider);
         grid.Children.Add(rightPane);
 
-        var window_ = new Grid();
-        window_.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        window_.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        window_.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        var root = new Grid();
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         var topDivider = HorizontalDivider();
         Grid.SetRow(topDivider, 1);
         Grid.SetRow(grid, 2);
-        window_.Children.Add(header);
-        window_.Children.Add(topDivider);
-        window_.Children.Add(grid);
-        Content = window_;
+        root.Children.Add(header);
+        root.Children.Add(topDivider);
+        root.Children.Add(grid);
+        Content = root;
 
         // Enter and Escape both close the window. Since every change is already saved, there is
         // nothing to confirm or discard.
@@ -297,8 +297,8 @@ internal sealed class CalibrationView : UserControl
         // method also runs for "other examples", which fetches a new sample of 3 each time.
         await DuplicateDetector.Shared.UpdateAsync();
         // Sampling is limited to the paths this window was given.
-        var folder = new HashSet<string>(_itemsByPath.Keys, System.StringComparer.Ordinal);
-        _samples = await DuplicateDetector.Shared.SamplePairsAsync(folder, 3);
+        var alive = new HashSet<string>(_itemsByPath.Keys, System.StringComparer.Ordinal);
+        _samples = await DuplicateDetector.Shared.SamplePairsAsync(alive, 3);
         _isLoading = false;
         RenderList();
     }
