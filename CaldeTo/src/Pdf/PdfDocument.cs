@@ -161,7 +161,7 @@ internal sealed class PdfDocument : IDisposable
                 var ca = (uint)Math.Round(alpha * 255);
                 Pdfium.FPDFAnnot_SetColor(annot, Pdfium.FPDFANNOT_COLORTYPE_Color, color.R, color.G, color.B, 255);
                 Pdfium.FPDFAnnot_SetBorder(annot, 0, 0, (float)width);
-                Pdfium.FPDFAnnot_SetFlags(annot, 4); // FPDF_ANNOT_FLAG_PRINT
+                Pdfium.FPDFAnnot_SetFlags(annot, Pdfium.FPDF_ANNOT_FLAG_PRINT);
                 var ink = points.Select(p => new Pdfium.FS_POINTF { X = (float)p.X, Y = (float)p.Y }).ToArray();
                 Pdfium.FPDFAnnot_AddInkStroke(annot, ink, (nuint)ink.Length);
 
