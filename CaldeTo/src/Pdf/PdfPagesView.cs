@@ -214,8 +214,7 @@ namespace CaldeTo.Views.Pdf
             // so that an older, slower render cannot overwrite a newer bitmap.
             int version = ++slot.Version;
             int pxHeight = (int)Math.Max(1, Math.Round(px * slot.Points.Height / Math.Max(slot.Points.Width, 1)));
-            int pageIndex = index;
-            var rendered = await Task.Run(() => doc.Render(pageIndex, px, pxHeight));
+            var rendered = await Task.Run(() => doc.Render(index, px, pxHeight));
             // A render that finishes after a newer request for the same slot, or after the slot
             // was removed by a deletion or reload, is dropped here, so only the latest render ever
             // reaches the image.
