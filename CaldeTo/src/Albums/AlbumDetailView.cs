@@ -187,7 +187,7 @@ internal sealed class AlbumDetailView : AlbumsScreen
 
         _panel = new AlbumsDropPanel(route.User, paths => _ = CreateAlbumAsync(paths), ShowToast,
             id => Navigate(new AlbumDetailView(AlbumRoute.ForUser(id))));
-        _panelHost.Children.Add(PanelChrome.Wrap(_panel, () => _panelWidth, w => { _panelWidth = w; ApplyPanel(); }, 220, HeaderHeight, 52));
+        _panelHost.Children.Add(PanelChrome.Wrap(_panel, () => _panelWidth, w => { _panelWidth = w; ApplyPanel(); }, 220, 360, 52));
 
         var layout = new Grid();
         layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -583,7 +583,7 @@ internal sealed class AlbumDetailView : AlbumsScreen
     private void Move(int delta)
     {
         if (_items.Count == 0) return;
-        var current = _anchor is null ? (int?)null : IndexOf(_anchor);
+        var current = _anchor is null ? null : IndexOf(_anchor);
         // Without an anchor, the first item is selected. Otherwise the move is clamped, so Up on
         // the first row stays at its edge instead of wrapping.
         var index = current is { } c ? Math.Clamp(c + delta, 0, _items.Count - 1) : 0;

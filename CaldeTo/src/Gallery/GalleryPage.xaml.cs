@@ -39,7 +39,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
 
     private GalleryFilter _filter;
     private GalleryGrouping _grouping;
-    private int _zoom = 2;
+    private int _zoom = GalleryMetrics.DefaultZoom;
     private List<GallerySection> _sections = [];
     private Dictionary<string, DavItem> _itemIndex = new(StringComparer.Ordinal);
     private bool _built;
@@ -58,7 +58,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
 
         // A stored zoom outside the level range, for example from another build of the app, is
         // clamped. A missing value falls back to level 2.
-        _zoom = (int)Math.Clamp(AppSettings.GetLong(ZoomKey) ?? 2,
+        _zoom = (int)Math.Clamp(AppSettings.GetLong(ZoomKey) ?? GalleryMetrics.DefaultZoom,
                                 0, GalleryMetrics.ZoomLevels.Length - 1);
         _grouping = GalleryModelExtensions.ParseGrouping(AppSettings.GetString(GroupingKey));
 
@@ -205,7 +205,7 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
             : "photos";
 
         // The one view that stays visible; the loop below collapses the other three.
-        UIElement hidden = state switch
+        UIElement visible = state switch
         {
             "loading" => LoadingPanel,
             "error" => Empty,
@@ -236,8 +236,8 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
         }
 
         foreach (UIElement view in new UIElement[] { LoadingPanel, Empty, BuildingRing, PhotoGrid })
-            view.Visibility = view == hidden ? Visibility.Visible : Visibility.Collapsed;
-        BuildingRing.IsActive = hidden == BuildingRing;
+            view.Visibility = view == visible ? Visibility.Visible : Visibility.Collapsed;
+        BuildingRing.IsActive = visible == BuildingRing;
 
         // Counts the built index, so it shows the filtered total, not the whole library.
         SubtitleText.Text = _built && _sections.Count > 0
@@ -603,8 +603,8 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
             button.IsEnabled = any;
 
         bool dark = ActualTheme == ElementTheme.Dark;
-        // IsFavorite is called with the selection entries, which are ids, whereas the context menu
-        // checks RelPath.
+        // The selection holds ids, and DavItem.Id is the RelPath, so these are the same keys the
+        // context menu checks.
         bool favorites = any && PhotoGrid.Selection.All(_albums.IsFavorite);
         BarFavoriteIcon.Glyph = favorites ? "\uEB52" : "\uEB51";
         BarFavoriteIcon.Foreground = favorites ? ViewerUi.Pink(dark) : ViewerUi.Res("TextFillColorPrimaryBrush");
@@ -698,9 +698,9 @@ public sealed partial class GalleryPage : Page, IGalleryGridHost
     {
         // Open order: the quick-look item, then the focused item if it is still selected, then the
         // first selected item.
-        if (_quickLookId is not null && _itemIndex.TryGetValue(_quickLookId, out DavItem? focused))
+        if (_quickLookId is not null && _itemIndex.TryGetValue(_quickLookId, out DavItem? quickLookItem))
         {
-            OpenViewer(focused);
+            OpenViewer(quickLookItem);
             return;
         }
         if (_focusId is not null && PhotoGrid.Selection.Contains(_focusId) && _itemIndex.TryGetValue(_focusId, out DavItem? item))
