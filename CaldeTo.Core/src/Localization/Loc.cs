@@ -188,13 +188,13 @@ public static class Loc
             var map = new Dictionary<string, Entry>();
             foreach (var loc in locs.EnumerateObject())
             {
-                var value = vf(loc.Value);
+                var value = StringUnitValue(loc.Value);
                 string? one = null, other = null;
                 if (loc.Value.TryGetProperty("variations", out var vars) &&
                     vars.TryGetProperty("plural", out var plural))
                 {
-                    if (plural.TryGetProperty("one", out var on)) one = vf(on);
-                    if (plural.TryGetProperty("other", out var ot)) other = vf(ot);
+                    if (plural.TryGetProperty("one", out var on)) one = StringUnitValue(on);
+                    if (plural.TryGetProperty("other", out var ot)) other = StringUnitValue(ot);
                 }
                 map[loc.Name] = new Entry(value, one, other);
             }
@@ -203,7 +203,7 @@ public static class Loc
         return catalog;
     }
 
-    internal static string? vf(JsonElement e) =>
+    internal static string? StringUnitValue(JsonElement e) =>
         e.TryGetProperty("stringUnit", out var su) && su.TryGetProperty("value", out var v)
             ? v.GetString() : null;
 }
