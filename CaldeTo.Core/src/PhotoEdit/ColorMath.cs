@@ -205,15 +205,14 @@ internal static class ColorMath
         // Outside 1667–25000 K the fit is not used; the temperature is held at the nearest end.
         t = Math.Clamp(t, 1667, 25000);
         double t2 = t * t, t3 = t2 * t;
-        // Piecewise cubic fit of the Planckian locus; despite the names it yields CIE x and y, not
-        // u and v.
-        double u = t <= 4000 ? -2.661239e8 / t3 - 234358.9 / t2 + 877.6956 / t + 0.17991
+        // Piecewise cubic fit of the Planckian locus; it yields CIE x and y.
+        double x = t <= 4000 ? -2.661239e8 / t3 - 234358.9 / t2 + 877.6956 / t + 0.17991
                              : -3.0258469e9 / t3 + 2.1070379e6 / t2 + 222.6347 / t + 0.24039;
-        double u2 = u * u, u3 = u2 * u;
-        double v = t <= 2222 ? -1.1063814 * u3 - 1.3481102 * u2 + 2.18555832 * u - 0.20219683
-                 : t <= 4000 ? -0.9549476 * u3 - 1.37418593 * u2 + 2.09137015 * u - 0.16748867
-                             : 3.0817580 * u3 - 5.87338670 * u2 + 3.75112997 * u - 0.37001483;
-        return (u, v);
+        double x2 = x * x, x3 = x2 * x;
+        double y = t <= 2222 ? -1.1063814 * x3 - 1.3481102 * x2 + 2.18555832 * x - 0.20219683
+                 : t <= 4000 ? -0.9549476 * x3 - 1.37418593 * x2 + 2.09137015 * x - 0.16748867
+                             : 3.0817580 * x3 - 5.87338670 * x2 + 3.75112997 * x - 0.37001483;
+        return (x, y);
     }
 
     static (double U, double V) XyToUv((double X, double Y) p)

@@ -79,12 +79,11 @@ public static class PhotoAnalysis
         // empty image (n = 0) would make this index fail.
         float P(double f) => luma[Math.Clamp((int)(f * (n - 1)), 0, n - 1)];
         var p05 = P(0.005);
-        var p50q = P(0.05);
+        var p5 = P(0.05);
         var p10 = P(0.10);
         var med = P(0.50);
-        // Despite the name, this is the 95th percentile, and p50q is the 5th; together they set
-        // the contrast spread.
-        var p90 = P(0.95);
+        // The 5th and 95th percentiles together set the contrast spread.
+        var p95 = P(0.95);
         var p995 = P(0.995);
 
         // Exposición → mediana al 18 % de gris. A media imagen oscura aclara de verdad
@@ -107,19 +106,19 @@ public static class PhotoAnalysis
         // acotar el aclarado según cuánto falta por encima.
         if (exposure > 0 && p995 > 0.9) exposure = Math.Min(exposure, p995 > 0.97 ? 0.2 : 0.35);
         // Imagen muy oscura con altas luces: aclarar con moderación.
-        var lat = med < 0.15 && p995 > 0.6;
-        if (lat) exposure = Math.Min(exposure, 0.25);
+        var darkWithHighlights = med < 0.15 && p995 > 0.6;
+        if (darkWithHighlights) exposure = Math.Min(exposure, 0.25);
 
         // Altas luces solo si recortan; sombras según el percentil 10, más contenidas
         // en la imagen muy oscura con altas luces.
         var highlights = p995 > 0.9 ? -Math.Clamp((p995 - 0.9) / 0.1 * 35 + (exposure > 0 ? 10 : 0), 0, 45) : 0;
-        var shadows = p10 < 0.18 ? Math.Clamp((0.18 - p10) / 0.18 * 35, 0, lat ? 12 : 35) : 0;
+        var shadows = p10 < 0.18 ? Math.Clamp((0.18 - p10) / 0.18 * 35, 0, darkWithHighlights ? 12 : 35) : 0;
         var whites = p995 < 0.90 ? Math.Clamp((0.94 - p995) * 120, 0, 30) : 0;
         var blacks = p05 > 0.05 ? -Math.Clamp((p05 - 0.02) * 180, 0, 25) : 0;
 
         // Contraste desde la dispersión entre los percentiles 5 y 95: una base fija
         // más lo que falte hasta el rango objetivo.
-        var spread = p90 - p50q;
+        var spread = p95 - p5;
         var targetSpread = 0.7;
         var contrast = spread < targetSpread ? Math.Clamp((targetSpread - spread) * 60, 0, 20) + 6 : 6;
 

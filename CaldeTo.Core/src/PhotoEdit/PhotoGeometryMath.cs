@@ -48,10 +48,9 @@ public static class PhotoGeometryMath
         // A geometry that already fits is returned as it is, without moving its centre.
         if (Fits(g, w, h)) return g;
         // El centro del recorte se acota entre el 5 % y el 95 %.
-        const double minDim = 0.05;
-        // Despite the name, minDim limits the centre position, not the size.
-        var cx = Math.Clamp(g.CropX + g.CropWidth / 2, minDim, 1 - minDim);
-        var cy = Math.Clamp(g.CropY + g.CropHeight / 2, minDim, 1 - minDim);
+        const double centerMargin = 0.05;
+        var cx = Math.Clamp(g.CropX + g.CropWidth / 2, centerMargin, 1 - centerMargin);
+        var cy = Math.Clamp(g.CropY + g.CropHeight / 2, centerMargin, 1 - centerMargin);
         g = g with { CropX = cx - g.CropWidth / 2, CropY = cy - g.CropHeight / 2 };
         // El tamaño que cabe decrece de forma continua en el factor de escala;
         // bisección sobre el factor que se conserva.

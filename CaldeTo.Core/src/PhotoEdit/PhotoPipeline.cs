@@ -148,9 +148,9 @@ public sealed class PhotoPipeline
                     for (int c = 0; c < 3; c++)
                     {
                         // Blending happens on linearised values, not on the encoded bytes.
-                        float top2 = lut[s[i00 + c]] + (lut[s[i10 + c]] - lut[s[i00 + c]]) * tx;
-                        float bot = lut[s[i01 + c]] + (lut[s[i11 + c]] - lut[s[i01 + c]]) * tx;
-                        lin[di + c] = top2 + (bot - top2) * ty;
+                        float upper = lut[s[i00 + c]] + (lut[s[i10 + c]] - lut[s[i00 + c]]) * tx;
+                        float lower = lut[s[i01 + c]] + (lut[s[i11 + c]] - lut[s[i01 + c]]) * tx;
+                        lin[di + c] = upper + (lower - upper) * ty;
                     }
                 }
             });
@@ -306,13 +306,13 @@ public sealed class PhotoPipeline
                     {
                         // The base layer was built from pre-exposure values, so adding ev puts it
                         // in the same post-exposure stops as logY.
-                        float b4 = baseP[i] + ev;   // brightness the eye sees, in stops
+                        float perceived = baseP[i] + ev;   // brightness the eye sees, in stops
                         // The shadows weight fades in from -8.5 to -5 stops and out by +0.3, so
                         // true black and midtones are left alone. darkness * sqrt(darkness) is
                         // darkness^1.5, which softens the fade-in.
-                        float darkness = (1f - ColorMath.Smooth(-4.8f, 0.30f, b4))
-                                       * ColorMath.Smooth(-8.5f, -5.0f, b4);
-                        float bright = ColorMath.Smooth(-1.0f, 2.8f, b4);
+                        float darkness = (1f - ColorMath.Smooth(-4.8f, 0.30f, perceived))
+                                       * ColorMath.Smooth(-8.5f, -5.0f, perceived);
+                        float bright = ColorMath.Smooth(-1.0f, 2.8f, perceived);
                         dLog += sh * 1.7f * darkness * MathF.Sqrt(darkness)
                                 + hl * 1.7f * bright;
 
@@ -322,9 +322,9 @@ public sealed class PhotoPipeline
                         if (clarP is not null)
                         {
                             float mid = Math.Clamp(logY - (clarP[i] + ev), -2.5f, 2.5f);
-                            float keep = b4 / 3.2f;
-                            // Clarity is strongest near mid exposure: the weight is 1.0 at b4 = 0
-                            // and 0.35 + 0.65 / e ≈ 0.59 at b4 = ±3.2.
+                            float keep = perceived / 3.2f;
+                            // Clarity is strongest near mid exposure: the weight is 1.0 at perceived = 0
+                            // and 0.35 + 0.65 / e ≈ 0.59 at perceived = ±3.2.
                             dLog += cl * 0.85f * mid * (0.35f + 0.65f * MathF.Exp(-keep * keep));
                         }
                         if (texP is not null)
@@ -1069,12 +1069,12 @@ internal sealed class Plane
         for (int i = 0; i < n; i++)
         {
             float mu = meanG[i];
-            float var = Math.Max(0f, meanG2[i] - mu * mu);
+            float variance = Math.Max(0f, meanG2[i] - mu * mu);
             // Where local variance is far below eps, a → 0 and the output is the local mean. Where
             // it is far above, a → 1 and the input passes through, keeping edges. eps is in
             // squared input units: log stops for Base and Clar, linear values for the dark
             // channel.
-            float a = var / (var + eps);
+            float a = variance / (variance + eps);
             al[i] = a;
             bl[i] = mu - a * mu;   // a * (img - mu) + mu
         }
