@@ -60,7 +60,7 @@ public static class PhotoAnalysis
             var r = toLinear[pixels[i * 3]];
             var g = toLinear[pixels[i * 3 + 1]];
             var b = toLinear[pixels[i * 3 + 2]];
-            var y = 0.2126f * r + 0.7152f * g + 0.0722f * b;
+            var y = ColorMath.LumR * r + ColorMath.LumG * g + ColorMath.LumB * b;
             // Luma is summed in linear light and then converted back to sRGB, so the percentiles
             // and thresholds below are display values in 0..1.
             luma[i] = (float)ColorMath.LinearToSrgb(y);

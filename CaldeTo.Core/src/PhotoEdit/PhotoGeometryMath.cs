@@ -64,8 +64,7 @@ public static class PhotoGeometryMath
             if (Fits(Scaled(g, mid), w, h)) lo = mid; else hi = mid;
         }
         // Never shrinks below 2 % of the size, even if that scale still does not fit.
-        g = Scaled(g, Math.Max(lo, 0.02));
-        return g;
+        return Scaled(g, Math.Max(lo, 0.02));
     }
 
     private static PhotoGeometry Scaled(PhotoGeometry g, double k)

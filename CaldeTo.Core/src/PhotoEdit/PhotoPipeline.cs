@@ -210,10 +210,10 @@ public sealed class PhotoPipeline
         bool doHsl = !mix.IsNeutral;
         bool mono = a.Monochrome;
         bool doColor = vib != 0 || sat != 0 || doHsl || mono;
-        var mixHue = new float[8];
-        var mixSat = new float[8];
-        var mixLum = new float[8];
-        for (int i = 0; i < 8; i++)
+        var mixHue = new float[HslMix.Bands];
+        var mixSat = new float[HslMix.Bands];
+        var mixLum = new float[HslMix.Bands];
+        for (int i = 0; i < HslMix.Bands; i++)
         {
             mixHue[i] = (float)mix.Hue(i) / 100f;
             mixSat[i] = (float)mix.Saturation(i) / 100f;
@@ -300,7 +300,7 @@ public sealed class PhotoPipeline
                 {
                     // This luminance is measured after white balance, dehaze and exposure. The
                     // 1e-6 floor keeps Log2 finite on black pixels.
-                    float logY = MathF.Log2(MathF.Max(0.2126f * r + 0.7152f * g + 0.0722f * b, 1e-6f) / 0.18f);
+                    float logY = MathF.Log2(MathF.Max(ColorMath.LumR * r + ColorMath.LumG * g + ColorMath.LumB * b, 1e-6f) / 0.18f);
                     float dLog = 0f;
                     if (baseP is not null)
                     {
@@ -379,7 +379,7 @@ public sealed class PhotoPipeline
                         // centres rise with index. A hue below every centre falls back to band 7
                         // and blends toward band 0 across the 2π wrap.
                         int bi = 7;
-                        for (int k = 0; k < 8; k++)
+                        for (int k = 0; k < HslMix.Bands; k++)
                         {
                             if (hq >= BandCenters[k])
                             {
@@ -468,7 +468,7 @@ public sealed class PhotoPipeline
 
                 // 6. Gamut clip: colours outside [0, 1] are pulled toward their
                 //    luminance instead of clipping one channel, which keeps the hue.
-                float yOut = 0.2126f * r + 0.7152f * g + 0.0722f * b;
+                float yOut = ColorMath.LumR * r + ColorMath.LumG * g + ColorMath.LumB * b;
                 // Every channel moves toward yOut by the same k, and the luminance weights sum to
                 // 1, so luminance is kept. For example, r = 1.2 and g = b = 0.5 give yOut ≈ 0.649
                 // and k ≈ 0.637, which lands r on 1.0 and lifts g and b to about 0.55. When yOut
@@ -530,9 +530,9 @@ public sealed class PhotoPipeline
                 }
 
                 // 8. Display encode, quantize, grain.
-                float er = enc[Math.Clamp((int)(Math.Clamp(r, 0f, 1f) * 4096f + 0.5f), 0, 4096)];
-                float eg = enc[Math.Clamp((int)(Math.Clamp(g, 0f, 1f) * 4096f + 0.5f), 0, 4096)];
-                float eb = enc[Math.Clamp((int)(Math.Clamp(b, 0f, 1f) * 4096f + 0.5f), 0, 4096)];
+                float er = enc[Math.Clamp((int)(Math.Clamp(r, 0f, 1f) * ColorMath.EncodeSize + 0.5f), 0, ColorMath.EncodeSize)];
+                float eg = enc[Math.Clamp((int)(Math.Clamp(g, 0f, 1f) * ColorMath.EncodeSize + 0.5f), 0, ColorMath.EncodeSize)];
+                float eb = enc[Math.Clamp((int)(Math.Clamp(b, 0f, 1f) * ColorMath.EncodeSize + 0.5f), 0, ColorMath.EncodeSize)];
                 if (grain != 0)
                 {
                     // Grain is added after encoding, so its strength is even in display values.
@@ -540,7 +540,7 @@ public sealed class PhotoPipeline
                     // scaling.
                     float gr = ValueNoise(x / grainCell, y / grainCell, 17u) * 0.7f
                              + ValueNoise(x * 2f / grainCell, y * 2f / grainCell, 91u) * 0.3f;
-                    float lum = 0.2126f * er + 0.7152f * eg + 0.0722f * eb;
+                    float lum = ColorMath.LumR * er + ColorMath.LumG * eg + ColorMath.LumB * eb;
                     // Grain is strongest in the midtones: lum = 0.5 gives weight 1.0, while pure
                     // black or white gives 0.35. At grain = 1 the offset is at most ±0.13.
                     float amt = grain * 0.13f * gr * (0.35f + 2.6f * lum * (1f - lum));
@@ -641,7 +641,7 @@ public sealed class PhotoPipeline
                         int x = 0, p = y * Width;
                         while (x < Width)
                         {
-                            float lum = 0.2126f * lin[p * 3] + 0.7152f * lin[p * 3 + 1] + 0.0722f * lin[p * 3 + 2];
+                            float lum = ColorMath.LumR * lin[p * 3] + ColorMath.LumG * lin[p * 3 + 1] + ColorMath.LumB * lin[p * 3 + 2];
                             // The 1e-5 floor is about -14 stops, matching the bottom of the
                             // tone-curve table.
                             l[p] = MathF.Log2(MathF.Max(lum, 1e-5f) / 0.18f);
