@@ -553,7 +553,7 @@ public sealed class ContentIndexStore : IContentAlbumSource
     /// <summary>Every stored pair within <paramref name="maxDistance"/>.</summary>
     public async Task<List<DupPair>> PairsAsync(float maxDistance)
     {
-        var rows = await RunAsync(db =>
+        return await RunAsync(db =>
         {
             var output = new List<DupPair>();
             Query(db, "SELECT a, b, distance, hamming, same_aspect, color_distance FROM dup_pairs" +
@@ -563,7 +563,6 @@ public sealed class ContentIndexStore : IContentAlbumSource
                     r.IsDBNull(5) ? (float?)null : (float)r.GetDouble(5))));
             return output;
         }, new List<DupPair>());
-        return rows;
     }
 
     /// <summary>Photos that carry a feature print but have not yet been

@@ -165,11 +165,11 @@ public sealed class DuplicateDetector
             foreach (var (u, v) in candidatePairs)
             {
                 var a = rows[u]; var b = rows[v];
-                var (t, tt) = (cache.GetValueOrDefault(a.Path), cache.GetValueOrDefault(b.Path));
+                var (printA, printB) = (cache.GetValueOrDefault(a.Path), cache.GetValueOrDefault(b.Path));
                 // A photo without a stored feature print cannot be measured, so the pair is
                 // dropped without counting as a comparison.
-                if (t is null || tt is null) continue;
-                var d = FeaturePrint.Distance(t, tt);
+                if (printA is null || printB is null) continue;
+                var d = FeaturePrint.Distance(printA, printB);
                 comparisons++;
                 if (d > StoredLimit) continue;
                 // Paths are stored in ordinal order so the same pair is always saved with the same

@@ -28,9 +28,9 @@ public static class FeaturePrint
     public static float[]? Decode(byte[]? blob)
     {
         // Only 512-dimensional prints decode; any other length yields null even with a valid tag.
-        if (blob == null || blob.Length != 4 + 512 * 4) return null;
+        if (blob == null || blob.Length != 4 + ClipImageEncoder.Dimensions * 4) return null;
         if (!blob.AsSpan(0, 4).SequenceEqual(Tag)) return null;
-        var v = new float[512];
+        var v = new float[ClipImageEncoder.Dimensions];
         for (var i = 0; i < v.Length; i++)
             v[i] = BinaryPrimitives.ReadSingleLittleEndian(blob.AsSpan(4 + i * 4));
         return v;
