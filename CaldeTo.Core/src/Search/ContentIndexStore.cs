@@ -297,7 +297,7 @@ public sealed class ContentIndexStore : IContentAlbumSource
             Query(db, "SELECT path, aesthetics, utility, faces, humans, has_text, aspect FROM photos",
                 Array.Empty<object?>(),
                 r => output[Text(r, 0)] = new PhotoFacts(
-                    r.IsDBNull(1) ? (float?)null : (float)r.GetDouble(1),
+                    r.IsDBNull(1) ? null : (float)r.GetDouble(1),
                     Int(r, 2) == 1L, Int(r, 3) > 0L || Int(r, 4) > 0L, Int(r, 5) == 1L, Real(r, 6)));
             return output;
         }, new Dictionary<string, PhotoFacts>());
@@ -560,7 +560,7 @@ public sealed class ContentIndexStore : IContentAlbumSource
                 " WHERE distance <= $1", new object?[] { (double)maxDistance },
                 r => output.Add(new DupPair(Text(r, 0), Text(r, 1), (float)Real(r, 2), (int)Int(r, 3),
                     Int(r, 4) == 1L,
-                    r.IsDBNull(5) ? (float?)null : (float)r.GetDouble(5))));
+                    r.IsDBNull(5) ? null : (float)r.GetDouble(5))));
             return output;
         }, new List<DupPair>());
     }
@@ -605,7 +605,7 @@ public sealed class ContentIndexStore : IContentAlbumSource
                     " FROM photos WHERE path = $1",
                     new object?[] { path }, r =>
                     {
-                        int? I(int i) => r.IsDBNull(i) ? (int?)null : (int)r.GetInt64(i);
+                        int? I(int i) => r.IsDBNull(i) ? null : (int)r.GetInt64(i);
                         string? S(int i) => r.IsDBNull(i) ? null : r.GetString(i);
 
                         // The file details are built only when meta_done is 1. Otherwise Original
@@ -614,13 +614,13 @@ public sealed class ContentIndexStore : IContentAlbumSource
                             ? new OriginalInfo
                             {
                                 Width = I(6), Height = I(7),
-                                FileSize = r.IsDBNull(8) ? (long?)null : r.GetInt64(8),
+                                FileSize = r.IsDBNull(8) ? null : r.GetInt64(8),
                                 FileType = S(9), Camera = S(10),
                             } : null;
                         // A NULL capture_date reads as 0 and so maps to the Unix epoch. Only a
                         // value beyond DateTimeOffset's range falls back to DistantPast.
                         output[path] = new DupInfo(path, S(0), FromUnix(Real(r, 1)), Real(r, 2),
-                            r.IsDBNull(3) ? (float?)null : (float)r.GetDouble(3),
+                            r.IsDBNull(3) ? null : (float)r.GetDouble(3),
                             Int(r, 4) == 1L, original);
                     });
             }
