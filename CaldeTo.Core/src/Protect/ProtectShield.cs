@@ -692,28 +692,28 @@ public sealed partial class ProtectShield : ObservableObject, IShield
                 return;
             }
 
-            var prefs = await VpnProvisionService.ProvisionAsync(Traffic, Level);
+            var provision = await VpnProvisionService.ProvisionAsync(Traffic, Level);
 
             // Vale cuando el servidor trae el dato, exigida o no.
-            if (prefs.RequiresVpn is { } exigida) AppSettings.Set(Keys.RequiresVpn, exigida);
+            if (provision.RequiresVpn is { } exigida) AppSettings.Set(Keys.RequiresVpn, exigida);
 
             // If the server's mode is missing or unparsable, the default traffic mode is used. A
             // result differing from Traffic raises the notice below, and DisplayTraffic shows this
             // applied mode while connected.
-            var atScale = ShieldTrafficExtensions.ParseTraffic(prefs.Mode) ?? default;
-            ActiveTraffic = atScale;
-            AppSettings.Set(Keys.Active, atScale.RawValue());
+            var applied = ShieldTrafficExtensions.ParseTraffic(provision.Mode) ?? default;
+            ActiveTraffic = applied;
+            AppSettings.Set(Keys.Active, applied.RawValue());
 
-            if (atScale != Traffic)
+            if (applied != Traffic)
                 Notice = Loc.T("Tu servidor todavía no admite este modo: de momento solo se protege tu nube.");
 
-            ExitName = prefs.RouterName;
-            ExitCountry = prefs.RouterCountry;
+            ExitName = provision.RouterName;
+            ExitCountry = provision.RouterCountry;
             AppSettings.Set(Keys.ExitName, ExitName);
             AppSettings.Set(Keys.ExitCountry, ExitCountry);
 
-            Log.Write("Protect", $"aplicando la configuración del panel ({InstalledKey}, salida {prefs.RouterEndpoint})");
-            var reply = await client.ConnectAsync(prefs.WireguardConfig);
+            Log.Write("Protect", $"aplicando la configuración del panel ({InstalledKey}, salida {provision.RouterEndpoint})");
+            var reply = await client.ConnectAsync(provision.WireguardConfig);
             ApplyServiceStatus(reply.Status);
             // The key is written only after ConnectAsync returns. If provisioning or connecting
             // throws, the next non-forced bring-up provisions again instead of reusing a config

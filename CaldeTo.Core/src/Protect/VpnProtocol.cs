@@ -116,7 +116,7 @@ public sealed class VpnLineReader
     /// maxLineBytes bounds the accumulated line, not a single read; a longer line throws instead of
     /// growing memory without limit.
     /// </summary>
-    public VpnLineReader(Stream stream, int maxLineBytes = 65536)
+    public VpnLineReader(Stream stream, int maxLineBytes = VpnPipe.MaxLineBytes)
     {
         _stream = stream;
         _maxLineBytes = maxLineBytes;

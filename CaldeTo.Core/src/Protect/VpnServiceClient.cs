@@ -87,7 +87,7 @@ public sealed class VpnServiceClient : IDisposable
             await VpnJson.WriteLineAsync(pipe, request, linked.Token).ConfigureAwait(false);
             // Each call gets a new pipe and reader, so lines from one request never mix with
             // another's.
-            var reader = new VpnLineReader(pipe, 65536);
+            var reader = new VpnLineReader(pipe, VpnPipe.MaxLineBytes);
             while (true)
             {
                 var line = await reader.ReadLineAsync(linked.Token).ConfigureAwait(false)
@@ -146,7 +146,7 @@ public sealed class VpnServiceClient : IDisposable
                 await using var pipe = await OpenAsync(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false);
                 await VpnJson.WriteLineAsync(pipe,
                     new VpnRequest { Id = 0, Op = "subscribe" }, ct).ConfigureAwait(false);
-                var reader = new VpnLineReader(pipe, 65536);
+                var reader = new VpnLineReader(pipe, VpnPipe.MaxLineBytes);
                 // Availability is reported only after the subscribe request has been written, not
                 // when the pipe merely opens.
                 SetAvailable(true);
