@@ -47,9 +47,9 @@ internal static class WireGuardConfigBuffer
         // WIREGUARD_INTERFACE: flags, listen port, private key, peer count.
         BinaryPrimitives.WriteUInt32LittleEndian(span, InterfaceHasPrivateKey | InterfaceReplacePeers);
         // Listen port 0 is written explicitly.
-        BinaryPrimitives.WriteUInt16LittleEndian(span[4..], 0);
-        config.PrivateKey.CopyTo(span[6..]);
-        BinaryPrimitives.WriteUInt32LittleEndian(span[72..], (uint)config.Peers.Count);
+        BinaryPrimitives.WriteUInt16LittleEndian(span[IfListenPort..], 0);
+        config.PrivateKey.CopyTo(span[IfPrivateKey..]);
+        BinaryPrimitives.WriteUInt32LittleEndian(span[IfPeersCount..], (uint)config.Peers.Count);
 
         int ptr = InterfaceSize;
         for (int index = 0; index < config.Peers.Count; index++)
@@ -62,9 +62,9 @@ internal static class WireGuardConfigBuffer
             uint flags = PeerHasPublicKey | PeerHasKeepalive | PeerReplaceAllowedIps;
             // The byte array is allocated zeroed, so absent optional fields and padding stay zero
             // without clearing.
-            peer.PublicKey.CopyTo(target[8..]);
+            peer.PublicKey.CopyTo(target[PeerPublicKey..]);
             if (peer.PresharedKey is { } psk) { flags |= PeerHasPresharedKey; psk.CopyTo(target[PeerPresharedKey..]); }
-            BinaryPrimitives.WriteUInt16LittleEndian(target[72..], peer.PersistentKeepalive);
+            BinaryPrimitives.WriteUInt16LittleEndian(target[PeerKeepalive..], peer.PersistentKeepalive);
             if (endpoint is not null) { flags |= PeerHasEndpoint; WriteSockaddr(target.Slice(PeerEndpoint, 28), endpoint); }
             // Flags are written last because the preshared key and endpoint steps add bits to
             // them.
@@ -78,9 +78,9 @@ internal static class WireGuardConfigBuffer
                 // Address bytes are copied from the normalized network; an IPv4 address fills 4 of
                 // the 16 bytes and the rest stay zero.
                 IpNetwork n = network.Normalized();
-                n.Address.GetAddressBytes().CopyTo(aip[0..]);
-                BinaryPrimitives.WriteUInt16LittleEndian(aip[16..], n.IsIPv4 ? AfInet : AfInet6);
-                aip[18] = (byte)n.PrefixLength;
+                n.Address.GetAddressBytes().CopyTo(aip[AipAddress..]);
+                BinaryPrimitives.WriteUInt16LittleEndian(aip[AipFamily..], n.IsIPv4 ? AfInet : AfInet6);
+                aip[AipCidr] = (byte)n.PrefixLength;
                 ptr += AllowedIpSize;
             }
         }
@@ -136,7 +136,7 @@ internal static class WireGuardConfigBuffer
         // The peer count comes from the buffer itself; the loop also stops when the next peer
         // record would run past the end, so a short buffer yields partial sums instead of
         // throwing.
-        uint peerCount = BinaryPrimitives.ReadUInt32LittleEndian(buffer[72..]);
+        uint peerCount = BinaryPrimitives.ReadUInt32LittleEndian(buffer[IfPeersCount..]);
         int ptr = InterfaceSize;
         for (uint index = 0; index < peerCount && ptr + PeerSize <= buffer.Length; index++)
         {

@@ -204,7 +204,7 @@ internal sealed class PipeServer
 		{
 			return request.Op switch
 			{
-				"hello" => new() { Id = request.Id, Ok = true, Version = _version, Protocol = 1, Status = _manager.GetStatus() },
+				"hello" => new() { Id = request.Id, Ok = true, Version = _version, Protocol = VpnPipe.ProtocolVersion, Status = _manager.GetStatus() },
 				"status" => new() { Id = request.Id, Ok = true, Status = _manager.GetStatus() },
 				"stats" => new() { Id = request.Id, Ok = true, Status = _manager.GetStatus(true) },
 				"connect" => new() { Id = request.Id, Ok = true, Status = await _manager.ConnectAsync(request.Config, ct).ConfigureAwait(false) },

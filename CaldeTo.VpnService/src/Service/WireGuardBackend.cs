@@ -64,7 +64,7 @@ internal sealed class WireGuardBackend : ITunnelBackend
             wg.SetConfiguration(_adapter, buffer);
             // The state is set only after the configuration has been applied, so the adapter never
             // comes up with an old or empty peer set.
-            wg.SetAdapterState(_adapter, 1);
+            wg.SetAdapterState(_adapter, WireGuardNt.AdapterStateUp);
         }
         catch (Exception e)
         {
@@ -138,10 +138,10 @@ internal sealed class WireGuardBackend : ITunnelBackend
         var ipv6 = IpHelper.GetInterface(luid, AF_INET6) != null;
 
         // Métrica 0 en ambas familias.
-        IpHelper.SetMetricAndMtu(luid, AF_INET, 0, (uint)plan.Mtu);
+        IpHelper.SetMetricAndMtu(luid, AF_INET, VpnRoutePlan.InterfaceMetric, (uint)plan.Mtu);
         // IPv6 requires an MTU of at least 1280, so a plan MTU of 1200 still becomes 1280 on the
         // IPv6 interface while IPv4 keeps 1200.
-        if (ipv6) IpHelper.SetMetricAndMtu(luid, AF_INET6, 0, (uint)Math.Max(plan.Mtu, 1280));
+        if (ipv6) IpHelper.SetMetricAndMtu(luid, AF_INET6, VpnRoutePlan.InterfaceMetric, (uint)Math.Max(plan.Mtu, 1280));
 
         // Direcciones y rutas: las IPv6 solo si el adaptador tiene IPv6.
         IpHelper.SetAddresses(luid, plan.Addresses.Where(a => a.IsIPv4 || ipv6));
@@ -220,7 +220,7 @@ internal sealed class WireGuardBackend : ITunnelBackend
         {
             // Failure to bring the adapter down is ignored so the adapter still gets closed and
             // the handle cleared.
-            try { _wg.SetAdapterState(_adapter, 0); } catch { }
+            try { _wg.SetAdapterState(_adapter, WireGuardNt.AdapterStateDown); } catch { }
             _wg.CloseAdapter(_adapter);
             _adapter = IntPtr.Zero;
         }
