@@ -42,7 +42,7 @@ public sealed class SleepGuard
                     };
                     _request = PowerCreateRequest(ref ctx);
                     // PowerCreateRequest signals failure with -1. Turning that into zero sends
-                    // line 48 to the fallback, and the next activation tries to create the request
+                    // the check below to the fallback, and the next activation tries to create the request
                     // again.
                     if (_request == new nint(-1)) _request = nint.Zero;   // INVALID_HANDLE_VALUE
                 }
